@@ -1,0 +1,13 @@
+using System;
+using System.Threading.Tasks;
+
+namespace SetupTool
+{
+    /// <summary>
+    /// Real waits for code that depends on IDelayer.
+    /// </summary>
+    internal class TaskDelayer : IDelayer
+    {
+        public async Task Delay(TimeSpan delay) => await Task.Delay(delay);
+    }
+}

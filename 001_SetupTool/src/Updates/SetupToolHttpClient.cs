@@ -1,0 +1,62 @@
+using System.Net.Http;
+
+namespace SetupTool.Updates
+{
+    public class SetupToolHttpClient
+    {
+        /// <summary>
+        /// One shared client for the whole process. A single instance avoids opening a new
+        /// connection pool for each request; the 60-second timeout applies to every call made with
+        /// it.
+        /// </summary>
+        public static HttpClient Client { get; } = new HttpClient(new HttpClientHandler()) { Timeout = TimeSpan.FromSeconds(60) };
+
+        /// <summary>Downloads a string from the 'uri' address. Throws - System.InvalidOperationException, System.Net.Http.HttpRequestException and System.Threading.Tasks.TaskCanceledException</summary>
+        public static async Task<string> DownloadStringAsync(Uri uri)
+        {
+            try
+            {
+                return await Client.GetStringAsync(uri);
+            }
+            catch (InvalidOperationException)
+            {
+                throw;
+            }
+            catch (HttpRequestException)
+            {
+                throw;
+            }
+            catch (TaskCanceledException)
+            {
+                throw;
+            }
+        }
+
+        public static async Task<string> DownloadStringAsync(HttpRequestMessage request)
+        {
+            try
+            {
+                using (var response = await Client.SendAsync(request))
+                {
+                    // Non-success status codes are turned into HttpRequestException so callers
+                    // handle them like network errors. The catch blocks below only rethrow, which
+                    // keeps the listed exception types.
+                    response.EnsureSuccessStatusCode();
+                    return await response.Content.ReadAsStringAsync();
+                }
+            }
+            catch (InvalidOperationException)
+            {
+                throw;
+            }
+            catch (HttpRequestException)
+            {
+                throw;
+            }
+            catch (TaskCanceledException)
+            {
+                throw;
+            }
+        }   
+    }
+}
