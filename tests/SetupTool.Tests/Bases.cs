@@ -1,0 +1,67 @@
+using System.Runtime.CompilerServices;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SetupTool.Tests
+{
+    /// <summary>Plugs, drives and reads simulated headset bases in a fresh folder per test.</summary>
+    public static class Bases
+    {
+        public const string Serial = "0123456789AB7451";
+        private static readonly string Sample = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Serial + ".base");
+
+        public static string Folder => Environment.GetEnvironmentVariable("HSBASE_DIR");
+
+        public static void NewFolder()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "hsbase-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            Environment.SetEnvironmentVariable("HSBASE_DIR", folder);
+        }
+
+        /// <summary>Plugs a base made from the sample base, with the given key=value lines changed (key= removes).</summary>
+        public static void Plug(string serial = Serial, params string[] changes)
+        {
+            var state = File.ReadAllLines(Sample).ToDictionary(l => l.Split('=')[0], l => l.Substring(l.IndexOf('=') + 1));
+            foreach (var change in changes)
+            {
+                var value = change.Substring(change.IndexOf('=') + 1);
+                if (value.Length == 0) state.Remove(change.Split('=')[0]);
+                else state[change.Split('=')[0]] = value;
+            }
+            File.WriteAllLines(Path.Combine(Folder, serial + ".base"), state.Select(kv => kv.Key + "=" + kv.Value));
+        }
+
+        public static void Unplug(string serial = Serial) => File.Delete(Path.Combine(Folder, serial + ".base"));
+
+        public static string State(string key, string serial = Serial) =>
+            File.ReadAllLines(Path.Combine(Folder, serial + ".base")).Where(l => l.StartsWith(key + "=")).Select(l => l.Substring(key.Length + 1)).FirstOrDefault();
+
+        /// <summary>Presses headset buttons; the base plays them while a monitor runs.</summary>
+        public static void Press(string line, string serial = Serial)
+        {
+            var file = Path.Combine(Folder, serial + ".press");
+            File.WriteAllText(file + ".new", line + "\n");
+            File.Move(file + ".new", file);
+        }
+
+        /// <summary>The mails the base received, one line each.</summary>
+        public static string[] Received(string serial = Serial)
+        {
+            var file = Path.Combine(Folder, serial + ".log");
+            return File.Exists(file) ? File.ReadAllLines(file) : new string[0];
+        }
+
+        public static bool WaitUntil(Func<bool> condition, int milliseconds = 5000)
+        {
+            var end = DateTime.UtcNow.AddMilliseconds(milliseconds);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > end) return false;
+                Thread.Sleep(20);
+            }
+            return true;
+        }
+    }
+}
