@@ -131,7 +131,7 @@ namespace DeviceDataProvider
                         {
                             // Once a device reports OK, later statuses for it are dropped, so a
                             // success cannot be overwritten until the next enable.
-                            if (firmwareUpdateInfo.statusFP == FwuDeviceStatusType.FWU_DEVICE_STATUS_OK)
+                            if (firmwareUpdateInfo.statusFP == FwuDeviceStatusType.DS_UP_TO_DATE)
                             {
                                 logger.Trace($"fwuStatusCallback: deviceNr={deviceNr}, status={firmwareUpdateInfo.statusFP} is left, new status {status} is ignored");
                                 // Returning early also skips the deviceNrStatus update below.
@@ -142,7 +142,7 @@ namespace DeviceDataProvider
                         }
                         else if (deviceNr == 1)
                         {
-                            if (firmwareUpdateInfo.statusPP == FwuDeviceStatusType.FWU_DEVICE_STATUS_OK)
+                            if (firmwareUpdateInfo.statusPP == FwuDeviceStatusType.DS_UP_TO_DATE)
                             {
                                 logger.Trace($"fwuStatusCallback: deviceNr={deviceNr}, status={firmwareUpdateInfo.statusPP} is left, new status {status} is ignored");
                                 return;

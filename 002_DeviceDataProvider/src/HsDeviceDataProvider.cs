@@ -1123,7 +1123,7 @@ namespace DeviceDataProvider
                 var fwStatus = _callbackHandler.GetFwuStatusInfo();
                 FirmwareUpdateStatus info = new FirmwareUpdateStatus();
                 FwuDeviceUpdateProgressAndStatus updateState =
-                    FwuDeviceUpdateProgressAndStatus.Ready;
+                    FwuDeviceUpdateProgressAndStatus.Unexpected;
                 // Stays at this value when no stage reports a percentage. Only the Preload, Erase,
                 // Send and Verify cases feed it through ClampPercentage.
                 int percentValue = -200; //init with an unexpected value
@@ -1140,23 +1140,23 @@ namespace DeviceDataProvider
                     { //fwStatus immediately cleared during updating
                         // The headset (PP) branches are tested first. deviceNr 1 makes the mapping
                         // at the end report the second half of the range.
-                        if (fwStatus.progressPP.HasValue && (fwStatus.statusPP == FwuDeviceStatusType.Updating || fwStatus.statusPP == FwuDeviceStatusType.Verifying))
+                        if (fwStatus.progressPP.HasValue && (fwStatus.statusPP == FwuDeviceStatusType.DS_UPDATE_IN_PROGRESS || fwStatus.statusPP == FwuDeviceStatusType.DS_UPDATE_PENDING))
                         { //Headset ongoing FW update with progress
                             updateState = HsFirmwareUpdate.GetDeviceUpdateProgressAndStatus(fwStatus.progressPP.Value);
                             percentValue = (int)fwStatus.percentagePP;
                             deviceNr = 1;
                         }
-                        else if (fwStatus.statusPP != null && fwStatus.statusPP != FwuDeviceStatusType.Ready)
+                        else if (fwStatus.statusPP != null && fwStatus.statusPP != FwuDeviceStatusType.DS_UP_TO_DATE)
                         { //Headset ongoing FW update but no progress
                             updateState = HsFirmwareUpdate.GetDeviceUpdateProgressAndStatus(fwStatus.statusPP.Value);
                             deviceNr = 1;
                         }
-                        else if (fwStatus.statusFP != null && fwStatus.statusFP != FwuDeviceStatusType.Verifying && fwStatus.progressFP == FwuDeviceProgressType.Verifying && fwStatus.percentageFP < 100)
+                        else if (fwStatus.statusFP != null && fwStatus.statusFP != FwuDeviceStatusType.DS_UPDATE_PENDING && fwStatus.progressFP == FwuDeviceProgressType.PS_VERIFYING && fwStatus.percentageFP < 100)
                         { //Base update complete, Headset update not done yet
-                            updateState = FwuDeviceUpdateProgressAndStatus.UpdateComplete;
+                            updateState = FwuDeviceUpdateProgressAndStatus.Restarting;
                             deviceNr = 1; //Needed in order to bypass the normal percentageValue handling in the end (same as headset update).
                         }
-                        else if (fwStatus.progressFP.HasValue && (fwStatus.statusFP == FwuDeviceStatusType.Verifying || fwStatus.statusFP == FwuDeviceStatusType.Updating))
+                        else if (fwStatus.progressFP.HasValue && (fwStatus.statusFP == FwuDeviceStatusType.DS_UPDATE_PENDING || fwStatus.statusFP == FwuDeviceStatusType.DS_UPDATE_IN_PROGRESS))
                         {
                             updateState = HsFirmwareUpdate.GetDeviceUpdateProgressAndStatus(fwStatus.progressFP.Value);
                             percentValue = (int)fwStatus.percentageFP;
@@ -1166,14 +1166,14 @@ namespace DeviceDataProvider
                     }
                     else
                     {
-                        if (fwStatus.progressFP.HasValue && (fwStatus.statusFP == FwuDeviceStatusType.Verifying || fwStatus.statusFP == FwuDeviceStatusType.Updating))
+                        if (fwStatus.progressFP.HasValue && (fwStatus.statusFP == FwuDeviceStatusType.DS_UPDATE_PENDING || fwStatus.statusFP == FwuDeviceStatusType.DS_UPDATE_IN_PROGRESS))
                         {
                             updateState = HsFirmwareUpdate.GetDeviceUpdateProgressAndStatus(fwStatus.progressFP.Value);
                             percentValue = (int)fwStatus.percentageFP;
                         }
-                        else if (fwStatus.statusFP != null && fwStatus.statusFP != FwuDeviceStatusType.Verifying && fwStatus.progressFP == FwuDeviceProgressType.Verifying && fwStatus.percentageFP < 100)
+                        else if (fwStatus.statusFP != null && fwStatus.statusFP != FwuDeviceStatusType.DS_UPDATE_PENDING && fwStatus.progressFP == FwuDeviceProgressType.PS_VERIFYING && fwStatus.percentageFP < 100)
                         { //Base update finished, updating headset
-                            updateState = FwuDeviceUpdateProgressAndStatus.UpdateComplete;
+                            updateState = FwuDeviceUpdateProgressAndStatus.Restarting;
                         }
                         else if (fwStatus.statusFP.HasValue)
                             updateState = HsFirmwareUpdate.GetDeviceUpdateProgressAndStatus(fwStatus.statusFP.Value);
@@ -1181,7 +1181,7 @@ namespace DeviceDataProvider
                 }
                 else
                 {
-                    updateState = FwuDeviceUpdateProgressAndStatus.Error_Timeout;
+                    updateState = FwuDeviceUpdateProgressAndStatus.TimeoutError;
                 }
 
                 logger.Trace($"status={updateState}, percentValue={percentValue}, deviceNr={deviceNr}");
@@ -1190,27 +1190,27 @@ namespace DeviceDataProvider
                 // at 50 percent gives 26 + 50 * 49 / 100 = 50.
                 switch (updateState)
                 {
-                    case FwuDeviceUpdateProgressAndStatus.Nothing:
+                    case FwuDeviceUpdateProgressAndStatus.Unknown:
                         info.state = FirmwareUpdateState.Unknown;
                         info.percent = 0;
                         break;
-                    case FwuDeviceUpdateProgressAndStatus.Starting:
+                    case FwuDeviceUpdateProgressAndStatus.UpdatePending:
                         info.state = FirmwareUpdateState.UpdatePending;
                         info.percent = 3;
                         break;
-                    case FwuDeviceUpdateProgressAndStatus.Preload:
+                    case FwuDeviceUpdateProgressAndStatus.Checking:
                         info.state = FirmwareUpdateState.Checking;
                         info.percent = ClampPercentage(percentValue, 4, 11);
                         break;
-                    case FwuDeviceUpdateProgressAndStatus.Erase:
+                    case FwuDeviceUpdateProgressAndStatus.Erasing:
                         info.state = FirmwareUpdateState.Erasing;
                         info.percent = ClampPercentage(percentValue, 12, 25);
                         break;
-                    case FwuDeviceUpdateProgressAndStatus.Send:
+                    case FwuDeviceUpdateProgressAndStatus.Writing:
                         info.state = FirmwareUpdateState.Writing;
                         info.percent = ClampPercentage(percentValue, 26, 75);
                         break;
-                    case FwuDeviceUpdateProgressAndStatus.Verify:
+                    case FwuDeviceUpdateProgressAndStatus.Verifying:
                         // In a combined update, a headset verify at 100 percent or more is treated
                         // as the final base restart.
                         if (firmwareFileInfo != null && firmwareFileInfo.deviceId == "0D9AFFFF" && deviceNr == 1 && percentValue >= 100)
@@ -1224,7 +1224,7 @@ namespace DeviceDataProvider
                             info.percent = ClampPercentage(percentValue, 76, 97);
                         }
                         break;
-                    case FwuDeviceUpdateProgressAndStatus.Complete:
+                    case FwuDeviceUpdateProgressAndStatus.Restarting:
                         info.state = FirmwareUpdateState.DeviceRestarting;
                         info.percent = 98;
                         break;
@@ -1236,7 +1236,7 @@ namespace DeviceDataProvider
                     // percent. Every other unmapped state stops the update, restarts pinging, and
                     // throws ERROR_FWU_STATUS.
                     default:
-                        if (updateState != FwuDeviceUpdateProgressAndStatus.Ready)
+                        if (updateState != FwuDeviceUpdateProgressAndStatus.Unexpected)
                         {
                             string updateStatus = GetUpdateProgressErrorString(updateState);
                             // stop update
@@ -1295,21 +1295,21 @@ namespace DeviceDataProvider
         {
             switch (errorStatus)
             {
-                case FwuDeviceUpdateProgressAndStatus.Error_NoFilesFound:
+                case FwuDeviceUpdateProgressAndStatus.NoFilesFound:
                     return Properties.Resources.FirmwareUpdateProgressErrorNoFilesFound;
-                case FwuDeviceUpdateProgressAndStatus.Error_NoFilesMatching:
+                case FwuDeviceUpdateProgressAndStatus.NoFilesMatching:
                     return Properties.Resources.FirmwareUpdateProgressErrorNoFilesMatching;
-                case FwuDeviceUpdateProgressAndStatus.Error_NoResponse:
+                case FwuDeviceUpdateProgressAndStatus.NoResponse:
                     return Properties.Resources.FirmwareUpdateProgressErrorNoResponse;
-                case FwuDeviceUpdateProgressAndStatus.Error_NoCapability:
+                case FwuDeviceUpdateProgressAndStatus.NoCapability:
                     return Properties.Resources.FirmwareUpdateProgressErrorNoCapability;
-                case FwuDeviceUpdateProgressAndStatus.Error_Blocked:
+                case FwuDeviceUpdateProgressAndStatus.Blocked:
                     return Properties.Resources.FirmwareUpdateProgressErrorBlocked;
-                case FwuDeviceUpdateProgressAndStatus.Error_ConfigurationError:
+                case FwuDeviceUpdateProgressAndStatus.ConfigurationError:
                     return Properties.Resources.FirmwareUpdateProgressErrorConfigurationError;
-                case FwuDeviceUpdateProgressAndStatus.Error_VerificationError:
+                case FwuDeviceUpdateProgressAndStatus.VerificationError:
                     return Properties.Resources.FirmwareUpdateProgressErrorVerificationError;
-                case FwuDeviceUpdateProgressAndStatus.Error_Timeout:
+                case FwuDeviceUpdateProgressAndStatus.TimeoutError:
                     return Properties.Resources.FirmwareUpdateProgressErrorTimeout;
                 default:
                     return Properties.Resources.FirmwareUpdateProgressErrorUndefined;
@@ -1744,12 +1744,12 @@ namespace DeviceDataProvider
             // args.
             switch (ccApiCmd)
             {
-                case UsbCcApiCallBackType.HS_EVENT:
+                case UsbCcApiCallBackType.MMI_REQUEST_FROM_HS:
                     {
                         args = new CallControlMessageArgs(DeviceID.FromSerialNumber(serial), (HeadsetEventType)HsEvt, callId);
                         break;
                     }
-                case UsbCcApiCallBackType.COMMAND_ACCEPTED:
+                case UsbCcApiCallBackType.CMD_RESPONSE:
                     {
                         args = new CallControlMessageArgs(DeviceID.FromSerialNumber(serial),
                             HeadsetEventType.CommandAccepted,
@@ -1757,7 +1757,7 @@ namespace DeviceDataProvider
                             (HeadsetCommandType)HsEvt);
                         break;
                     }
-                case UsbCcApiCallBackType.COMMAND_REJECTED:
+                case UsbCcApiCallBackType.CMD_REJECT:
                     {
                         args = new CallControlMessageArgs(DeviceID.FromSerialNumber(serial), HeadsetEventType.CommandRejected, callId,
                             (HeadsetCommandType)HsEvt);
@@ -2243,9 +2243,9 @@ namespace DeviceDataProvider
         {
             switch (confSrHsValue)
             {
-                case ConfSrHsType.CONF_SR_HS_MONO:
+                case ConfSrHsType.MONO:
                     return SmartReleaseHeadsetType.Mono;
-                case ConfSrHsType.CONF_SR_HS_STEREO:
+                case ConfSrHsType.STEREO:
                     return SmartReleaseHeadsetType.Stereo;
                 default:
                     return SmartReleaseHeadsetType.None;
@@ -2266,19 +2266,19 @@ namespace DeviceDataProvider
             {
                 switch (confBatteryStatusType)
                 {
-                    case ConfBatteryStatusType.CONF_BATTERY_CRITICAL:
+                    case ConfBatteryStatusType.CRITICAL:
                         return BatteryLevel.Critical;
-                    case ConfBatteryStatusType.CONF_BATTERY_LOW:
+                    case ConfBatteryStatusType.LOW:
                         return BatteryLevel.Low;
-                    case ConfBatteryStatusType.CONF_BATTERY_TWENTY:
+                    case ConfBatteryStatusType.TWENTY:
                         return BatteryLevel.Twenty;
-                    case ConfBatteryStatusType.CONF_BATTERY_FORTY:
+                    case ConfBatteryStatusType.FORTY:
                         return BatteryLevel.Forty;
-                    case ConfBatteryStatusType.CONF_BATTERY_SIXTY:
+                    case ConfBatteryStatusType.SIXTY:
                         return BatteryLevel.Sixty;
-                    case ConfBatteryStatusType.CONF_BATTERY_EIGHTY:
+                    case ConfBatteryStatusType.EIGHTY:
                         return BatteryLevel.Eighty;
-                    case ConfBatteryStatusType.CONF_BATTERY_FULL:
+                    case ConfBatteryStatusType.FULL:
                         return BatteryLevel.Full;
                 }
             }
