@@ -1,0 +1,270 @@
+using DeviceDataProvider;
+using System.Collections.Concurrent;
+using Xunit;
+
+namespace SetupTool.Tests
+{
+    public class DeviceDataProviderTests
+    {
+        private static readonly string folder = Path.Combine(Path.GetTempPath(), "hsbase-provider-" + Guid.NewGuid().ToString("N"));
+        private static HsDeviceDataProvider provider;
+        private static readonly DeviceID Id = DeviceID.FromSerialNumber(Bases.Serial);
+        private const string Second = "0A0B0C0D0E117451";
+
+        public DeviceDataProviderTests()
+        {
+            Directory.CreateDirectory(folder);
+            Environment.SetEnvironmentVariable("HSBASE_DIR", folder);
+            Environment.SetEnvironmentVariable("FWU_STEP_MS", "60");
+            Bases.Plug();
+            File.Delete(Path.Combine(folder, Bases.Serial + ".log"));
+            provider = provider ?? new HsDeviceDataProvider();
+            provider.GetDevicesLite();
+        }
+
+        private static ErrorType ErrorOf(Action call) => Assert.Throws<DeviceDataProviderException>(call).ApiErrorType;
+
+        [Fact]
+        public void DevicesAreListedWithTheirInformation()
+        {
+            var device = Assert.Single(provider.GetDevices());
+            Assert.Equal(Id, device.DeviceId);
+            Assert.Equal(("7451", "7452", ""), (device.modelNameFP, device.modelNamePP, device.modelNameSpeakerphone));
+            Assert.Equal(("1.4.2", "2.1.0"), (device.firmwareVersionFP, device.firmwareVersionPP));
+            Assert.Equal(("2025-12-13 09:30", "2025-11-05 08:15"), (device.firmwareBuildDateFP, device.firmwareBuildDatePP));
+            Assert.Equal(BatteryLevel.Eighty, device.batteryLevel);
+            Assert.True(device.batteryCharging);
+            Assert.Equal(SmartReleaseHeadsetType.Mono, device.smartReleaseHeadset);
+
+            var lite = Assert.Single(provider.GetDevicesLite());
+            Assert.Equal((Id, "7451"), (lite.deviceId, lite.modelName));
+            Assert.Equal("7451", provider.GetDevice(Id).modelNameFP);
+        }
+
+        [Fact]
+        public void PluggingAndUnpluggingRaiseInsertedAndRemoved()
+        {
+            var inserted = new ConcurrentQueue<DeviceID>();
+            var removed = new ConcurrentQueue<DeviceID>();
+            UsbDeviceEventHandler onInserted = (s, e) => inserted.Enqueue(e.deviceId), onRemoved = (s, e) => removed.Enqueue(e.deviceId);
+            provider.OnDeviceInserted += onInserted;
+            provider.OnDeviceRemoved += onRemoved;
+            try
+            {
+                Bases.Plug(Second, "sr=3");
+                Assert.True(Bases.WaitUntil(() => inserted.Contains(DeviceID.FromSerialNumber(Second))));
+                Assert.Equal(SmartReleaseHeadsetType.Stereo, provider.GetDevice(DeviceID.FromSerialNumber(Second)).smartReleaseHeadset);
+                Assert.Equal(2, provider.GetDevices().Count);
+
+                Bases.Unplug(Second);
+                Assert.True(Bases.WaitUntil(() => removed.Contains(DeviceID.FromSerialNumber(Second))));
+                Assert.Equal(ErrorType.ERROR_DEVICE_NOT_FOUND, ErrorOf(() => provider.GetDevice(DeviceID.FromSerialNumber(Second))));
+            }
+            finally
+            {
+                provider.OnDeviceInserted -= onInserted;
+                provider.OnDeviceRemoved -= onRemoved;
+                Bases.Unplug(Second);
+            }
+        }
+
+        [Fact]
+        public void SettingsAreReadFromTheBase()
+        {
+            var settings = provider.GetSettings(Id);
+            Assert.Equal(false, settings.General.AutoMute);
+            Assert.Equal(BaseTimeFormat.Hour24NoZero, settings.General.BaseTimeFormat);
+            Assert.Equal(4, settings.General.RingerVolumeBase);
+            Assert.Equal(3, settings.General.EHSSettings.RingerVolumeHeadset);
+            Assert.Equal(("Desk phone EA40", "B"), (settings.General.EHSSettings.PhoneName, settings.General.EHSSettings.SliderPosition));
+            Assert.Equal(1033, settings.AudioPrompt.VoicePromptLanguage);
+            Assert.Equal(LedColorsType.Green, settings.LEDSettings.WiredHSLED.CallLED);
+
+            Assert.Equal(new List<int> { 1033, 1031, 1036 }, provider.GetVoicePromptLanguages(Id));
+            var names = provider.GetPhoneNames();
+            Assert.Equal("-", names[0]);
+            Assert.Contains("Desk phone DIP", names);
+        }
+
+        [Fact]
+        public void UpdateSettingsChangesOnlyTheGivenValues()
+        {
+            var settings = new DeviceSettings
+            {
+                General = new GeneralSettings { AutoMute = true, RingerVolumeBase = 6, EHSSettings = new EHSSettings { PhoneName = "Desk phone DIP" } },
+                AudioPrompt = new AudioPromptSettings { VoicePromptLanguage = 1036 },
+            };
+            provider.UpdateSettings(Id, settings);
+            Assert.Equal("E", settings.General.EHSSettings.SliderPosition);
+
+            var read = provider.GetSettings(Id);
+            Assert.Equal(true, read.General.AutoMute);
+            Assert.Equal(6, read.General.RingerVolumeBase);
+            Assert.Equal(3, read.General.EHSSettings.RingerVolumeHeadset);
+            Assert.Equal(EqualizerType.Normal, read.General.Equalizer);
+            Assert.Equal(("Desk phone DIP", "E"), (read.General.EHSSettings.PhoneName, read.General.EHSSettings.SliderPosition));
+            Assert.Equal(1036, read.AudioPrompt.VoicePromptLanguage);
+            Assert.Equal("5/6", Bases.State("setting.16"));
+        }
+
+        [Fact]
+        public void RegistrationsAreListedAndCleared()
+        {
+            var registrations = provider.GetRegistrations(Id);
+            Assert.Equal(2, registrations.Count);
+            Assert.Equal(("7452", "0102030405", true), (registrations[0].modelNamePP, registrations[0].IPUI.Key, registrations[0].isConnected));
+            Assert.False(registrations[1].isConnected);
+
+            provider.ClearRegistrations(Id);
+            Assert.Empty(provider.GetRegistrations(Id));
+        }
+
+        [Fact]
+        public void RestartMakesTheBaseGoAwayAndComeBack()
+        {
+            var events = new ConcurrentQueue<string>();
+            UsbDeviceEventHandler onInserted = (s, e) => events.Enqueue("inserted"), onRemoved = (s, e) => events.Enqueue("removed");
+            provider.OnDeviceInserted += onInserted;
+            provider.OnDeviceRemoved += onRemoved;
+            try
+            {
+                provider.Restart(Id);
+                Assert.True(Bases.WaitUntil(() => events.Count == 2));
+                Assert.Equal(new[] { "removed", "inserted" }, events.ToArray());
+                Assert.Equal("7451", provider.GetDevice(Id).modelNameFP);
+            }
+            finally
+            {
+                provider.OnDeviceInserted -= onInserted;
+                provider.OnDeviceRemoved -= onRemoved;
+            }
+        }
+
+        [Fact]
+        public void FactoryResetRestoresTheBaseSettings()
+        {
+            provider.UpdateSettings(Id, new DeviceSettings { General = new GeneralSettings { Equalizer = EqualizerType.Treble } });
+            Assert.Equal(EqualizerType.Treble, provider.GetSettings(Id).General.Equalizer);
+
+            provider.FactoryReset(Id);
+            Assert.Equal(EqualizerType.Normal, provider.GetSettings(Id).General.Equalizer);
+            Assert.Empty(provider.GetRegistrations(Id));
+        }
+
+        private static string WriteFirmwareFile()
+        {
+            var header = new byte[77];
+            System.Text.Encoding.ASCII.GetBytes("FWU1").CopyTo(header, 0);
+            BitConverter.GetBytes(0x0D9A0113u).CopyTo(header, 4);
+            System.Text.Encoding.ASCII.GetBytes("7451").CopyTo(header, 8);
+            new byte[] { 0x25, 0x11, 0x30, 0x14, 0x05 }.CopyTo(header, 72);
+            var path = Path.Combine(folder, "base.fwu");
+            File.WriteAllBytes(path, header);
+            return path;
+        }
+
+        [Fact]
+        public void FirmwareUpdateWalksToUpToDateAndCompletes()
+        {
+            var file = WriteFirmwareFile();
+            var info = provider.GetFirmwareInfo(file);
+            Assert.Equal(("0D9A0113", "7451", "2025-11-30 14:05"), (info.deviceId, info.modelName, info.buildTime));
+
+            Func<string[]> copies = () => Directory.GetDirectories(Path.GetTempPath()).Select(d => Path.Combine(d, "base.fwu")).Where(File.Exists).ToArray();
+            var before = copies();
+            provider.StartFirmwareUpdate(Id, file);
+            var copy = Assert.Single(copies().Except(before));
+            var states = new List<FirmwareUpdateState>();
+            FirmwareUpdateStatus status;
+            do
+            {
+                status = provider.GetFirmwareUpdateStatus(Id);
+                if (status.state != null && states.LastOrDefault() != status.state) states.Add(status.state.Value);
+                Thread.Sleep(15);
+            } while (status.state != FirmwareUpdateState.UpToDate && states.Count < 20);
+
+            Assert.Equal(new[] { FirmwareUpdateState.UpdatePending, FirmwareUpdateState.Checking, FirmwareUpdateState.Erasing,
+                FirmwareUpdateState.Writing, FirmwareUpdateState.Verifying, FirmwareUpdateState.UpToDate }, states.ToArray());
+            Assert.Equal(100, status.percent);
+            Assert.Equal(ErrorType.ERROR_DEVICE_BUSY, ErrorOf(() => provider.GetSettings(Id)));
+            Assert.Empty(provider.GetDevices());
+
+            provider.CompleteFirmwareUpdate(Id);
+            Assert.False(Directory.Exists(Path.GetDirectoryName(copy)));
+            Assert.True(File.Exists(file));
+            Assert.Single(provider.GetDevices());
+        }
+
+        [Fact]
+        public void StoppedFirmwareUpdateFreesTheDevice()
+        {
+            provider.StartFirmwareUpdate(Id, WriteFirmwareFile());
+            Assert.True(Bases.WaitUntil(() => provider.GetFirmwareUpdateStatus(Id).state == FirmwareUpdateState.Checking));
+
+            provider.StopFirmwareUpdate(Id);
+            Assert.NotNull(provider.GetSettings(Id));
+            provider.CompleteFirmwareUpdate(Id);
+        }
+
+        [Fact]
+        public void CallControlCommandsReachTheBase()
+        {
+            provider.RingOn(Id, 4);
+            provider.RingOff(Id, 4);
+            provider.HookOff(Id, 4);
+            provider.MuteOn(Id, 4);
+            provider.MuteOff(Id, 4);
+            provider.Hold(Id, 4);
+            provider.Unhold(Id, 4);
+            provider.HookOn(Id, 4);
+
+            var commands = Bases.Received().Where(l => l.StartsWith("cc ") && !l.StartsWith("cc PING")).ToArray();
+            Assert.Equal(new[] { "RING_ON", "RING_OFF", "HOOK_OFF", "MUTE_ON", "MUTE_OFF", "HOLD_ON", "HOLD_OFF", "HOOK_ON" }.Select(c => $"cc {c} 4"), commands);
+        }
+
+        [Fact]
+        public void HeadsetPressesAndBaseEventsReachTheProgram()
+        {
+            var calls = new ConcurrentQueue<CallControlMessageArgs>();
+            var statuses = new ConcurrentQueue<UpdateHeadsetStatusMessageArgs>();
+            var configs = new ConcurrentQueue<ConfigMessageArgs>();
+            CallControlMessageHandler onCall = (s, e) => calls.Enqueue(e);
+            UpdateHeadsetStatusMessageHandler onStatus = (s, e) => statuses.Enqueue(e);
+            ConfigMessageHandler onConfig = (s, e) => configs.Enqueue(e);
+            provider.OnCallControlMessage += onCall;
+            provider.OnUpdateHeadsetStatusMessage += onStatus;
+            provider.OnConfigMessage += onConfig;
+            try
+            {
+                Bases.Press("cc HOOK_OFF_REQ 9");
+                Assert.True(Bases.WaitUntil(() => calls.Any(c => c.hsEvent == HeadsetEventType.HookOff && c.callId == 9)));
+                Bases.Press("cc CALL_SWAP_REQ 9");
+                Assert.True(Bases.WaitUntil(() => calls.Any(c => c.hsEvent == HeadsetEventType.CallSwap)));
+
+                Bases.Press("us MUTE_ON_REQ 9");
+                Assert.True(Bases.WaitUntil(() => statuses.Any(e => e.hsEvent == HeadsetStatusEventType.MuteOn && e.deviceId == Id)));
+
+                Bases.Press("event 34");
+                Assert.True(Bases.WaitUntil(() => configs.Any(e => e?.hsMessage == ConfigMessageType.RegistrationsStatus && e.deviceId == Id)));
+            }
+            finally
+            {
+                provider.OnCallControlMessage -= onCall;
+                provider.OnUpdateHeadsetStatusMessage -= onStatus;
+                provider.OnConfigMessage -= onConfig;
+            }
+        }
+
+        [Fact]
+        public void UnknownDeviceAndRefusedValueAreErrors()
+        {
+            Assert.Equal(ErrorType.ERROR_DEVICE_NOT_FOUND, ErrorOf(() => provider.GetSettings(DeviceID.FromSerialNumber("FFFFFFFFFF009999"))));
+
+            Bases.Plug(Bases.Serial, "setting.1=0/2");
+            var refused = new DeviceSettings { General = new GeneralSettings { PowerMode = PowerModeType.Music } };
+            var error = Assert.Throws<DeviceDataProviderException>(() => provider.UpdateSettings(Id, refused));
+            Assert.Equal(ErrorType.ERROR_INVALID_SETTING_VALUE, error.ApiErrorType);
+            Assert.Equal("0/2", Bases.State("setting.1"));
+        }
+    }
+}
