@@ -282,7 +282,7 @@ namespace SetupTool
             {
                 var id = DeviceID.FromKey(deviceKey);
                 var status = DataProvider.GetFirmwareUpdateStatus(id);
-                if (status.state == FirmwareUpdateState.FirmwareUpdateComplete)
+                if (status.state == FirmwareUpdateState.UpToDate)
                 {
                     DataProvider.CompleteFirmwareUpdate(id);
                     OnFirmwareUpdateDone?.Invoke();
@@ -436,7 +436,7 @@ namespace SetupTool
             {
                 logger.Info("Entered delegate function RunAppInstaller");
                 var startInfo = new System.Diagnostics.ProcessStartInfo(installerFilePath);
-                startInfo.ArgumentList.Add("tenant=" + Settings.Default.UpdateServerUrl?.Trim());
+                startInfo.Arguments = "tenant=" + Settings.Default.UpdateServerUrl?.Trim();
                 System.Diagnostics.Process.Start(startInfo);
                 Thread.Sleep(1000);
                 logger.Info("Leaving delegate function RunAppInstaller");

@@ -56,7 +56,6 @@ namespace SetupTool
         {
             try
             {
-                Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
                 // The backup is taken before Settings.Default is first read, so the
                 // ConfigurationErrorsException handler below can restore it.
                 ConfigsHelper.TryBackupConfigFile();
@@ -111,7 +110,7 @@ namespace SetupTool
                     // touches forms must go through ShowMainForm or BeginInvoke.
                     Task.Run(() =>
                     {
-                        deviceDataProvider = new HsDeviceDataProvider();
+                        deviceDataProvider = args.Any(a => a.ToLower() == "-test") ? new TestDeviceDataProvider() : new HsDeviceDataProvider();
                         webUIBaseUrl = "embed://Embed/index.html";
 
                         cultureName = GetUICultureName(args.FirstOrDefault(p => p.StartsWith("--culture-name=")));
@@ -433,15 +432,15 @@ namespace SetupTool
             {
                 if (IsGUIAvailable && args != null)
                 {
-                    if (args.hsMessage == ConfigMessageType.DGC_MSG_ACTIVE)
+                    if (args.hsMessage == ConfigMessageType.WirelessHeadsetStatus)
                     {
                         MainForm.RefreshDevices();
                     }
-                    else if (args.hsMessage == ConfigMessageType.DGC_MSG_HS_REG_DL_CHANGED)
+                    else if (args.hsMessage == ConfigMessageType.SmartReleaseStatus)
                     {
                         MainForm.RefreshDevices();
                     }
-                    else if (args.hsMessage == ConfigMessageType.DGC_MSG_HS_REG_MAP_CHANGED)
+                    else if (args.hsMessage == ConfigMessageType.RegistrationsStatus)
                     {
                         MainForm.RefreshDeviceSettings(args.deviceId);
                     }
@@ -467,12 +466,12 @@ namespace SetupTool
                 MMDeviceEnumerator enumerator = new MMDeviceEnumerator();
                 foreach (MMDevice wdsDevice in enumerator.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active))
                 {
-                    DeviceID deviceId = deviceDataProvider.GetDeviceIdFromFriendlyName(wdsDevice.FriendlyName, AudioDeviceType.dgcWdsAudio);
+                    DeviceID deviceId = deviceDataProvider.GetDeviceIdFromFriendlyName(wdsDevice.FriendlyName, AudioDeviceType.RecordingDevice);
                     if (args.deviceId == deviceId)
                     {
                         // Mute is true only for EEvHsMuteReset. Any other headset status event
                         // unmutes the endpoint.
-                        wdsDevice.AudioEndpointVolume.Mute = (args.hsEvent == HeadsetStatusEventType.EEvHsMuteReset);
+                        wdsDevice.AudioEndpointVolume.Mute = (args.hsEvent == HeadsetStatusEventType.MuteOn);
                         logger.Trace("Mute status for Windows device has been set to: {0}", args.hsEvent);
                     }
                 }

@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 
-namespace SetupTool
+namespace SetupTool.Helpers
 {
     /// <summary>
     /// Real waits for code that depends on IDelayer.

@@ -47,7 +47,7 @@ namespace SetupTool
             if (d != null)
             {
                 d.UsbStatus = new SetupTool.Models.USBStatus { ErrorCode = 3 };
-                OnConfigMessage?.Invoke(d.DeviceId, null);
+                OnConfigMessage?.Invoke(this, new ConfigMessageArgs(d.DeviceId, ConfigMessageType.ConfigSettingChanged));
                 timer.Stop();
             }
         }
@@ -69,11 +69,11 @@ namespace SetupTool
             new Device {modelNameFP = "7113", DeviceId = DeviceID.FromSerialNumber("1749000297"), firmwareVersionFP = "71.2", firmwareBuildDateFP = "2018-03-27 00:23"},
             new DeviceExtended {modelNameFP = "3740",modelNamePP = "7252", modelNameSpeakerphone = "B169", DeviceId = DeviceID.FromSerialNumber("1739000305PPCCCC"), firmwareVersionFP = "71.0", firmwareVersionPP="70.0", firmwareBuildDateFP = "2018-03-27 00:23", firmwareBuildDatePP = "2018-03-27 00:23",NewFirmwareVersionPP = "72.0",NewFirmwareVersionFP = "72.0",NewFirmwareVersionPPUrl="test",NewFirmwareVersionFPUrl="test" },
             new Device {modelNameFP = "7114", DeviceId = DeviceID.FromSerialNumber("711400F10E"), firmwareVersionFP = "71.0",firmwareBuildDateFP = "2018-03-27 00:23"},
-            new Device {modelNameFP = "7146", smartReleaseHeadset = SmartReleaseHeadsetType.SR_NoGraphic,  DeviceId = DeviceID.FromSerialNumber("714600F10E"), firmwareVersionFP = "71.0", firmwareBuildDateFP = "2018-03-27 00:23"},
+            new Device {modelNameFP = "7146", smartReleaseHeadset = SmartReleaseHeadsetType.Mono,  DeviceId = DeviceID.FromSerialNumber("714600F10E"), firmwareVersionFP = "71.0", firmwareBuildDateFP = "2018-03-27 00:23"},
             new Device { DeviceId = DeviceID.FromSerialNumber("71140FF10E12"), modelNameFP = "7114", firmwareVersionFP = "1234.5678", firmwareBuildDateFP = "2018-08-23 11:55"},
-            new Device { DeviceId = DeviceID.FromSerialNumber("007146013A"), modelNameFP = "7146", firmwareVersionFP = "0.0", firmwareBuildDateFP = "2018-08-31 11:46", smartReleaseHeadset = SmartReleaseHeadsetType.NotAvailable},
-            new Device { DeviceId = DeviceID.FromSerialNumber("0071161234"), modelNameFP = "7116", firmwareVersionFP = "0.0", firmwareBuildDateFP = "2018-08-31 11:46", smartReleaseHeadset = SmartReleaseHeadsetType.NotAvailable},
-            new Device { DeviceId = DeviceID.FromSerialNumber("71XXZZZZYYMMDDAAAAAAAAVPB4Mm"), modelNameFP="7136", firmwareVersionFP = "10.4", firmwareBuildDateFP = "2018-08-31 11:46", smartReleaseHeadset = SmartReleaseHeadsetType.NotAvailable },
+            new Device { DeviceId = DeviceID.FromSerialNumber("007146013A"), modelNameFP = "7146", firmwareVersionFP = "0.0", firmwareBuildDateFP = "2018-08-31 11:46", smartReleaseHeadset = SmartReleaseHeadsetType.None},
+            new Device { DeviceId = DeviceID.FromSerialNumber("0071161234"), modelNameFP = "7116", firmwareVersionFP = "0.0", firmwareBuildDateFP = "2018-08-31 11:46", smartReleaseHeadset = SmartReleaseHeadsetType.None},
+            new Device { DeviceId = DeviceID.FromSerialNumber("71XXZZZZYYMMDDAAAAAAAAVPB4Mm"), modelNameFP="7136", firmwareVersionFP = "10.4", firmwareBuildDateFP = "2018-08-31 11:46", smartReleaseHeadset = SmartReleaseHeadsetType.None },
             new DeviceExtended { modelNameFP = "3741pp", DeviceId = DeviceID.FromSerialNumber("234257834752322"), firmwareVersionFP = "90.1", firmwareBuildDateFP = "2019-03-27 00:23"}
         };
 
@@ -113,15 +113,15 @@ namespace SetupTool
                 new DeviceSettings {
                     General = new GeneralSettings {
                         SecondaryDeregisterAtHookon = false,
-                        PowerLevelsFP = PowerLevelsType.Amplified,
-                        SilentCharging = SilentChargingType.Off,
-                        Equalizer = EqualizerType.Disabled,
-                        RingToneBase = RingToneType.Tone2,
-                        SilentMode = SilentModeType.Vibration,
+                        PowerLevelsFP = PowerLevelsType.Adaptive,
+                        SilentCharging = SilentChargingType.Normal,
+                        Equalizer = EqualizerType.Normal,
+                        RingToneBase = RingToneType.Ringtone_2,
+                        SilentMode = SilentModeType.Silent,
                         RingerVolumeBase = 3,
-                        ToneVolume = ToneVolumeType.Off,
+                        ToneVolume = ToneVolumeType.Low,
                         EHSSettings = new EHSSettings {
-                            RingToneHeadset = RingToneType.Ring1,
+                            RingToneHeadset = RingToneType.Ringtone_1,
                             RingerVolumeHeadset = 3,
                             PhoneName = "Mitel 6869i VoIP Phone",
                             SliderPosition = "A"
@@ -147,26 +147,26 @@ namespace SetupTool
                         AutoAnswer = true,
                         SecondaryDeregisterAtHookon = true,
                         PowerMode = PowerModeType.Normal,
-                        BaseTimeFormat = BaseTimeFormat.H_MM,
-                        PowerLevelsFP = PowerLevelsType.Full,
-                        ActiveAudioDevice = ActiveAudioDeviceType.PC_Plus_Handset_Headset,
+                        BaseTimeFormat = BaseTimeFormat.Hour24NoZero,
+                        PowerLevelsFP = PowerLevelsType.Level_6,
+                        ActiveAudioDevice = ActiveAudioDeviceType.HeadsetAndSpeakerphone,
                         ANC = false,
                         NoiseReduction = true,
-                        SilentCharging = SilentChargingType.Off,
-                        Equalizer = EqualizerType.Disabled,
-                        RingToneBase = RingToneType.Ring1,
-                        SilentMode = SilentModeType.Off,
+                        SilentCharging = SilentChargingType.Normal,
+                        Equalizer = EqualizerType.Normal,
+                        RingToneBase = RingToneType.Ringtone_1,
+                        SilentMode = SilentModeType.Normal,
                         RingerVolumeBase = 1,
-                        ToneVolume = ToneVolumeType.Lo,
+                        ToneVolume = ToneVolumeType.Low,
                         EHSSettings = new EHSSettings {
                             RingerVolumeHeadset = 1,
-                            RingToneHeadset = RingToneType.Ring1,
+                            RingToneHeadset = RingToneType.Ringtone_1,
                             PhoneName = "Test_Full",
                             SliderPosition = "-"
                         },
                         AudioFeedback = AudioFeedbackType.Beeps,
                         AnnounceNewConferenceMember = true,
-                        IncomingCallPriority = IncomingCallPriorityType.Dominant,
+                        IncomingCallPriority = IncomingCallPriorityType.USB,
                         answerOnUndock = false,
                     },
                     AudioPrompt = new AudioPromptSettings {
@@ -189,18 +189,18 @@ namespace SetupTool
                 new DeviceSettings {
                     General = new GeneralSettings {
                         AutoAnswer = true,
-                        PowerLevelsFP = PowerLevelsType.Low,
+                        PowerLevelsFP = PowerLevelsType.Level_1,
                         SecondaryDeregisterAtHookon = true,
-                        Equalizer = EqualizerType.Disabled,
+                        Equalizer = EqualizerType.Normal,
                         NoiseReduction = true,
-                        SilentMode = SilentModeType.Vibration,
+                        SilentMode = SilentModeType.Silent,
                         RingerVolumeBase = 1,
-                        RingToneBase = RingToneType.Ring1,
-                        SilentCharging = SilentChargingType.Off,
-                        ToneVolume = ToneVolumeType.Hi,
+                        RingToneBase = RingToneType.Ringtone_1,
+                        SilentCharging = SilentChargingType.Normal,
+                        ToneVolume = ToneVolumeType.High,
                         EHSSettings = new EHSSettings {
                             RingerVolumeHeadset = 1,
-                            RingToneHeadset = RingToneType.Ring1,
+                            RingToneHeadset = RingToneType.Ringtone_1,
                             PhoneName = "Mitel 6869i VoIP Phone",
                             SliderPosition = "A"
                         },
@@ -225,18 +225,18 @@ namespace SetupTool
                 new DeviceSettings {
                     General = new GeneralSettings {
                         AutoAnswer = true,
-                        PowerLevelsFP = PowerLevelsType.Low,
+                        PowerLevelsFP = PowerLevelsType.Level_1,
                         SecondaryDeregisterAtHookon = true,
-                        Equalizer = EqualizerType.Custom,
+                        Equalizer = EqualizerType.Bass,
                         NoiseReduction = true,
-                        SilentMode = SilentModeType.Vibration,
+                        SilentMode = SilentModeType.Silent,
                         RingerVolumeBase = 1,
-                        RingToneBase = RingToneType.Ring1,
-                        SilentCharging = SilentChargingType.Off,
-                        ToneVolume = ToneVolumeType.Hi,
+                        RingToneBase = RingToneType.Ringtone_1,
+                        SilentCharging = SilentChargingType.Normal,
+                        ToneVolume = ToneVolumeType.High,
                         EHSSettings = new EHSSettings {
                             RingerVolumeHeadset = 1,
-                            RingToneHeadset = RingToneType.Ring1,
+                            RingToneHeadset = RingToneType.Ringtone_1,
                             PhoneName = "Mitel 6869i VoIP Phone",
                             SliderPosition = "A"
                         },
@@ -262,7 +262,7 @@ namespace SetupTool
                 {
                     General = new GeneralSettings
                     {
-                        ToneVolume = ToneVolumeType.Off
+                        ToneVolume = ToneVolumeType.Low
                     }
                 }
 
@@ -296,10 +296,10 @@ namespace SetupTool
                 // NotAvailable, then the saved type is restored 100 ms later. Because of this, the
                 // insert event is raised while no headset is attached, and the config message
                 // follows afterwards.
-                if (dev.smartReleaseHeadset != SmartReleaseHeadsetType.NotAvailable)
+                if (dev.smartReleaseHeadset != SmartReleaseHeadsetType.None)
                 {
                     SmartReleaseHeadsetType smartReleaseHeadset = dev.smartReleaseHeadset;
-                    dev.smartReleaseHeadset = SmartReleaseHeadsetType.NotAvailable;
+                    dev.smartReleaseHeadset = SmartReleaseHeadsetType.None;
                     // The returned task is not awaited, so this call returns before the headset
                     // type is restored.
                     AttachToComboxWithTimeout(dev, smartReleaseHeadset);
@@ -333,9 +333,9 @@ namespace SetupTool
             if (device != null)
             {
                 SmartReleaseHeadsetType sr = device.smartReleaseHeadset;
-                if (sr == SmartReleaseHeadsetType.NotAvailable){ sr = SmartReleaseHeadsetType.SR_NoGraphic; }
-                else if (sr == SmartReleaseHeadsetType.SR_NoGraphic) { sr = SmartReleaseHeadsetType.SR_Graphic; }
-                else { sr = SmartReleaseHeadsetType.NotAvailable; }
+                if (sr == SmartReleaseHeadsetType.None){ sr = SmartReleaseHeadsetType.Mono; }
+                else if (sr == SmartReleaseHeadsetType.Mono) { sr = SmartReleaseHeadsetType.Stereo; }
+                else { sr = SmartReleaseHeadsetType.None; }
                 AttachToComboxWithTimeout(device, sr);
             }
         }
@@ -349,7 +349,7 @@ namespace SetupTool
         {
             await Task.Delay(100);
             device.smartReleaseHeadset = smartReleaseHeadset;
-            OnConfigMessage?.Invoke(device.DeviceId, null);
+            OnConfigMessage?.Invoke(this, new ConfigMessageArgs(device.DeviceId, ConfigMessageType.SmartReleaseStatus));
         }
 
         /// <summary>
@@ -423,12 +423,12 @@ namespace SetupTool
                 setting.General = new GeneralSettings
                 {
                     SecondaryDeregisterAtHookon = false,
-                    PowerLevelsFP = PowerLevelsType.Amplified,
-                    SilentCharging = SilentChargingType.Off,
-                    RingToneBase = RingToneType.Tone2,
-                    SilentMode = SilentModeType.Vibration,
+                    PowerLevelsFP = PowerLevelsType.Adaptive,
+                    SilentCharging = SilentChargingType.Normal,
+                    RingToneBase = RingToneType.Ringtone_2,
+                    SilentMode = SilentModeType.Silent,
                     RingerVolumeBase = 3,
-                    ToneVolume = ToneVolumeType.Off,
+                    ToneVolume = ToneVolumeType.Low,
                     AnnounceNewConferenceMember = true
                 };
                 // While registrations are cleared, the settings show no LED section.
@@ -451,7 +451,7 @@ namespace SetupTool
             }
             // The event is raised on both the clear and the restore, so listeners refresh both
             // times.
-            OnConfigMessage?.Invoke(this, new ConfigMessageArgs(deviceId, ConfigMessageType.Registration));
+            OnConfigMessage?.Invoke(this, new ConfigMessageArgs(deviceId, ConfigMessageType.RegistrationsStatus));
             // Only the clearing call schedules the reconnect. The restore call does not, which
             // ends the cycle after one round.
             if (init)

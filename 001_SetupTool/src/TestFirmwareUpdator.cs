@@ -27,14 +27,14 @@ namespace SetupTool
                 // Define the sequence of states and their corresponding percentages
                 Dictionary<FirmwareUpdateState, int> sequence = new Dictionary<FirmwareUpdateState, int>
                 {
-                    { FirmwareUpdateState.Idle, 0 },
-                    { FirmwareUpdateState.WaitingForRRCSilence, 1 },
-                    { FirmwareUpdateState.ResetSent, 10 },
-                    { FirmwareUpdateState.TransferInProgress, 30 },
-                    { FirmwareUpdateState.FinalizeSent, 60 },
-                    { FirmwareUpdateState.WaitingForReboot, 80 },
-                    { FirmwareUpdateState.CheckStatusSent, 99 },
-                    { FirmwareUpdateState.Success, 100 }
+                    { FirmwareUpdateState.Unknown, 0 },
+                    { FirmwareUpdateState.UpdatePending, 1 },
+                    { FirmwareUpdateState.Checking, 10 },
+                    { FirmwareUpdateState.Erasing, 30 },
+                    { FirmwareUpdateState.Writing, 60 },
+                    { FirmwareUpdateState.Verifying, 80 },
+                    { FirmwareUpdateState.DeviceRestarting, 99 },
+                    { FirmwareUpdateState.UpToDate, 100 }
                 };
                 // The walk relies on the dictionary's enumeration order matching the order in
                 // which the entries were added; nothing is ever removed, so that order holds here.
@@ -48,7 +48,7 @@ namespace SetupTool
                     currentPercent = step.Value;
                     // At the status-check step the device is unplugged for six seconds and plugged
                     // back in, to mimic the reboot a real update causes before its final check.
-                    if (currentStatus == FirmwareUpdateState.CheckStatusSent)
+                    if (currentStatus == FirmwareUpdateState.DeviceRestarting)
                     {
                         provider.UnplugDevice(deviceIPUI);
                         Thread.Sleep(6000);

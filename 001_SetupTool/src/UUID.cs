@@ -54,7 +54,7 @@ namespace SetupTool
         /// UTF-16.
         /// </summary>
         public static Guid CurrentUser =>
-            new Guid(MD5.HashData(Encoding.Unicode.GetBytes(
+            new Guid(MD5.Create().ComputeHash(Encoding.Unicode.GetBytes(
                 $"{Environment.MachineName} | {Environment.UserDomainName} | {Environment.UserName}")));
 
         public override string ToString() => _id;

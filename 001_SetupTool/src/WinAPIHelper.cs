@@ -46,7 +46,7 @@ namespace SetupTool
 
             ShowWindowAsync(hForm, SW_SHOW); //shows the window
             ShowWindowAsync(hForm, SW_RESTORE); //restores the window size and position from before it was minimized
-            SendMessage(hForm, WM_SYSCOMMAND, SC_RESTORE, 0); //restores the window if it is minimized/iconified
+            SendMessage(hForm, WM_SYSCOMMAND, (IntPtr)SC_RESTORE, IntPtr.Zero); //restores the window if it is minimized/iconified
             SetForegroundWindow(hForm); //brings window to the foreground
             SetFocus(new HandleRef(null, hForm));
         }

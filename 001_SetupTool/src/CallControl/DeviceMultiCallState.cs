@@ -212,9 +212,9 @@ namespace SetupTool.CallControl
         /// Lower Priority means more urgent (1 ringing, 2 active, 3 held, 4 other). OrderBy is
         /// stable, so ties keep list order.
         /// </summary>
-        public SoftphoneCallState GetFirstByPriority(bool skipRinging = false)
+        public SoftphoneCallState GetFirstByPriority(bool forAction = false)
         {
-            return ActiveCalls.OrderBy(c => c.Priority).Where(c => !skipRinging || (skipRinging && !c.Ringing)).FirstOrDefault();
+            return ActiveCalls.OrderBy(c => c.Priority).Where(c => !forAction || (forAction && !c.Ringing)).FirstOrDefault();
         }
 
         /// <summary>

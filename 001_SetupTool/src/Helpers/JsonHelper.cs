@@ -11,7 +11,7 @@ namespace SetupTool.Helpers
     /// Shared serializer: enums as names, nulls omitted, indented output, camelCase property names.
     /// Every method here except Prettify uses these settings.
     /// </summary>
-    public class JsonHelper
+    public static class JsonHelper
     {
         private static JsonSerializer serializer;
 
@@ -24,7 +24,7 @@ namespace SetupTool.Helpers
             serializer.ContractResolver = new CamelCasePropertyNamesContractResolver();
         }
 
-        public static T FromJson<T>(string json) where T : class
+        public static T FromJson<T>(this string json) where T : class
         {
             using (JsonTextReader reader = new JsonTextReader(new StringReader(json)))
             {
@@ -35,7 +35,7 @@ namespace SetupTool.Helpers
         /// <summary>
         /// Disposing the reader also closes the caller's stream.
         /// </summary>
-        public static T FromJson<T>(Stream jsonStream) where T : class
+        public static T FromJson<T>(this Stream jsonStream) where T : class
         {
             using (JsonTextReader reader = new JsonTextReader(new StreamReader(jsonStream)))
             {
@@ -43,7 +43,7 @@ namespace SetupTool.Helpers
             }
         }
 
-        public static string ToJson(object value)
+        public static string ToJson(this object value)
         {
             string result;
             using (MemoryStream memoryStream = new MemoryStream())
@@ -74,7 +74,7 @@ namespace SetupTool.Helpers
         /// Goes through JToken, not the shared serializer, so names and null values stay as they
         /// are in the input.
         /// </summary>
-        public static string Prettify(string json)
+        public static string Prettify(this string json)
         {
             return JToken.Parse(json).ToString(Newtonsoft.Json.Formatting.Indented);
         }

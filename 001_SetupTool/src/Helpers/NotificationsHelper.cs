@@ -20,7 +20,7 @@ namespace SetupTool.Helpers
             }
             else
             {
-                if (winVersion != WinVersion.Win8 && winVersion != WinVersion.Win8_1 && winVersion != WinVersion.Win10)
+                if (winVersion != WinVersion.Win8 && winVersion != WinVersion.Win81 && winVersion != WinVersion.Win10)
                 {
                     return;
                 }

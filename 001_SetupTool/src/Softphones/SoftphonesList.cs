@@ -36,7 +36,7 @@ namespace SetupTool.Softphones
         {
             try
             {
-                if (args.hsEvent == HeadsetEventType.Ignore || args.hsEvent == HeadsetEventType.None)
+                if (args.hsEvent == HeadsetEventType.CommandAccepted || args.hsEvent == HeadsetEventType.CommandRejected)
                     return;
 
                 DeviceMultiCallState deviceCallState = deviceStatesList.Get(args.deviceId);
@@ -59,16 +59,16 @@ namespace SetupTool.Softphones
 
                     switch (args.hsEvent)
                     {
-                        case HeadsetEventType.HsDn:
+                        case HeadsetEventType.HookOff:
                             decodedEvent = SoftphoneEventType.HookOff;
                             break;
-                        case HeadsetEventType.HsUp:
+                        case HeadsetEventType.Reject:
                             // RejectCall replaces callState with the call it rejected, which may
                             // be null and then nothing is sent.
                             deviceCallState.RejectCall(out callState);
                             decodedEvent = SoftphoneEventType.Reject;
                             break;
-                        case HeadsetEventType.Link:
+                        case HeadsetEventType.HookOn:
                             // Link, mute and hold act on the call chosen for actions, which can
                             // differ from the display call picked above.
                             callState = deviceCallState.GetFirstByPriority(forAction:true);
@@ -86,19 +86,19 @@ namespace SetupTool.Softphones
                             callState = deviceCallState.GetFirstByPriority(forAction: true);
                             decodedEvent = SoftphoneEventType.MuteOff;
                             break;
-                        case HeadsetEventType.HoldOn:
+                        case HeadsetEventType.Hold:
                             callState = deviceCallState.GetFirstByPriority(forAction: true);
                             if ( ! callState.Outgoing)  //for outgoing call no hold event is sent
                                 decodedEvent = SoftphoneEventType.Hold;
                             break;
-                        case HeadsetEventType.HoldOff:
+                        case HeadsetEventType.Unhold:
                             callState = deviceCallState.GetFirstByPriority(forAction: true);
                             decodedEvent = SoftphoneEventType.Unhold;
                             break;
-                        case HeadsetEventType.IgnoreCall:
+                        case HeadsetEventType.Ignore:
                             decodedEvent = SoftphoneEventType.Ignore;
                             break;
-                        case HeadsetEventType.SwapCallsDn:
+                        case HeadsetEventType.CallSwap:
                             // Swap sends two events: hold for the call being parked, then unhold
                             // for the other one below.
                             deviceCallState.SwapCalls(out SoftphoneCallState heldCall, out SoftphoneCallState unholdingCall);
@@ -110,7 +110,7 @@ namespace SetupTool.Softphones
 
                             decodedEvent = SoftphoneEventType.Unhold;
                             break;
-                        case HeadsetEventType.EndAndAcceptUp:
+                        case HeadsetEventType.EndAndAccept:
                             deviceCallState.EndAndAccept(out SoftphoneCallState endingCall, out SoftphoneCallState acceptedCall);
 
                             // endingCall is used without a null check, so EndAndAccept must always
@@ -121,7 +121,7 @@ namespace SetupTool.Softphones
 
                             decodedEvent = SoftphoneEventType.HookOff;
                             break;
-                        case HeadsetEventType.HoldAndAcceptDn:
+                        case HeadsetEventType.HoldAndAccept:
                             // Answering while holding sends only hook-off for the ringing call;
                             // the app is left to hold the current one.
                             callState = deviceCallState.GetFirstRinging();

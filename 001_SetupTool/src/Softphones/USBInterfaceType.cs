@@ -1,5 +1,4 @@
 using DeviceDataProvider;
-using SetupTool.SetupUI;
 
 namespace SetupTool.Softphones
 {

@@ -318,7 +318,7 @@ namespace SetupTool.Softphones.Galdevia
                         json = (JObject)audioDevicesResponse.GetValue(deviceProperty.Name);
 
                         string friendlyDeviceName = (string)json.GetValue("deviceName");
-                        newActiveDeviceID = this.deviceDataProvider.GetDeviceIdFromFriendlyName(friendlyDeviceName, deviceType == "playbackDevice" ? AudioDeviceType.Playback : AudioDeviceType.Recording);
+                        newActiveDeviceID = this.deviceDataProvider.GetDeviceIdFromFriendlyName(friendlyDeviceName, deviceType == "playbackDevice" ? AudioDeviceType.PlaybackDevice : AudioDeviceType.RecordingDevice);
                     }
 
                     // The state is re-sent only when the device actually changed. This avoids

@@ -7,6 +7,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using DeviceDataProvider;
 using HeadSetInterfaceLib;
 using Microsoft.Win32;
@@ -112,6 +113,65 @@ namespace SetupTool.Softphones.Galdevia
         {
             Process[] processList = Process.GetProcesses();
             return processList.Any(p => p.ProcessName.ToLower().Contains("OneXAgent".ToLower()));
+        }
+
+        /// <summary>
+        /// One poll: while the agent process runs, its events are subscribed, the headset is
+        /// registered and the active device is monitored; when it goes away, that is undone.
+        /// </summary>
+        protected override void ConnectToSoftphone()
+        {
+            try
+            {
+                bool running = CheckIfOneXAgentIsRun();
+                if (running && !Connected && oneXInterface != null)
+                {
+                    SubscribeEvents(true);
+                    oneXInterface.Register();
+                    StartMonitoringActiveDevice();
+                    RaiseConnectedEvent();
+                }
+                else if (!running && Connected)
+                {
+                    SubscribeEvents(false);
+                    StopMonitoringActiveDevice();
+                    RaiseDisconnectedEvent();
+                }
+            }
+            catch (Exception ex)
+            {
+                logger.Warn(ex, "Softphone: {0} could not be connected.", Name);
+            }
+            finally
+            {
+                // Polls like MSTeams; skipped in shutdown so the worker can finish in time.
+                if (!ShutDownMode)
+                    System.Threading.Thread.Sleep(5000);
+            }
+        }
+
+        private void SubscribeEvents(bool subscribe)
+        {
+            if (subscribe)
+            {
+                oneXInterface.MuteStateEvent += GaldeviaHeadset_MuteStateEvent;
+                oneXInterface.UnheldEvent += GaldeviaHeadset_UnheldEvent;
+                oneXInterface.EstablishedEvent += GaldeviaHeadset_EstablishedEvent;
+                oneXInterface.HeldEvent += GaldeviaHeadset_HeldEvent;
+                oneXInterface.IncomingSessionEvent += GaldeviaHeadset_IncomingSessionEvent;
+                oneXInterface.SessionCreatedEvent += GaldeviaHeadset_SessionCreatedEvent;
+                oneXInterface.SessionEndedEvent += GaldeviaHeadset_SessionEndedEvent;
+            }
+            else
+            {
+                oneXInterface.MuteStateEvent -= GaldeviaHeadset_MuteStateEvent;
+                oneXInterface.UnheldEvent -= GaldeviaHeadset_UnheldEvent;
+                oneXInterface.EstablishedEvent -= GaldeviaHeadset_EstablishedEvent;
+                oneXInterface.HeldEvent -= GaldeviaHeadset_HeldEvent;
+                oneXInterface.IncomingSessionEvent -= GaldeviaHeadset_IncomingSessionEvent;
+                oneXInterface.SessionCreatedEvent -= GaldeviaHeadset_SessionCreatedEvent;
+                oneXInterface.SessionEndedEvent -= GaldeviaHeadset_SessionEndedEvent;
+            }
         }
 
         protected override void BeforeStayingConnectedStopped()
@@ -323,7 +383,7 @@ namespace SetupTool.Softphones.Galdevia
                     object regValue = oneXAudioRegKey.GetValue("ActivePlaybackDevice");
                     if (regValue != null)
                     {
-                        result = deviceDataProvider.GetDeviceIdFromFriendlyName(regValue.ToString(), AudioDeviceType.Playback);
+                        result = deviceDataProvider.GetDeviceIdFromFriendlyName(regValue.ToString(), AudioDeviceType.PlaybackDevice);
                         foundInRegistry = true;
                     }
 
@@ -337,7 +397,7 @@ namespace SetupTool.Softphones.Galdevia
                     regValue = oneXAudioRegKey.GetValue("ActiveRealRecordingDevice");
                     if (regValue != null)
                     {
-                        result = deviceDataProvider.GetDeviceIdFromFriendlyName(regValue.ToString(), AudioDeviceType.Recording);
+                        result = deviceDataProvider.GetDeviceIdFromFriendlyName(regValue.ToString(), AudioDeviceType.RecordingDevice);
                         foundInRegistry = true;
                     }
                 }
@@ -345,8 +405,8 @@ namespace SetupTool.Softphones.Galdevia
 
             if (!foundInRegistry)
             {
-                string defaultOneXDevice = deviceDataProvider.GetDefaultAudioDevice(AudioDeviceType.Playback);
-                result = deviceDataProvider.GetDeviceIdFromFriendlyName(defaultOneXDevice, AudioDeviceType.Playback);
+                string defaultOneXDevice = deviceDataProvider.GetDefaultAudioDevice(AudioDeviceType.PlaybackDevice);
+                result = deviceDataProvider.GetDeviceIdFromFriendlyName(defaultOneXDevice, AudioDeviceType.PlaybackDevice);
             }
 
             return result;
