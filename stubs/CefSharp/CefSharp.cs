@@ -164,6 +164,7 @@ namespace CefSharp.WinForms
                 Content = stream == null ? null : new StreamReader(stream).ReadToEnd();
                 if (repository.Settings.LegacyBindingEnabled && !repository.IsBound("host")) repository.Resolve("Legacy");
                 LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(false));
+                BeginInvoke((Action)Invalidate);
             });
         }
 
@@ -173,5 +174,13 @@ namespace CefSharp.WinForms
         }
 
         public void ShowDevTools() => DevToolsShown = true;
+
+        /// <summary>Shows the address and whether a page was served, in place of rendering it.</summary>
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            base.OnPaint(e);
+            string text = Address + Environment.NewLine + (Content == null ? "(no page)" : $"page of {Content.Length} characters loaded");
+            TextRenderer.DrawText(e.Graphics, text, Font, ClientRectangle, ForeColor, TextFormatFlags.Left);
+        }
     }
 }
