@@ -11,12 +11,16 @@ namespace SetupTool.Updates
         /// </summary>
         public static HttpClient Client { get; } = new HttpClient(new HttpClientHandler()) { Timeout = TimeSpan.FromSeconds(60) };
 
+        // Callers wait for these synchronously, on the UI thread too (a device plugged in from the
+        // test-mode system menu is tracked there), so the continuations must not need the
+        // caller's context.
+
         /// <summary>Downloads a string from the 'uri' address. Throws - System.InvalidOperationException, System.Net.Http.HttpRequestException and System.Threading.Tasks.TaskCanceledException</summary>
         public static async Task<string> DownloadStringAsync(Uri uri)
         {
             try
             {
-                return await Client.GetStringAsync(uri);
+                return await Client.GetStringAsync(uri).ConfigureAwait(false);
             }
             catch (InvalidOperationException)
             {
@@ -36,13 +40,13 @@ namespace SetupTool.Updates
         {
             try
             {
-                using (var response = await Client.SendAsync(request))
+                using (var response = await Client.SendAsync(request).ConfigureAwait(false))
                 {
                     // Non-success status codes are turned into HttpRequestException so callers
                     // handle them like network errors. The catch blocks below only rethrow, which
                     // keeps the listed exception types.
                     response.EnsureSuccessStatusCode();
-                    return await response.Content.ReadAsStringAsync();
+                    return await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 }
             }
             catch (InvalidOperationException)
