@@ -271,34 +271,43 @@ namespace SetupTool
         protected override void OnHandleCreated(EventArgs e)
         {
             base.OnHandleCreated(e);
+
+            // The items that WndProc handles: the fixed ones, then in test mode one hot-plug item
+            // per test device and one smart-release toggle per smart-release device. The command
+            // ids are mapped even where the menu itself cannot be added to.
+            var items = new List<KeyValuePair<int, string>>
+            {
+                new KeyValuePair<int, string>(SYSMENU_SHOW_DEV_TOOLS, "Show developer tools"),
+                new KeyValuePair<int, string>(SYSMENU_REFRESH, "Refresh"),
+                new KeyValuePair<int, string>(SYSMENU_CHECK_UPDATES, "Check for updates"),
+            };
+            if (hostInterop.DataProvider is TestDeviceDataProvider dataProvider)
+            {
+                var testDevices = dataProvider.TestDevices;
+                for (int i = 0; i < testDevices.Count; i++)
+                {
+                    items.Add(new KeyValuePair<int, string>(SYSMENU_CHECK_UPDATES + i + 1, "Plug/unplug " + testDevices[i].modelNameFP + " " + testDevices[i].DeviceId));
+                }
+                sysMenuSmartReleaseBegin = SYSMENU_CHECK_UPDATES + testDevices.Count;
+                smartReleaseDevices.Clear();
+                for (int i = 0; i < testDevices.Count; i++)
+                {
+                    if (dataProvider.IsSmartRelease(testDevices[i].DeviceId))
+                    {
+                        int id = sysMenuSmartReleaseBegin + smartReleaseDevices.Count + 1;
+                        smartReleaseDevices[id] = i;
+                        items.Add(new KeyValuePair<int, string>(id, "Toggle smart release " + testDevices[i].DeviceId));
+                    }
+                }
+            }
+
             try
             {
-                // The items that WndProc handles: the fixed ones, then in test mode one hot-plug
-                // item per test device and one smart-release toggle per smart-release device.
                 IntPtr sysMenu = WinAPIHelper.GetSystemMenu(this.Handle, false);
                 WinAPIHelper.AppendMenu(sysMenu, MF_SEPARATOR, 0, string.Empty);
-                WinAPIHelper.AppendMenu(sysMenu, MF_STRING, SYSMENU_SHOW_DEV_TOOLS, "Show developer tools");
-                WinAPIHelper.AppendMenu(sysMenu, MF_STRING, SYSMENU_REFRESH, "Refresh");
-                WinAPIHelper.AppendMenu(sysMenu, MF_STRING, SYSMENU_CHECK_UPDATES, "Check for updates");
-                if (hostInterop.DataProvider is TestDeviceDataProvider dataProvider)
+                foreach (var item in items)
                 {
-                    var testDevices = dataProvider.TestDevices;
-                    WinAPIHelper.AppendMenu(sysMenu, MF_SEPARATOR, 0, string.Empty);
-                    for (int i = 0; i < testDevices.Count; i++)
-                    {
-                        WinAPIHelper.AppendMenu(sysMenu, MF_STRING, SYSMENU_CHECK_UPDATES + i + 1, "Plug/unplug " + testDevices[i].modelNameFP + " " + testDevices[i].DeviceId);
-                    }
-                    sysMenuSmartReleaseBegin = SYSMENU_CHECK_UPDATES + testDevices.Count;
-                    smartReleaseDevices.Clear();
-                    for (int i = 0; i < testDevices.Count; i++)
-                    {
-                        if (dataProvider.IsSmartRelease(testDevices[i].DeviceId))
-                        {
-                            int id = sysMenuSmartReleaseBegin + smartReleaseDevices.Count + 1;
-                            smartReleaseDevices[id] = i;
-                            WinAPIHelper.AppendMenu(sysMenu, MF_STRING, id, "Toggle smart release " + testDevices[i].DeviceId);
-                        }
-                    }
+                    WinAPIHelper.AppendMenu(sysMenu, MF_STRING, item.Key, item.Value);
                 }
             }
             catch (Exception ex)
