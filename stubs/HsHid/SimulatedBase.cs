@@ -88,7 +88,9 @@ namespace HsHid
         {
             List<HsHidDevice> receivers;
             lock (openDevices) receivers = openDevices.ToList();
-            ThreadPool.QueueUserWorkItem(_ => receivers.ForEach(d => d.Deliver(mail)));
+            // Each mail on its own thread, as a device's reports come in: a receiver that blocks
+            // (many wait for a reply) holds up no other mail.
+            new Thread(() => receivers.ForEach(d => d.Deliver(mail))) { IsBackground = true }.Start();
         }
 
         private void Record(string line)
