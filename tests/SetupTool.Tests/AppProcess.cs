@@ -30,6 +30,9 @@ namespace SetupTool.Tests
                 RedirectStandardError = true,
             };
             info.EnvironmentVariables["HOME"] = Home;
+            // The user name keys the single-instance pipe: instances started here meet each
+            // other and no other.
+            info.EnvironmentVariables["USER"] = Path.GetFileName(Home);
             info.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(Home, "share");
             info.EnvironmentVariables["HSBASE_DIR"] = Path.Combine(Home, "hsbase");
             info.EnvironmentVariables["temp"] = Path.GetTempPath();

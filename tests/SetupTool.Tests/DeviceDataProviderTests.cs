@@ -6,21 +6,10 @@ namespace SetupTool.Tests
 {
     public class DeviceDataProviderTests
     {
-        private static readonly string folder = Path.Combine(Path.GetTempPath(), "hsbase-provider-" + Guid.NewGuid().ToString("N"));
-        private static HsDeviceDataProvider provider;
-        private static readonly DeviceID Id = DeviceID.FromSerialNumber(Bases.Serial);
+        private static readonly string folder = SharedProvider.Folder;
+        private static readonly DeviceID Id = SharedProvider.Id;
+        private readonly HsDeviceDataProvider provider = SharedProvider.Fresh();
         private const string Second = "0A0B0C0D0E117451";
-
-        public DeviceDataProviderTests()
-        {
-            Directory.CreateDirectory(folder);
-            Environment.SetEnvironmentVariable("HSBASE_DIR", folder);
-            Environment.SetEnvironmentVariable("FWU_STEP_MS", "60");
-            Bases.Plug();
-            File.Delete(Path.Combine(folder, Bases.Serial + ".log"));
-            provider = provider ?? new HsDeviceDataProvider();
-            provider.GetDevicesLite();
-        }
 
         private static ErrorType ErrorOf(Action call) => Assert.Throws<DeviceDataProviderException>(call).ApiErrorType;
 

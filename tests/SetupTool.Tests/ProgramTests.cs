@@ -1,4 +1,7 @@
 using CefSharp.WinForms;
+using DeviceDataProvider;
+using Newtonsoft.Json.Linq;
+using SetupTool.Properties;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Windows.Forms;
@@ -13,6 +16,14 @@ namespace SetupTool.Tests
 
         /// <summary>Runs on the program's UI thread, through the form that lives there for the whole run.</summary>
         private static T OnUi<T>(Func<T> func) => (T)Field<Form>("keepUIThreadForm").Invoke(func);
+
+        /// <summary>A system-menu command, as Windows sends it to the window.</summary>
+        private static void SysCommand(int id) => OnUi(() =>
+        {
+            var message = Message.Create(Program.MainForm.Handle, 0x0112, (IntPtr)id, IntPtr.Zero);
+            typeof(Main).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Program.MainForm, new object[] { message });
+            return true;
+        });
 
         [Fact]
         public void HiddenStartOpensFromTheTrayAndExitEndsTheProgram()
@@ -38,11 +49,43 @@ namespace SetupTool.Tests
                     Assert.True(browser.JavascriptObjectRepository.IsBound("host"));
 
                     var host = Field<HostInterop>("hostInterop");
+                    Func<string, bool> sent = script => Bases.WaitUntil(() => { lock (browser.Scripts) return browser.Scripts.Contains(script); });
+
+                    // A plain close only asks the page.
+                    Assert.True(Bases.WaitUntil(() => { OnUi(() => { Program.MainForm.Close(); return true; }); return sent("confirmApplicationClosing();"); }));
+                    Assert.False(Program.MainForm.IsDisposed);
+
+                    // Test mode: hot-plug and smart-release toggle from the system menu reach the page.
+                    var first = DeviceID.FromSerialNumber("2739000205");
+                    Func<JToken> devices = () => JToken.Parse(host.GetDevices());
+                    SysCommand(4);
+                    Assert.True(sent($"removeDevice(\"{first.Key}\");"));
+                    Assert.DoesNotContain(devices(), d => (string)d["deviceId"]["key"] == first.Key);
+                    SysCommand(4);
+                    Assert.True(sent($"addDevice(\"{first.Key}\");"));
+                    Assert.Contains(devices(), d => (string)d["deviceId"]["key"] == first.Key);
+                    SysCommand(4 + 11);
+                    Assert.True(Bases.WaitUntil(() => (string)devices().Single(d => (string)d["modelNameFP"] == "7146" && d["smartReleaseHeadset"] != null && (string)d["deviceId"]["serialNumber"] == "714600F10E")["smartReleaseHeadset"] == "Stereo"));
+                    Assert.True(sent("refreshDevices();"));
+                    host.ClearRegistrations(first.Key);
+                    Assert.True(sent($"refreshDeviceSettings(\"{first.Key}\");"));
+
+                    // Settings changes go through Settings.PropertyChanged: the interval restarts
+                    // the update timer (which raises it to 24 hours), the language sets the UI culture.
+                    host.UpdateApplicationSettings("{ \"updatesCheckInterval\": \"Hour_6\", \"applicationLanguage\": \"de-DE\" }");
+                    Assert.Equal("Hour_24", Settings.Default.UpdatesCheckInterval);
+                    Assert.Equal("de-DE", Thread.CurrentThread.CurrentUICulture.Name);
+                    host.UpdateApplicationSettings("{ \"applicationLanguage\": \"en-US\" }");
+
                     var key = host.DataProvider.GetDevices().First().DeviceId.Key;
                     Assert.Equal("\"Success\"", host.StartFirmwareUpdate(key, "base.fwu"));
                     Assert.False(tray[1].Enabled);
                     host.StopFirmwareUpdate(key);
                     Assert.True(tray[1].Enabled);
+
+                    // The page's confirmation closes the window.
+                    host.CloseApplication();
+                    Assert.True(Bases.WaitUntil(() => Program.MainForm.IsDisposed || !OnUi(() => Program.MainForm.Visible)));
 
                     exitClicked = true;
                     OnUi(() => { tray[1].PerformClick(); return true; });
@@ -50,7 +93,11 @@ namespace SetupTool.Tests
                 catch (Exception e)
                 {
                     failure = e;
-                    if (!exitClicked) Field<Form>("keepUIThreadForm").BeginInvoke((Action)Application.Exit);
+                    if (!exitClicked) Field<Form>("keepUIThreadForm").BeginInvoke((Action)(() =>
+                    {
+                        if (Program.IsGUIAvailable) Program.MainForm.ConfirmedFormClose();
+                        Application.Exit();
+                    }));
                 }
             });
             driver.Start();
