@@ -43,9 +43,16 @@ namespace SetupTool.Updates
                 using (var response = await Client.SendAsync(request).ConfigureAwait(false))
                 {
                     // Non-success status codes are turned into HttpRequestException so callers
-                    // handle them like network errors. The catch blocks below only rethrow, which
-                    // keeps the listed exception types.
-                    response.EnsureSuccessStatusCode();
+                    // handle them like network errors; the status code goes with it in Data,
+                    // where UpdateChecker looks for it (this framework's exception has no
+                    // StatusCode property). The catch blocks below only rethrow, which keeps the
+                    // listed exception types.
+                    if (!response.IsSuccessStatusCode)
+                    {
+                        var error = new HttpRequestException($"Response status code does not indicate success: {(int)response.StatusCode} ({response.ReasonPhrase}).");
+                        error.Data["StatusCode"] = response.StatusCode;
+                        throw error;
+                    }
                     return await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 }
             }
