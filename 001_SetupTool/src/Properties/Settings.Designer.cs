@@ -121,7 +121,7 @@ namespace SetupTool.Properties {
         
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("https://update-server.example/headset/api/sites/SITE_ID_PLACEHOLDER")]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:8642/")]
         public string UpdateServerUrl {
             get {
                 return ((string)(this["UpdateServerUrl"]));
