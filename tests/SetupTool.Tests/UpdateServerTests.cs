@@ -1,0 +1,64 @@
+using Newtonsoft.Json.Linq;
+using SetupTool.Updates;
+using Xunit;
+
+namespace SetupTool.Tests
+{
+    /// <summary>The program's update classes against the update-server stand-in on loopback.</summary>
+    public class UpdateServerTests : IDisposable
+    {
+        private readonly UpdateServer server = new UpdateServer();
+        private readonly HostInterop host = new HostInterop(SharedProvider.Fresh());
+        private readonly string key = SharedProvider.Id.Key;
+
+        public UpdateServerTests()
+        {
+            UpdateChecker.UpdateServerUrl = server.Url;
+        }
+
+        public void Dispose() => server.Dispose();
+
+        [Fact]
+        public void NewerFirmwareOfBaseAndHeadsetShowsInTheDevicesUntilItIsRemoved()
+        {
+            var baseLink = server.Serve("firmware/7451/usb/1.5.0/base.fwu");
+            server.Serve("firmware/7451/usb/1.4.2/same.fwu");
+            server.Serve("firmware/7452/ota/2.2.0/headset.fwu");
+
+            Assert.Equal("Success", (string)JToken.Parse(host.CheckFirmwareUpdate(key)));
+            var device = JToken.Parse(host.GetDevices()).Single();
+            Assert.Equal(("1.5.0", baseLink), ((string)device["newFirmwareVersionFP"], (string)device["newFirmwareVersionFPUrl"]));
+            Assert.Equal("2.2.0", (string)device["newFirmwareVersionPP"]);
+
+            Directory.Delete(Path.Combine(server.Root, "firmware", "7451", "usb", "1.5.0"), true);
+            host.CheckFirmwareUpdate(key);
+            device = JToken.Parse(host.GetDevices()).Single();
+            Assert.Null(device["newFirmwareVersionFP"]);
+            var info = UpdatesInfoCache.GetFirmwareUpdateInfo("7451", SharedProvider.Id, "1.4.2");
+            Assert.Equal((Models.VersionState.UpToDate, true), (info.State, info.Removed));
+            UpdatesInfoCache.RemoveCacheForDevice(SharedProvider.Id);
+        }
+
+        [Fact]
+        public void DownloadsRunToDoneOrCancelAndServerErrorsReachThePage()
+        {
+            var link = server.Serve("files-test/firmware.fwu", new string('x', 100000));
+            Assert.Equal("Success", (string)JToken.Parse(host.StartFileDownload(link)));
+            Assert.True(Bases.WaitUntil(() => (string)JToken.Parse(host.GetFileDownloadStatus(link))["state"] == "Done"));
+            var status = JToken.Parse(host.GetFileDownloadStatus(link));
+            Assert.Equal(100, (int)status["progressPercentage"]);
+            Assert.Equal(100000, new FileInfo((string)status["pathToFile"]).Length);
+            var folder = Path.GetDirectoryName((string)status["pathToFile"]);
+            Assert.Equal("Success", (string)JToken.Parse(host.CancelFileDownload(link)));
+            Assert.False(Directory.Exists(folder));
+
+            var removed = server.Url + "files/nothing/here.fwu";
+            host.StartFileDownload(removed);
+            Assert.True(Bases.WaitUntil(() => FileDownloader.GetDownloadStatus(removed)?.State == FileDownloadState.Failed));
+            Assert.Equal("ERROR_UPDATE_SERVER_FILE_REMOVED", (string)JToken.Parse(host.GetFileDownloadStatus(removed))["errorType"]);
+
+            UpdateChecker.UpdateServerUrl = "http://127.0.0.1:1/";
+            Assert.Equal("ERROR_UPDATE_SERVER", (string)JToken.Parse(host.CheckFirmwareUpdate(key))["errorType"]);
+        }
+    }
+}
