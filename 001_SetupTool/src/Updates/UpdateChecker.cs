@@ -84,6 +84,15 @@ namespace SetupTool.Updates
                     consider404IsUpToDate: false
                 );
             }
+            catch (HttpRequestException httpEx) when (httpEx.Data["StatusCode"] is HttpStatusCode status && status == HttpStatusCode.NotFound)
+            {
+                // The same 404 rule for the HttpClient transport, which reports it this way.
+                return new ConfigurationUpdateResponse()
+                {
+                    State = VersionState.NotFound,
+                    ErrorMessage = httpEx.Message
+                };
+            }
             catch (WebException webEx)
             {
                 if (webEx.Response != null && webEx.Response is HttpWebResponse)
