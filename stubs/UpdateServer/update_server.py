@@ -6,8 +6,10 @@ It answers from the files under --root and serves them under /files/:
   firmware/<model>/<usb|ota>/<version>/<file>   firmware versions (a .sig beside a file is served too)
   configs/<device id or model>/<file>.json      the config of a device (its checksum is the file's SHA-256)
 A newer version than the one asked for answers 200 with its version and link, else 404; a config
-whose checksum differs from the one asked for answers 200 with checkSum and link, else 404.
-POST /api/devices/... records the tracked device and its tracking headers in <root>/tracked.log.
+whose checksum differs from the one asked for answers 200 with checkSum and link, the same one
+304, and no config 404.
+POST /api/devices/... records the tracked device and its tracking headers in <root>/tracked.log;
+a GET with an apiVersion header is recorded in <root>/api-versions.log.
 Usage: update_server.py --root DIR [--port N]   (port 0 picks a free one; the URL is printed first)
 """
 import argparse, hashlib, json, os, sys
@@ -32,7 +34,8 @@ class Handler(BaseHTTPRequestHandler):
         self.send_header("Content-Type", content_type)
         self.send_header("Content-Length", str(len(body)))
         self.end_headers()
-        self.wfile.write(body)
+        if status != 304:
+            self.wfile.write(body)
 
     def json(self, value):
         self.reply(200, json.dumps(value).encode())
@@ -52,6 +55,9 @@ class Handler(BaseHTTPRequestHandler):
         return versions[-1], files[0] if files else None
 
     def do_GET(self):
+        if self.headers.get("apiVersion"):
+            with open(os.path.join(self.root, "api-versions.log"), "a") as f:
+                f.write("%s %s\n" % (self.path, self.headers.get("apiVersion")))
         parts = [unquote(p) for p in self.path.split("?")[0].strip("/").split("/") if p]
         if parts[:1] == ["files"]:
             path = os.path.realpath(os.path.join(self.root, *parts[1:]))
@@ -79,7 +85,7 @@ class Handler(BaseHTTPRequestHandler):
                             checksum = hashlib.sha256(f.read()).hexdigest()
                         if checksum != parts[3]:
                             return self.json({"checkSum": checksum, "link": self.link("configs", name, file)})
-                        return self.reply(404)
+                        return self.reply(304)
             return self.reply(404)
         if not parts:
             return self.json({"version": "1.0"})
