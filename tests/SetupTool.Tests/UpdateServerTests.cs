@@ -1,4 +1,6 @@
 using Newtonsoft.Json.Linq;
+using SetupTool.Helpers;
+using SetupTool.Models;
 using SetupTool.Updates;
 using Xunit;
 
@@ -37,6 +39,32 @@ namespace SetupTool.Tests
             var info = UpdatesInfoCache.GetFirmwareUpdateInfo("7451", SharedProvider.Id, "1.4.2");
             Assert.Equal((Models.VersionState.UpToDate, true), (info.State, info.Removed));
             UpdatesInfoCache.RemoveCacheForDevice(SharedProvider.Id);
+        }
+
+        [Fact]
+        public void ChangedConfigIsLoadedWithItsLanguageAsLcidAndAGoneOneIsCleared()
+        {
+            var provider = SharedProvider.Fresh();
+            ConfigsHelper.ClearServerConfig(SharedProvider.Id);
+            server.Serve("configs/0123456789/config.json",
+                "{ \"deviceSettings\": { \"general\": { \"autoAnswer\": true }, \"audioPrompt\": { \"voicePromptLanguage\": \"French (France)\" } } }");
+
+            var device = provider.GetDevice(SharedProvider.Id).AddUpdateInfo();
+            UpdatesInfoCache.LoadConfigFromServer(device, provider);
+            Assert.True(device.ConfigFromServerIsNew);
+            var saved = ConfigsHelper.GetSavedServerConfig(SharedProvider.Id);
+            Assert.Equal(1036, saved.DeviceSettings.AudioPrompt.VoicePromptLanguage);
+            Assert.True(saved.DeviceSettings.General.AutoAnswer);
+            Assert.Contains(File.ReadAllLines(Path.Combine(server.Root, "api-versions.log")), l => l.EndsWith("/config.json 2.0"));
+
+            device = provider.GetDevice(SharedProvider.Id).AddUpdateInfo();
+            UpdatesInfoCache.LoadConfigFromServer(device, provider);
+            Assert.False(device.ConfigFromServerIsNew);
+
+            Directory.Delete(Path.Combine(server.Root, "configs"), true);
+            UpdatesInfoCache.LoadConfigFromServer(device, provider);
+            Assert.True(device.ConfigFromServerIsNew);
+            Assert.Equal(ConfigsHelper.EMPTY_CHECKSUM, ConfigsHelper.GetSavedServerConfig(SharedProvider.Id).CheckSum);
         }
 
         [Fact]
