@@ -44,7 +44,7 @@ namespace SetupTool.Helpers
                     {
                         certificateLocation = Path.Combine(currentDirectory, CERTIFICATE_DEVELOPERVERSION);
                     }
-                    var cert = X509CertificateLoader.LoadCertificateFromFile(certificateLocation);
+                    var cert = new X509Certificate2(certificateLocation);
                     if (isRsaPublicKey)
                     {
                         var publicKey = cert.GetRSAPublicKey();
