@@ -3,7 +3,8 @@
 
 It answers from the files under --root and serves them under /files/:
   setupTool/<version>/<installer>               application versions
-  firmware/<model>/<usb|ota>/<version>/<file>   firmware versions (a .sig beside a file is served too)
+  firmware/<model>/<usb|ota>/<version>/<file>   firmware versions; <file>.sig is its signature, made
+                                                with signing_key.pem (the developer certificate's key)
   configs/<device id or model>/<file>.json      the config of a device (its checksum is the file's SHA-256)
 A newer version than the one asked for answers 200 with its version and link, else 404; a config
 whose checksum differs from the one asked for answers 200 with checkSum and link, the same one
@@ -12,10 +13,11 @@ POST /api/devices/... records the tracked device and its tracking headers in <ro
 a GET with an apiVersion header is recorded in <root>/api-versions.log.
 Usage: update_server.py --root DIR [--port N]   (port 0 picks a free one; the URL is printed first)
 """
-import argparse, hashlib, json, os, sys
+import argparse, base64, hashlib, json, os, subprocess, sys
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import unquote
 
+SIGNING_KEY = os.path.join(os.path.dirname(os.path.abspath(__file__)), "signing_key.pem")
 TRACKING_HEADERS = ("appName", "appVersion", "osName", "osVersion", "UDID")
 
 
@@ -61,7 +63,13 @@ class Handler(BaseHTTPRequestHandler):
         parts = [unquote(p) for p in self.path.split("?")[0].strip("/").split("/") if p]
         if parts[:1] == ["files"]:
             path = os.path.realpath(os.path.join(self.root, *parts[1:]))
-            if not path.startswith(os.path.realpath(self.root) + os.sep) or not os.path.isfile(path):
+            if not path.startswith(os.path.realpath(self.root) + os.sep):
+                return self.reply(404)
+            if path.endswith(".sig") and not os.path.isfile(path) and os.path.isfile(path[:-4]):
+                signature = subprocess.run(["openssl", "dgst", "-sha256", "-sign", SIGNING_KEY, path[:-4]],
+                                           capture_output=True, check=True).stdout
+                return self.reply(200, base64.b64encode(signature), "text/plain")
+            if not os.path.isfile(path):
                 return self.reply(404)
             with open(path, "rb") as f:
                 return self.reply(200, f.read(), "application/octet-stream")

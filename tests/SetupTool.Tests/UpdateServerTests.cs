@@ -68,6 +68,27 @@ namespace SetupTool.Tests
         }
 
         [Fact]
+        public void FirmwareSignedWithTheDeveloperKeyPassesAChangedOrUnsignedOneFails()
+        {
+            var link = server.Serve("firmware/7451/usb/1.5.0/base.fwu", "firmware image");
+            Func<string, string> download = url =>
+            {
+                host.StartFileDownload(url);
+                Assert.True(Bases.WaitUntil(() => FileDownloader.GetDownloadStatus(url)?.State == FileDownloadState.Done));
+                return FileDownloader.GetDownloadStatus(url).PathToFile;
+            };
+            var firmware = download(link);
+            var signature = download(link + ".sig");
+
+            Assert.Equal("Success", (string)JToken.Parse(host.VerifyFirmware(firmware, signature)));
+            Assert.False(File.Exists(signature));
+            File.AppendAllText(firmware, "!");
+            signature = download(link + ".sig");
+            Assert.Equal("ERROR_FWU_VERIFICATION_FAIL", (string)JToken.Parse(host.VerifyFirmware(firmware, signature))["errorType"]);
+            Assert.Equal("ERROR_FWU_MISSING_SIGNATURE_FILE", (string)JToken.Parse(host.VerifyFirmware(firmware, signature + ".gone"))["errorType"]);
+        }
+
+        [Fact]
         public void DownloadsRunToDoneOrCancelAndServerErrorsReachThePage()
         {
             var link = server.Serve("files-test/firmware.fwu", new string('x', 100000));
