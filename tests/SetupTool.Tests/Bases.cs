@@ -53,6 +53,23 @@ namespace SetupTool.Tests
             return File.Exists(file) ? File.ReadAllLines(file) : new string[0];
         }
 
+        /// <summary>
+        /// Writes a firmware file of the stand-in's .fwu layout (stubs/native/FirmwareUpdate.c):
+        /// device id 0x0D9A0113, model 7451, built 2025-11-30 14:05.
+        /// </summary>
+        public static string FirmwareFile(string folder, string name)
+        {
+            var header = new byte[77];
+            System.Text.Encoding.ASCII.GetBytes("FWU1").CopyTo(header, 0);
+            BitConverter.GetBytes(0x0D9A0113u).CopyTo(header, 4);
+            System.Text.Encoding.ASCII.GetBytes("7451").CopyTo(header, 8);
+            System.Text.Encoding.ASCII.GetBytes("A").CopyTo(header, 40);
+            new byte[] { 0x25, 0x11, 0x30, 0x14, 0x05 }.CopyTo(header, 72);
+            var path = Path.Combine(folder, name);
+            File.WriteAllBytes(path, header.Concat(new byte[512]).ToArray());
+            return path;
+        }
+
         public static bool WaitUntil(Func<bool> condition, int milliseconds = 5000)
         {
             var end = DateTime.UtcNow.AddMilliseconds(milliseconds);

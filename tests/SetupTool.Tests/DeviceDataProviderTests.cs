@@ -140,22 +140,10 @@ namespace SetupTool.Tests
             Assert.Empty(provider.GetRegistrations(Id));
         }
 
-        private static string WriteFirmwareFile()
-        {
-            var header = new byte[77];
-            System.Text.Encoding.ASCII.GetBytes("FWU1").CopyTo(header, 0);
-            BitConverter.GetBytes(0x0D9A0113u).CopyTo(header, 4);
-            System.Text.Encoding.ASCII.GetBytes("7451").CopyTo(header, 8);
-            new byte[] { 0x25, 0x11, 0x30, 0x14, 0x05 }.CopyTo(header, 72);
-            var path = Path.Combine(folder, "base.fwu");
-            File.WriteAllBytes(path, header);
-            return path;
-        }
-
         [Fact]
         public void FirmwareUpdateWalksToUpToDateAndCompletes()
         {
-            var file = WriteFirmwareFile();
+            var file = Bases.FirmwareFile(folder, "base.fwu");
             var info = provider.GetFirmwareInfo(file);
             Assert.Equal(("0D9A0113", "7451", "2025-11-30 14:05"), (info.deviceId, info.modelName, info.buildTime));
 
@@ -187,7 +175,7 @@ namespace SetupTool.Tests
         [Fact]
         public void StoppedFirmwareUpdateFreesTheDevice()
         {
-            provider.StartFirmwareUpdate(Id, WriteFirmwareFile());
+            provider.StartFirmwareUpdate(Id, Bases.FirmwareFile(folder, "base.fwu"));
             Assert.True(Bases.WaitUntil(() => provider.GetFirmwareUpdateStatus(Id).state == FirmwareUpdateState.Checking));
 
             provider.StopFirmwareUpdate(Id);

@@ -149,7 +149,8 @@ namespace SetupTool.Tests
         {
             var callControl = new HsCallControl();
             var responses = new ConcurrentQueue<(UsbCcApiCallBackType, byte, uint)>();
-            callControl.HsEvent += (serial, type, cmd, callId) => responses.Enqueue((type, cmd, callId));
+            // Pings of any program that has the base open are answered to every open handle.
+            callControl.HsEvent += (serial, type, cmd, callId) => { if (cmd != (byte)UsbCcApiCmdSpToHsType.PING) responses.Enqueue((type, cmd, callId)); };
             Assert.Equal(UsbCfgApiStatusType.SUCCESS, callControl.HsSelectDevice(Base));
 
             Assert.Equal(UsbCcApiStatusType.SUCCESS, callControl.RingOn(7));
@@ -157,7 +158,7 @@ namespace SetupTool.Tests
             Assert.Equal(UsbCcApiStatusType.SUCCESS, callControl.MuteOn(7));
             Assert.Equal(UsbCcApiStatusType.SUCCESS, callControl.Hold(8));
 
-            Assert.Equal(new[] { "cc RING_ON 7", "cc HOOK_OFF 7", "cc MUTE_ON 7", "cc HOLD_ON 8" }, Bases.Received());
+            Assert.Equal(new[] { "cc RING_ON 7", "cc HOOK_OFF 7", "cc MUTE_ON 7", "cc HOLD_ON 8" }, Bases.Received().Where(l => !l.StartsWith("cc PING")).ToArray());
             Assert.True(Bases.WaitUntil(() => responses.Count == 4));
             Assert.Contains((UsbCcApiCallBackType.CMD_RESPONSE, (byte)UsbCcApiCmdSpToHsType.HOLD_ON, 8u), responses);
 
@@ -173,7 +174,9 @@ namespace SetupTool.Tests
             var updateStatus = new HsUpdateStatus();
             var ccEvents = new ConcurrentQueue<(UsbCcApiCallBackType, byte, uint)>();
             var statusEvents = new ConcurrentQueue<(byte, uint)>();
-            callControl.HsEvent += (serial, type, cmd, callId) => ccEvents.Enqueue((type, cmd, callId));
+            // Only requests from the headset: command responses (the pings of any program that
+            // has the base open) reach every open handle too.
+            callControl.HsEvent += (serial, type, cmd, callId) => { if (type == UsbCcApiCallBackType.MMI_REQUEST_FROM_HS) ccEvents.Enqueue((type, cmd, callId)); };
             updateStatus.HsEvent += (serial, cmd, callId) => statusEvents.Enqueue((cmd, callId));
             callControl.HsSelectDevice(Base);
             updateStatus.HsSelectDevice(Base);
@@ -189,23 +192,10 @@ namespace SetupTool.Tests
             Assert.Single(ccEvents);
         }
 
-        private static string WriteFirmwareFile(uint deviceId, string name)
-        {
-            var header = new byte[77];
-            System.Text.Encoding.ASCII.GetBytes("FWU1").CopyTo(header, 0);
-            BitConverter.GetBytes(deviceId).CopyTo(header, 4);
-            System.Text.Encoding.ASCII.GetBytes(name).CopyTo(header, 8);
-            System.Text.Encoding.ASCII.GetBytes("A").CopyTo(header, 40);
-            new byte[] { 0x25, 0x11, 0x30, 0x14, 0x05 }.CopyTo(header, 72);
-            var path = Path.Combine(Bases.Folder, name + ".fwu");
-            File.WriteAllBytes(path, header.Concat(new byte[512]).ToArray());
-            return path;
-        }
-
         [Fact]
         public void FirmwareFileInfoIsReadFromItsHeader()
         {
-            var path = WriteFirmwareFile(0x0D9A0113, "7451");
+            var path = Bases.FirmwareFile(Bases.Folder, "7451.fwu");
             var name = new System.Text.StringBuilder(100);
             Assert.True(HsFirmwareUpdate.GetFileInfo(path, out uint deviceId, name, new System.Text.StringBuilder(100), out byte[] build));
             Assert.Equal(0x0D9A0113u, deviceId);
@@ -230,7 +220,7 @@ namespace SetupTool.Tests
             Assert.False(HsFirmwareUpdate.StartUpdate());
             Assert.True(statuses.TryDequeue(out var noFiles));
             Assert.Equal(FwuDeviceStatusType.DS_NO_FILES_FOUND, noFiles);
-            Assert.True(HsFirmwareUpdate.AddPath(WriteFirmwareFile(0x0D9A0113, "7451"), true, true));
+            Assert.True(HsFirmwareUpdate.AddPath(Bases.FirmwareFile(Bases.Folder, "7451.fwu"), true, true));
 
             Assert.True(HsFirmwareUpdate.StartUpdate());
             Assert.True(Bases.WaitUntil(() => statuses.Contains(FwuDeviceStatusType.DS_UP_TO_DATE), 15000));

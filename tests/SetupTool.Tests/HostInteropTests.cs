@@ -110,18 +110,6 @@ namespace SetupTool.Tests
             Assert.True(Bases.WaitUntil(() => Json(host.GetDevices()).Count() == 1));
         }
 
-        private static string FirmwareFile()
-        {
-            var header = new byte[77];
-            System.Text.Encoding.ASCII.GetBytes("FWU1").CopyTo(header, 0);
-            BitConverter.GetBytes(0x0D9A0113u).CopyTo(header, 4);
-            System.Text.Encoding.ASCII.GetBytes("7451").CopyTo(header, 8);
-            new byte[] { 0x25, 0x11, 0x30, 0x14, 0x05 }.CopyTo(header, 72);
-            var path = Path.Combine(SharedProvider.Folder, "host.fwu");
-            File.WriteAllBytes(path, header);
-            return path;
-        }
-
         [Fact]
         public void FirmwareUpdateFromAFileRunsToCompletion()
         {
@@ -131,9 +119,9 @@ namespace SetupTool.Tests
             host.OnFirmwareUpdateStarted += started.Add;
             host.OnFirmwareUpdateDone += () => done++;
 
-            var file = FirmwareFile();
+            var file = Bases.FirmwareFile(SharedProvider.Folder, "host.fwu");
             var info = Json(host.GetFirmwareFileInfo(file));
-            Assert.Equal(("host.fwu", 77L, "0D9A0113", "7451", "2025-11-30 14:05"),
+            Assert.Equal(("host.fwu", 589L, "0D9A0113", "7451", "2025-11-30 14:05"),
                 ((string)info["name"], (long)info["size"], (string)info["deviceId"], (string)info["modelName"], (string)info["buildTime"]));
 
             Assert.Equal("Success", (string)Json(host.StartFirmwareUpdate(Key, file)));
