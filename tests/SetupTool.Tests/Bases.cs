@@ -1,10 +1,22 @@
-using System.Runtime.CompilerServices;
 using Xunit;
+using Xunit.Abstractions;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("SetupTool.Tests.ProgramTestsFirst", "SetupTool.Tests")]
 
 namespace SetupTool.Tests
 {
+    /// <summary>
+    /// ProgramTests runs the program in this process, and the program's statics (its UI-thread
+    /// form among them) must be made on that run's thread: so it runs before any other test can
+    /// touch them.
+    /// </summary>
+    public class ProgramTestsFirst : ITestCollectionOrderer
+    {
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections) =>
+            collections.OrderBy(c => c.DisplayName.Contains(nameof(ProgramTests)) ? 0 : 1);
+    }
+
     /// <summary>Plugs, drives and reads simulated headset bases in a fresh folder per test.</summary>
     public static class Bases
     {

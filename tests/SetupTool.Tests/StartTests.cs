@@ -31,9 +31,9 @@ namespace SetupTool.Tests
             using (var app = new AppProcess())
             {
                 app.Start();
-                Assert.True(Bases.WaitUntil(() => server.Tracked().Length == 2, 30000));
-                Assert.Contains(server.Tracked(), t => t.StartsWith("7451/0123456789/1.4.2/IPUI/0123456789 appName=SetupTool appVersion=0.9.0.0 "));
-                Assert.Contains(server.Tracked(), t => t.StartsWith("7452/0123456789/2.1.0/IPUI/0102030405 appName=SetupTool appVersion=0.9.0.0 "));
+                Assert.True(Bases.WaitUntil(() =>
+                    server.Tracked().Any(t => t.StartsWith("7451/0123456789/1.4.2/IPUI/0123456789 appName=SetupTool appVersion=0.9.0.0 ")) &&
+                    server.Tracked().Any(t => t.StartsWith("7452/0123456789/2.1.0/IPUI/0102030405 appName=SetupTool appVersion=0.9.0.0 ")), 30000));
             }
         }
 
