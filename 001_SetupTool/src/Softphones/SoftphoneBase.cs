@@ -21,7 +21,7 @@ namespace SetupTool.Softphones
 
         #region Properties
         public virtual string DisplayName => Name;
-        public virtual DeviceID ActiveDeviceId { get; set; }   //device activated from SoftphonesList.SyncActiveDevice()  
+        public virtual DeviceID ActiveDeviceId { get; set; } = new DeviceID();   //device activated from SoftphonesList.SyncActiveDevice()  
         public bool Enabled { get; set; }
         public bool Connected { get; set; }
         public bool ShutDownMode { get; set; }
