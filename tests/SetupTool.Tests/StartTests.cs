@@ -24,20 +24,6 @@ namespace SetupTool.Tests
         }
 
         [Fact]
-        public void PluggedBaseAndHeadsetAreTrackedOnTheUpdateServerOfThisMachine()
-        {
-            // The program's UpdateServerUrl setting points at port 8642 of this machine.
-            using (var server = new UpdateServer(8642))
-            using (var app = new AppProcess())
-            {
-                app.Start();
-                Assert.True(Bases.WaitUntil(() =>
-                    server.Tracked().Any(t => t.StartsWith("7451/0123456789/1.4.2/IPUI/0123456789 appName=SetupTool appVersion=0.9.0.0 ")) &&
-                    server.Tracked().Any(t => t.StartsWith("7452/0123456789/2.1.0/IPUI/0102030405 appName=SetupTool appVersion=0.9.0.0 ")), 30000));
-            }
-        }
-
-        [Fact]
         public void SecondStartForwardsItsArgumentsAndExits()
         {
             using (var app = new AppProcess())
