@@ -9,11 +9,11 @@ namespace SetupTool.Tests
         public readonly string Url;
         private readonly Process server;
 
-        public UpdateServer(int port = 0)
+        public UpdateServer()
         {
             Directory.CreateDirectory(Root);
             var script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "update_server.py");
-            server = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" --root \"{Root}\" --port {port}")
+            server = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" --root \"{Root}\" --port 0")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -31,12 +31,6 @@ namespace SetupTool.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             File.WriteAllText(file, content);
             return Url + "files/" + path;
-        }
-
-        public string[] Tracked()
-        {
-            var file = Path.Combine(Root, "tracked.log");
-            return File.Exists(file) ? File.ReadAllLines(file) : new string[0];
         }
 
         public void Dispose()
