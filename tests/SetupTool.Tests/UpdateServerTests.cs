@@ -42,6 +42,34 @@ namespace SetupTool.Tests
         }
 
         [Fact]
+        public void NewerApplicationShowsDownloadsAndItsInstallerGetsTheTenantUntilItIsRemoved()
+        {
+            // The version asked for is the entry assembly's: the program's, once ProgramTests has run it here.
+            Assert.Equal("SetupTool", System.Reflection.Assembly.GetEntryAssembly().GetName().Name);
+            var record = Path.Combine(server.Root, "installer-args.txt");
+            var link = server.Serve("setupTool/0.9.1/SetupTool-0.9.1.sh", $"#!/bin/sh\necho \"$@\" > \"{record}\"\n");
+            server.Serve("setupTool/0.9.0/SetupTool-0.9.0.sh");
+
+            Assert.Equal("Success", (string)JToken.Parse(host.CheckApplicationUpdate()));
+            var settings = JToken.Parse(host.GetApplicationSettings());
+            Assert.Equal(("0.9.1", link), ((string)settings["newApplicationVersion"], (string)settings["newApplicationVersionUrl"]));
+            Assert.True(Bases.WaitUntil(() => FileDownloader.GetDownloadStatus(link)?.State == FileDownloadState.Done));
+
+            // The page runs the downloaded installer, which is told the tenant.
+            var installer = FileDownloader.GetDownloadStatus(link).PathToFile;
+            System.Diagnostics.Process.Start("chmod", $"+x \"{installer}\"").WaitForExit();
+            Assert.Equal("Success", (string)JToken.Parse(host.RunAppInstaller(installer)));
+            Assert.True(Bases.WaitUntil(() => File.Exists(record) && File.ReadAllText(record).Length > 0));
+            Assert.Equal("tenant=" + Properties.Settings.Default.UpdateServerUrl.Trim(), File.ReadAllText(record).Trim());
+            host.CancelFileDownload(link);
+
+            Directory.Delete(Path.Combine(server.Root, "setupTool", "0.9.1"), true);
+            host.CheckApplicationUpdate();
+            Assert.Null(JToken.Parse(host.GetApplicationSettings())["newApplicationVersion"]);
+            Assert.Equal((VersionState.UpToDate, true), (UpdatesInfoCache.GetApplicationUpdateInfo().State, UpdatesInfoCache.GetApplicationUpdateInfo().Removed));
+        }
+
+        [Fact]
         public void ChangedConfigIsLoadedWithItsLanguageAsLcidAndAGoneOneIsCleared()
         {
             var provider = SharedProvider.Fresh();
