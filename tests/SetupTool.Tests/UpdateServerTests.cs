@@ -70,6 +70,18 @@ namespace SetupTool.Tests
         }
 
         [Fact]
+        public void TrackerPostsTheBaseAndItsConnectedHeadsetWithTheTrackingHeaders()
+        {
+            var provider = SharedProvider.Fresh();
+            var ipui = provider.GetRegistrations(SharedProvider.Id).Single(r => r.ConnectedAndHasIPUI()).IPUI;
+            new DevicesTracker(provider).Stop();
+
+            var headers = $"appName=SetupTool appVersion=0.9.0.0 osName=Windows osVersion={Environment.OSVersion.VersionString} UDID={UUID.Current}";
+            Assert.Equal(new[] { $"7451/{SharedProvider.Id}/1.4.2/IPUI/{SharedProvider.Id} {headers}", $"7452/{SharedProvider.Id}/2.1.0/IPUI/{ipui} {headers}" },
+                File.ReadAllLines(Path.Combine(server.Root, "tracked.log")));
+        }
+
+        [Fact]
         public void ChangedConfigIsLoadedWithItsLanguageAsLcidAndAGoneOneIsCleared()
         {
             var provider = SharedProvider.Fresh();
