@@ -83,6 +83,18 @@ namespace SetupTool.Tests
                     host.StopFirmwareUpdate(key);
                     Assert.True(tray[1].Enabled);
 
+                    // "Check for updates" from the system menu: a newer firmware on the update server shows in the devices.
+                    using (var server = new UpdateServer())
+                    {
+                        Updates.UpdateChecker.UpdateServerUrl = server.Url;
+                        var link = server.Serve("firmware/7114/usb/72.1/base.fwu");
+                        Func<JToken> device = () => devices().Single(d => (string)d["deviceId"]["serialNumber"] == "711400F10E");
+                        Assert.Null(device()["newFirmwareVersionFP"]);
+                        SysCommand(3);
+                        Assert.True(Bases.WaitUntil(() => (string)device()["newFirmwareVersionFPUrl"] == link, 15000));
+                        Assert.Equal("72.1", (string)device()["newFirmwareVersionFP"]);
+                    }
+
                     // The page's confirmation closes the window.
                     host.CloseApplication();
                     Assert.True(Bases.WaitUntil(() => Program.MainForm.IsDisposed || !OnUi(() => Program.MainForm.Visible)));
