@@ -225,7 +225,7 @@ namespace SetupTool.Softphones.Galdevia
 
                             if (openBrackets == 0)
                             {
-                                if (readedJson.StartsWith("\0"))
+                                if (readedJson.StartsWith("\0", StringComparison.Ordinal))
                                 {
                                     readedJson = readedJson.Substring(1, readedJson.Length - 1);
                                 }
