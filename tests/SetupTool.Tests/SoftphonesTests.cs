@@ -55,6 +55,56 @@ namespace SetupTool.Tests
         }
 
         [Fact]
+        public void HeadsetButtonsBecomeEquinoxRequestsOnTheCallsTheyActOn()
+        {
+            using (var equinox = new Equinox())
+            {
+                Assert.True(equinox.Saw("request GetCallsRequest"));
+                // A press, the request it gives, and the calls on the base once Equinox has answered.
+                Action<string, string, string> press = (button, request, calls) =>
+                {
+                    var after = equinox.Lines.Length;
+                    Bases.Press("cc " + button + " 0");
+                    foreach (var line in request.Split('|')) Assert.True(equinox.Saw("request " + line, after), line);
+                    Assert.True(Bases.WaitUntil(() => equinox.Calls() == calls), equinox.Calls());
+                };
+                Action<string, string> incoming = (id, calls) =>
+                {
+                    equinox.Send("incoming");
+                    Assert.True(equinox.Saw("call " + id));
+                    Assert.True(Bases.WaitUntil(() => equinox.Calls() == calls), equinox.Calls());
+                };
+
+                incoming("1", "1:ringing");
+                press("HOOK_OFF_REQ", "AcceptRequest 1", "1:active");
+                press("MUTE_ON_REQ", "MuteRequest 1 muted=true", "1:active");
+                Assert.True(Bases.WaitUntil(() => equinox.States.Get(SharedProvider.Id).ActiveCalls[0].Muted));
+                press("MUTE_OFF_REQ", "MuteRequest 1 muted=false", "1:active");
+                press("HOLD_REQ", "HoldRequest 1 held=true", "1:held");
+                press("RETRIEVE_REQ", "HoldRequest 1 held=false", "1:active");
+
+                // A new call rings behind the active one: rejected, ignored, or taken with the active one held.
+                incoming("2", "2:ringing,1:active");
+                press("REJECT_REQ", "IgnoreRequest 2", "1:active");
+                incoming("3", "3:ringing,1:active");
+                press("IGNORE_REQ", "IgnoreRequest 3", "1:active");
+                incoming("4", "4:ringing,1:active");
+                press("HOLD_ACCEPT_REQ", "AcceptRequest 4", "4:active,1:held");
+
+                // Swap holds the active call and resumes the held one.
+                press("CALL_SWAP_REQ", "HoldRequest 4 held=true|HoldRequest 1 held=false", "1:active,4:held");
+
+                // End-and-accept ends the active call and answers the ringing one.
+                incoming("5", "5:ringing,1:active,4:held");
+                press("END_ACCEPT_REQ", "TerminateRequest 1|AcceptRequest 5", "5:active,4:held");
+
+                // Hook on ends the active call; then the held one.
+                press("HOOK_ON_REQ", "TerminateRequest 5", "4:held");
+                press("HOOK_ON_REQ", "TerminateRequest 4", "");
+            }
+        }
+
+        [Fact]
         public void TeamsIsConnectedWhileAnMsTeamsProcessRuns()
         {
             var provider = new TestDeviceDataProvider();
