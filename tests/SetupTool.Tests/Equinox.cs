@@ -1,5 +1,6 @@
 using Castle.DynamicProxy;
 using DeviceDataProvider;
+using SetupTool.CallControl;
 using SetupTool.Softphones;
 using SetupTool.Softphones.Galdevia;
 using System.Diagnostics;
@@ -68,7 +69,9 @@ namespace SetupTool.Tests
         public bool Saw(string line, int after = 0) => Bases.WaitUntil(() => Lines.Skip(after).Contains(line), 10000);
 
         /// <summary>The calls on the base's state, in their order, as id:ringing/active/held.</summary>
-        public string Calls() => string.Join(",", States.Get(SharedProvider.Id).ActiveCalls.ToArray()
+        public string Calls() => Calls(States.Get(SharedProvider.Id));
+
+        public static string Calls(DeviceMultiCallState state) => string.Join(",", state.ActiveCalls.ToArray()
             .Select(c => c.UID.Replace("GaldeviaEquinox_", "") + ":" + (c.Ringing ? "ringing" : c.Held ? "held" : "active")));
 
         /// <summary>The call-control commands the base received since the given count.</summary>
