@@ -1,7 +1,10 @@
 using Newtonsoft.Json.Linq;
 using SetupTool.Softphones;
 using SetupTool.Softphones.MS;
+using DeviceDataProvider;
+using Microsoft.Win32;
 using System.Diagnostics;
+using System.Reflection;
 using Xunit;
 
 namespace SetupTool.Tests
@@ -101,6 +104,44 @@ namespace SetupTool.Tests
                 // Hook on ends the active call; then the held one.
                 press("HOOK_ON_REQ", "TerminateRequest 5", "4:held");
                 press("HOOK_ON_REQ", "TerminateRequest 4", "");
+            }
+        }
+
+        [Fact]
+        public void ResumeAndRemovalUnbindTheDeviceAndADisconnectDropsItsCalls()
+        {
+            using (var equinox = new Equinox())
+            {
+                var softphone = equinox.Softphone;
+                Assert.True(equinox.Saw("request GetCallsRequest"));
+                equinox.Send("incoming");
+                Assert.True(Bases.WaitUntil(() => equinox.Calls() == "1:ringing"));
+
+                // Program's own handlers, over these softphones.
+                Func<string, object[], object> program = (name, args) => typeof(Program).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
+                typeof(Program).GetField("softphonesList", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, equinox.Softphones);
+                typeof(Program).GetField("hostInterop", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new HostInterop(equinox.Provider, null, equinox.Softphones, equinox.States));
+
+                // After a resume, or a removal, the device is unbound and its state forgotten; it is
+                // chosen again (its state reset) and its calls asked for and restored (ringing again).
+                var reset = new[] { "RING_OFF", "MUTE_OFF", "HOLD_OFF", "HOOK_ON" };
+                Action<string, object> unbound = (handler, args) =>
+                {
+                    var after = equinox.Lines.Length;
+                    var sent = Equinox.Commands().Length;
+                    program(handler, new[] { null, args });
+                    Assert.True(equinox.Saw("request GetCallsRequest", after));
+                    Assert.True(Bases.WaitUntil(() => Equinox.Commands(sent).SequenceEqual(reset.Concat(new[] { "RING_ON" }))));
+                    Assert.Equal((SharedProvider.Id, "1:ringing"), (softphone.ActiveDeviceId, equinox.Calls()));
+                };
+                unbound("SystemEvents_PowerModeChanged", new PowerModeChangedEventArgs(PowerModes.Resume));
+                unbound("DeviceDataProvider_OnDeviceRemoved", new UsbDeviceEventArgs(SharedProvider.Id));
+
+                // A softphone that goes away drops its calls, and the base is reset.
+                var sent = Equinox.Commands().Length;
+                equinox.Stop();
+                Assert.True(Bases.WaitUntil(() => !softphone.Connected && equinox.Calls() == ""));
+                Assert.Equal(reset, Equinox.Commands(sent));
             }
         }
 
