@@ -1,5 +1,7 @@
 using Newtonsoft.Json.Linq;
+using SetupTool.Properties;
 using SetupTool.Softphones;
+using SetupTool.Softphones.Galdevia;
 using SetupTool.Softphones.MS;
 using DeviceDataProvider;
 using Microsoft.Win32;
@@ -142,6 +144,33 @@ namespace SetupTool.Tests
                 equinox.Stop();
                 Assert.True(Bases.WaitUntil(() => !softphone.Connected && equinox.Calls() == ""));
                 Assert.Equal(reset, Equinox.Commands(sent));
+            }
+        }
+
+        [Fact]
+        public void EnablingOrDisablingFromTheApplicationSettingsIsKeptForTheNextStart()
+        {
+            using (var equinox = new Equinox(enable: false))
+            {
+                var name = equinox.Softphone.DisplayName;
+                var host = new HostInterop(equinox.Provider, null, equinox.Softphones, equinox.States);
+                // The next start reads the saved settings and registers its own softphones.
+                Func<bool> enabledAtNextStart = () =>
+                {
+                    Settings.Default.Reload();
+                    var next = new SoftphonesList(equinox.Provider, new DeviceStatesList(equinox.Provider));
+                    next.Register(new GaldeviaEquinox(equinox.Provider));
+                    var enabled = next.Single().Enabled;
+                    next.DisableAll(true);
+                    return enabled;
+                };
+
+                Assert.Equal("Success", (string)JToken.Parse(host.UpdateSoftphoneState(name, true)));
+                Assert.True(equinox.Softphone.Enabled);
+                Assert.True(enabledAtNextStart());
+                host.UpdateSoftphoneState(name, false);
+                Assert.False(equinox.Softphone.Enabled);
+                Assert.False(enabledAtNextStart());
             }
         }
 
