@@ -38,8 +38,11 @@ namespace SetupTool.Tests
             }
         }
 
-        /// <summary>Equinox is disabled by default; it is enabled as from the application settings.</summary>
-        public Equinox(bool enable = true)
+        /// <summary>
+        /// Equinox is disabled by default; it is enabled as from the application settings. Unwired,
+        /// only the stand-in runs, for a program that makes its own softphones.
+        /// </summary>
+        public Equinox(bool enable = true, bool wired = true)
         {
             var script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "equinox.py");
             process = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" --user \"{Environment.UserName}\"")
@@ -52,6 +55,7 @@ namespace SetupTool.Tests
             process.BeginOutputReadLine();
             Bases.WaitUntil(() => Lines.Any(l => l.StartsWith("listening")));
             Send("device " + AudioDevice);
+            if (!wired) return;
 
             Provider = new ProxyGenerator().CreateInterfaceProxyWithTarget<IDeviceDataProvider>(SharedProvider.Fresh(), new AudioEndpoints());
             States = new DeviceStatesList(Provider);
@@ -86,7 +90,7 @@ namespace SetupTool.Tests
 
         public void Dispose()
         {
-            Softphones.Disable(Softphone.DisplayName);
+            Softphones?.Disable(Softphone.DisplayName);
             Stop();
         }
     }

@@ -95,6 +95,19 @@ namespace SetupTool.Tests
                         Assert.Equal("72.1", (string)device()["newFirmwareVersionFP"]);
                     }
 
+                    // Equinox, enabled from the application settings, registers with the softphone and shows connected.
+                    using (var equinox = new Equinox(wired: false))
+                    {
+                        Func<JToken> shown = () => JToken.Parse(host.GetApplicationSettings())["softphones"].Single(s => ((string)s["name"]).StartsWith("Galdevia Equinox"));
+                        Assert.False((bool)shown()["connected"]);
+                        host.UpdateSoftphoneState((string)shown()["name"], true);
+                        Assert.True(equinox.Saw("request RegisterRequest"));
+                        Assert.True(Bases.WaitUntil(() => (bool)shown()["connected"]));
+                        Assert.True(sent("refreshApplicationSettings();"));
+                        host.UpdateSoftphoneState((string)shown()["name"], false);
+                        Assert.True(equinox.Saw("request UnregisterRequest"));
+                    }
+
                     // The page's confirmation closes the window.
                     host.CloseApplication();
                     Assert.True(Bases.WaitUntil(() => Program.MainForm.IsDisposed || !OnUi(() => Program.MainForm.Visible)));
