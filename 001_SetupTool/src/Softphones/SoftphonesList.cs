@@ -197,6 +197,8 @@ namespace SetupTool.Softphones
             if (!Settings.Default.DisabledSoftphones.Contains(softphone.Name))
             {
                 Settings.Default.DisabledSoftphones.Add(softphone.Name);
+                // Set again: Mono serializes a setting anew only when it is set, not when its collection changes.
+                Settings.Default.DisabledSoftphones = Settings.Default.DisabledSoftphones;
                 Settings.Default.Save();
             }
         }
@@ -212,6 +214,7 @@ namespace SetupTool.Softphones
             if (Settings.Default.DisabledSoftphones !=null && Settings.Default.DisabledSoftphones.Contains(softphone.Name))
             {
                 Settings.Default.DisabledSoftphones.Remove(softphone.Name);
+                Settings.Default.DisabledSoftphones = Settings.Default.DisabledSoftphones;
                 Settings.Default.Save();
             }
         }
