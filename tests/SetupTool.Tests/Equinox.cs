@@ -78,7 +78,13 @@ namespace SetupTool.Tests
         public static string Calls(DeviceMultiCallState state) => string.Join(",", state.ActiveCalls.ToArray()
             .Select(c => c.UID.Replace("GaldeviaEquinox_", "") + ":" + (c.Ringing ? "ringing" : c.Held ? "held" : "active")));
 
-        /// <summary>The call-control commands the base received since the given count.</summary>
+        /// <summary>The call-control commands the base received since the given count (waiting for at least some).</summary>
+        public static string[] Commands(int after, int atLeast)
+        {
+            Bases.WaitUntil(() => Commands(after).Length >= atLeast);
+            return Commands(after);
+        }
+
         public static string[] Commands(int after = 0) => Bases.Received().Where(l => l.StartsWith("cc ") && !l.StartsWith("cc PING"))
             .Skip(after).Select(l => l.Split(' ')[1]).ToArray();
 

@@ -28,7 +28,7 @@ namespace SetupTool.Tests
                 Assert.True(equinox.Saw("request GetCallsRequest"));
                 Assert.Equal(SharedProvider.Id, softphone.ActiveDeviceId);
                 var reset = new[] { "RING_OFF", "MUTE_OFF", "HOLD_OFF", "HOOK_ON" };
-                Assert.Equal(reset, Equinox.Commands());
+                Assert.Equal(reset, Equinox.Commands(0, reset.Length));
 
                 Action<string[]> base_ = expected => { Bases.WaitUntil(() => Equinox.Commands(4).SequenceEqual(expected)); Assert.Equal(expected, Equinox.Commands(4)); };
                 equinox.Send("incoming Bob");
@@ -43,17 +43,19 @@ namespace SetupTool.Tests
                 Assert.Equal("", equinox.Calls());
 
                 // Error 500 (no established call) resets the active device; the next poll finds it again.
+                var sent = Equinox.Commands().Length;
                 equinox.Send("error 500");
                 Assert.True(Bases.WaitUntil(() => !softphone.ActiveDeviceId.HasValue));
                 Assert.True(Bases.WaitUntil(() => softphone.ActiveDeviceId == SharedProvider.Id, 10000));
+                Assert.Equal(reset, Equinox.Commands(sent, reset.Length));
 
                 // Disabling unregisters and resets the base's call state.
-                var sent = Equinox.Commands().Length;
+                sent += reset.Length;
                 equinox.Send("incoming Eve");
                 Assert.True(Bases.WaitUntil(() => Equinox.Commands(sent).SequenceEqual(new[] { "RING_ON" })));
                 softphone.Disable();
                 Assert.True(equinox.Saw("request UnregisterRequest"));
-                Assert.Equal(new[] { "RING_ON" }.Concat(reset), Equinox.Commands(sent).Take(5));
+                Assert.Equal(new[] { "RING_ON" }.Concat(reset), Equinox.Commands(sent, 5).Take(5));
                 Assert.True(Bases.WaitUntil(() => !softphone.Connected));
                 Assert.False(softphone.ActiveDeviceId.HasValue);
             }
@@ -117,7 +119,8 @@ namespace SetupTool.Tests
                 var softphone = equinox.Softphone;
                 Assert.True(equinox.Saw("request GetCallsRequest"));
                 equinox.Send("incoming");
-                Assert.True(Bases.WaitUntil(() => equinox.Calls() == "1:ringing"));
+                // The device chosen (its state reset), then the call ringing.
+                Assert.True(Bases.WaitUntil(() => equinox.Calls() == "1:ringing" && Equinox.Commands().Length == 5));
 
                 // Program's own handlers, over these softphones.
                 Func<string, object[], object> program = (name, args) => typeof(Program).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
@@ -143,7 +146,7 @@ namespace SetupTool.Tests
                 var sent = Equinox.Commands().Length;
                 equinox.Stop();
                 Assert.True(Bases.WaitUntil(() => !softphone.Connected && equinox.Calls() == ""));
-                Assert.Equal(reset, Equinox.Commands(sent));
+                Assert.Equal(reset, Equinox.Commands(sent, reset.Length));
             }
         }
 
