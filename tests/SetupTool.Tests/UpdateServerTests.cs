@@ -97,6 +97,12 @@ namespace SetupTool.Tests
             Assert.True(saved.DeviceSettings.General.AutoAnswer);
             Assert.Contains(File.ReadAllLines(Path.Combine(server.Root, "api-versions.log")), l => l.EndsWith("/config.json 2.0"));
 
+            // Program applies the new config to the device.
+            Assert.False(provider.GetSettings(SharedProvider.Id).General.AutoAnswer);
+            typeof(Program).GetMethod("UpdateMonitor_OnConfigUpdateAvailable", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                .Invoke(null, new object[] { device, provider });
+            Assert.True(provider.GetSettings(SharedProvider.Id).General.AutoAnswer);
+
             device = provider.GetDevice(SharedProvider.Id).AddUpdateInfo();
             UpdatesInfoCache.LoadConfigFromServer(device, provider);
             Assert.False(device.ConfigFromServerIsNew);
