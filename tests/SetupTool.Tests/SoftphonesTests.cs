@@ -1,16 +1,17 @@
+using DeviceDataProvider;
+using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using SetupTool.Properties;
 using SetupTool.Softphones;
 using SetupTool.Softphones.Galdevia;
 using SetupTool.Softphones.MS;
-using DeviceDataProvider;
-using Microsoft.Win32;
 using System.Diagnostics;
 using System.Reflection;
 using Xunit;
 
 namespace SetupTool.Tests
 {
+    /// <summary>Softphones and the call-control bridge, built as Program builds them.</summary>
     public class SoftphonesTests
     {
         [Fact]
@@ -20,7 +21,7 @@ namespace SetupTool.Tests
             {
                 var softphone = equinox.Softphone;
                 var host = new HostInterop(equinox.Provider, null, equinox.Softphones, equinox.States);
-                Assert.True(Bases.WaitUntil(() => softphone.Connected, 10000), softphone.Enabled + string.Join("\n", equinox.Lines));
+                Assert.True(Bases.WaitUntil(() => softphone.Connected, 10000));
                 Assert.True((bool)JToken.Parse(host.GetApplicationSettings())["softphones"].Single()["connected"]);
 
                 // The active audio device is asked for; once it is the base, its calls are asked for.
@@ -30,16 +31,16 @@ namespace SetupTool.Tests
                 var reset = new[] { "RING_OFF", "MUTE_OFF", "HOLD_OFF", "HOOK_ON" };
                 Assert.Equal(reset, Equinox.Commands(0, reset.Length));
 
-                Action<string[]> base_ = expected => { Bases.WaitUntil(() => Equinox.Commands(4).SequenceEqual(expected)); Assert.Equal(expected, Equinox.Commands(4)); };
+                Action<string[]> onBase = expected => { Bases.WaitUntil(() => Equinox.Commands(4).SequenceEqual(expected)); Assert.Equal(expected, Equinox.Commands(4)); };
                 equinox.Send("incoming Bob");
-                base_(new[] { "RING_ON" });
+                onBase(new[] { "RING_ON" });
                 equinox.Send("established 1");
-                base_(new[] { "RING_ON", "RING_OFF", "HOOK_OFF", "MUTE_OFF" });
+                onBase(new[] { "RING_ON", "RING_OFF", "HOOK_OFF", "MUTE_OFF" });
                 equinox.Send("held 1");
-                base_(new[] { "RING_ON", "RING_OFF", "HOOK_OFF", "MUTE_OFF", "HOOK_ON", "MUTE_OFF", "HOLD_ON" });
+                onBase(new[] { "RING_ON", "RING_OFF", "HOOK_OFF", "MUTE_OFF", "HOOK_ON", "MUTE_OFF", "HOLD_ON" });
                 equinox.Send("established 1");
                 equinox.Send("ended 1");
-                base_(new[] { "RING_ON", "RING_OFF", "HOOK_OFF", "MUTE_OFF", "HOOK_ON", "MUTE_OFF", "HOLD_ON", "HOLD_OFF", "HOOK_OFF", "MUTE_OFF", "HOOK_ON", "MUTE_OFF" });
+                onBase(new[] { "RING_ON", "RING_OFF", "HOOK_OFF", "MUTE_OFF", "HOOK_ON", "MUTE_OFF", "HOLD_ON", "HOLD_OFF", "HOOK_OFF", "MUTE_OFF", "HOOK_ON", "MUTE_OFF" });
                 Assert.Equal("", equinox.Calls());
 
                 // Error 500 (no established call) resets the active device; the next poll finds it again.
