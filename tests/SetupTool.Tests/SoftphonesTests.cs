@@ -31,7 +31,7 @@ namespace SetupTool.Tests
                 var reset = new[] { "RING_OFF", "MUTE_OFF", "HOLD_OFF", "HOOK_ON" };
                 Assert.Equal(reset, Equinox.Commands(0, reset.Length));
 
-                Action<string[]> onBase = expected => { Bases.WaitUntil(() => Equinox.Commands(4).SequenceEqual(expected)); Assert.Equal(expected, Equinox.Commands(4)); };
+                Action<string[]> onBase = expected => { Bases.WaitUntil(() => Equinox.Commands(reset.Length).SequenceEqual(expected)); Assert.Equal(expected, Equinox.Commands(reset.Length)); };
                 equinox.Send("incoming Bob");
                 onBase(new[] { "RING_ON" });
                 equinox.Send("established 1");
