@@ -78,6 +78,10 @@ namespace SetupTool
                     if (Settings.Default.UpgradeRequired)
                     {
                         Settings.Default.Upgrade();
+                        // Each setting is set to its value, so Save writes it even where it is
+                        // still the default (Mono writes an unset default as an empty value).
+                        foreach (SettingsProperty property in Settings.Default.Properties)
+                            Settings.Default[property.Name] = Settings.Default[property.Name];
                         Settings.Default.UpgradeRequired = false;
                         Settings.Default.Save();
                     }

@@ -43,6 +43,26 @@ namespace SetupTool.Tests
         }
 
         [Fact]
+        public void SecondStartKeepsTheDefaultsAndArchivesBothLogsOnRequest()
+        {
+            using (var app = new AppProcess())
+            {
+                var first = app.Start("-hide");
+                Assert.True(Bases.WaitUntil(() => app.Log().Contains("Displaying the form"), 30000));
+                first.Kill();
+                first.WaitForExit();
+
+                app.Start("-hide");
+                Assert.True(Bases.WaitUntil(() => app.Log().Split('\n').Count(l => l.Contains("Displaying the form")) == 2, 30000));
+                Assert.True(app.Start("-archive").WaitForExit(20000));
+
+                Assert.True(Bases.WaitUntil(() => File.Exists(Path.Combine(app.LogFolder, "SetupTool.0.log")) && File.Exists(Path.Combine(app.LogFolder, "CallControl.0.log")), 20000));
+                Assert.Contains("Manual request for archive: This file will be archived", app.Log("CallControl.0.log"));
+                Assert.Contains("Manual request for archive: New log file created", app.Log("CallControl.log"));
+            }
+        }
+
+        [Fact]
         public void CorruptUserConfigIsReplacedAtTheNextStart()
         {
             using (var app = new AppProcess())
