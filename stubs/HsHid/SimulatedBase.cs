@@ -38,6 +38,9 @@ namespace HsHid
         public string Path => PathOf(SerialNumber);
         public int VendorId => Convert.ToInt32(Get("vid") ?? "0D9A", 16);
         public int ProductId => Convert.ToInt32(Get("pid") ?? "01CC", 16);
+        public Guid ContainerId => new Guid(System.Security.Cryptography.MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(SerialNumber)));
+        /// <summary>The friendly name of its audio endpoints (CoreAudio.cs).</summary>
+        internal string AudioName => Get("audio");
 
         private SimulatedBase(string serial) { SerialNumber = serial; }
 
@@ -68,7 +71,7 @@ namespace HsHid
             var device = (UsbHid.HidDevice)Activator.CreateInstance(type);
             device.serialNumber = SerialNumber;
             device.devicePath = Path;
-            device.ContainerId = new Guid(System.Security.Cryptography.MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(SerialNumber)));
+            device.ContainerId = ContainerId;
             if (device is HsHidDevice hs) hs.DevType = Get("devtype") ?? "";
             return device;
         }
@@ -118,7 +121,17 @@ namespace HsHid
             File.WriteAllLines(Path, state.Select(kv => kv.Key + "=" + kv.Value));
         }
 
-        private string Get(string key) => Load().TryGetValue(key, out var v) ? v : null;
+        internal string Get(string key) => Load().TryGetValue(key, out var v) ? v : null;
+
+        internal void Set(string key, string value)
+        {
+            lock (this)
+            {
+                var state = Load();
+                state[key] = value;
+                Save(state);
+            }
+        }
 
         #endregion
 

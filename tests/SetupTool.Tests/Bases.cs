@@ -47,13 +47,13 @@ namespace SetupTool.Tests
 
         public static void Unplug(string serial = Serial) => File.Delete(Path.Combine(Folder, serial + ".base"));
 
-        public static string State(string key, string serial = Serial) =>
-            File.ReadAllLines(Path.Combine(Folder, serial + ".base")).Where(l => l.StartsWith(key + "=")).Select(l => l.Substring(key.Length + 1)).FirstOrDefault();
+        public static string State(string key, string serial = Serial, string folder = null) =>
+            File.ReadAllLines(Path.Combine(folder ?? Folder, serial + ".base")).Where(l => l.StartsWith(key + "=")).Select(l => l.Substring(key.Length + 1)).FirstOrDefault();
 
         /// <summary>Presses headset buttons; the base plays them while a monitor runs.</summary>
-        public static void Press(string line, string serial = Serial)
+        public static void Press(string line, string serial = Serial, string folder = null)
         {
-            var file = Path.Combine(Folder, serial + ".press");
+            var file = Path.Combine(folder ?? Folder, serial + ".press");
             File.WriteAllText(file + ".new", line + "\n");
             File.Move(file + ".new", file);
         }

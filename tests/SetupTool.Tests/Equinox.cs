@@ -1,4 +1,3 @@
-using Castle.DynamicProxy;
 using DeviceDataProvider;
 using SetupTool.CallControl;
 using SetupTool.Softphones;
@@ -13,8 +12,8 @@ namespace SetupTool.Tests
     /// </summary>
     public sealed class Equinox : IDisposable
     {
-        /// <summary>The audio device name that Windows would map to the simulated base.</summary>
-        public const string AudioDevice = "Headset (7451)";
+        /// <summary>The sample base's audio endpoint name (its "audio" line).</summary>
+        public const string AudioDevice = "Headset (ALVOVIK 7451)";
 
         public readonly IDeviceDataProvider Provider;
         public readonly DeviceStatesList States;
@@ -22,21 +21,6 @@ namespace SetupTool.Tests
         public readonly GaldeviaEquinox Softphone;
         private readonly Process process;
         private readonly List<string> output = new List<string>();
-
-        /// <summary>
-        /// Windows finds the base behind an audio endpoint; there are no endpoints here, so the
-        /// provider maps the one name as Windows would and passes every other call to the base.
-        /// </summary>
-        private class AudioEndpoints : IInterceptor
-        {
-            public void Intercept(IInvocation invocation)
-            {
-                if (invocation.Method.Name != nameof(IDeviceDataProvider.GetDeviceIdFromFriendlyName))
-                    invocation.Proceed();
-                else
-                    invocation.ReturnValue = (string)invocation.Arguments[0] == AudioDevice ? SharedProvider.Id : new DeviceID();
-            }
-        }
 
         /// <summary>
         /// Equinox is disabled by default; it is enabled as from the application settings. Unwired,
@@ -57,7 +41,7 @@ namespace SetupTool.Tests
             Send("device " + AudioDevice);
             if (!wired) return;
 
-            Provider = new ProxyGenerator().CreateInterfaceProxyWithTarget<IDeviceDataProvider>(SharedProvider.Fresh(), new AudioEndpoints());
+            Provider = SharedProvider.Fresh();
             States = new DeviceStatesList(Provider);
             Softphones = new SoftphonesList(Provider, States);
             Softphone = new GaldeviaEquinox(Provider);

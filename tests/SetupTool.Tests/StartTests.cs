@@ -63,6 +63,21 @@ namespace SetupTool.Tests
         }
 
         [Fact]
+        public void HeadsetMutePressMutesTheBasesCaptureEndpoint()
+        {
+            using (var app = new AppProcess())
+            {
+                app.Start("-hide");
+                Assert.True(Bases.WaitUntil(() => app.Log().Contains("Displaying the form"), 30000));
+                var folder = Path.Combine(app.Home, "hsbase");
+
+                Bases.Press("us MUTE_ON_REQ", folder: folder);
+                Assert.True(Bases.WaitUntil(() => Bases.State("mute.capture", folder: folder) == "True", 10000));
+                Assert.Null(Bases.State("mute.render", folder: folder));
+            }
+        }
+
+        [Fact]
         public void CorruptUserConfigIsReplacedAtTheNextStart()
         {
             using (var app = new AppProcess())
