@@ -1,5 +1,6 @@
 /* Stand-in for the maker's FirmwareUpdate.dll: reads .fwu headers, keeps the added paths and, on
- * StartUpdate, walks a whole update on its own thread through the registered callbacks.
+ * StartUpdate, walks a whole update on its own thread through the registered callbacks; then the
+ * simulated base takes the file's build and restarts.
  * .fwu header: "FWU1", deviceId (u32 LE), name (32 bytes), variant (32 bytes), build time (5 bytes). */
 #include <pthread.h>
 #include <stdlib.h>
@@ -56,6 +57,46 @@ static int pause_step(void)
     return !stop_requested;
 }
 
+/* The updated base restarts, as on Restart: its file (stubs/HsHid/SimulatedBase.cs) is away for
+ * 1.5 s, as a restarting base is away from USB, and comes back with the update file's build. */
+static char updating_serial[64];
+static uint8_t updating_build[5];
+static char base_path[1024], restarting_path[1024];
+
+static void *replug(void *arg)
+{
+    usleep(1500 * 1000);
+    rename(restarting_path, base_path);
+    return NULL;
+}
+
+static void restart_base(void)
+{
+    const char *dir = getenv("HSBASE_DIR"), *tmp = getenv("TMPDIR");
+    const uint8_t *b = updating_build;
+    char folder[900], line[1024];
+    pthread_t thread;
+    if (dir) snprintf(folder, sizeof folder, "%s", dir);
+    else snprintf(folder, sizeof folder, "%s/hsbase", tmp ? tmp : "/tmp");
+    snprintf(base_path, sizeof base_path, "%s/%s.base", folder, updating_serial);
+    snprintf(restarting_path, sizeof restarting_path, "%s/%s.restarting", folder, updating_serial);
+    FILE *in = fopen(base_path, "r"), *out = in ? fopen(restarting_path, "w") : NULL;
+    if (!out) {
+        if (in) fclose(in);
+        return;
+    }
+    while (fgets(line, sizeof line, in))
+        if (strncmp(line, "build=", 6) == 0)
+            fprintf(out, "build=%02X%02X%02X%02X%02X\n", b[0], b[1], b[2], b[3], b[4]);
+        else
+            fputs(line, out);
+    fclose(in);
+    fclose(out);
+    unlink(base_path);
+    if (pthread_create(&thread, NULL, replug, NULL) == 0) pthread_detach(thread);
+    else replug(NULL);
+}
+
 static void *update(void *arg)
 {
     static const uint8_t phases[] = { PS_CHECKING, PS_ERASING, PS_WRITING, PS_VERIFYING };
@@ -69,6 +110,7 @@ static void *update(void *arg)
         }
     if (!pause_step()) return NULL;
     on_status(0, DS_UP_TO_DATE);
+    restart_base();
     return NULL;
 }
 
@@ -109,6 +151,8 @@ int FirmwareUpdate_StartUpdate(void)
     }
     FirmwareUpdate_StopUpdate();
     pthread_mutex_lock(&lock);
+    snprintf(updating_serial, sizeof updating_serial, "%s", serial);
+    memcpy(updating_build, h.build, sizeof updating_build);
     stop_requested = 0;
     running = pthread_create(&worker, NULL, update, NULL) == 0;
     pthread_mutex_unlock(&lock);

@@ -169,7 +169,8 @@ namespace SetupTool.Tests
             provider.CompleteFirmwareUpdate(Id);
             Assert.False(Directory.Exists(Path.GetDirectoryName(copy)));
             Assert.True(File.Exists(file));
-            Assert.Single(provider.GetDevices());
+            // The base restarts with the file's build.
+            Assert.True(Bases.WaitUntil(() => provider.GetDevices().SingleOrDefault()?.firmwareBuildDateFP == "2025-11-30 14:05", 10000));
         }
 
         [Fact]

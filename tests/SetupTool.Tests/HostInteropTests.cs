@@ -124,15 +124,20 @@ namespace SetupTool.Tests
             Assert.Equal(("host.fwu", 589L, "0D9A0113", "7451", "2025-11-30 14:05"),
                 ((string)info["name"], (long)info["size"], (string)info["deviceId"], (string)info["modelName"], (string)info["buildTime"]));
 
+            Func<string> build = () => (string)Json(host.GetDevice(Key))["firmwareBuildDateFP"];
+
+            // A stopped update leaves the base's firmware as it was.
             Assert.Equal("Success", (string)Json(host.StartFirmwareUpdate(Key, file)));
             Assert.Equal(new[] { SharedProvider.Id }, started.ToArray());
-            Assert.True(Bases.WaitUntil(() => (string)Json(host.GetFirmwareUpdateStatus(Key))["state"] == "UpToDate", 15000));
-            Assert.Equal(1, done);
-            Assert.Single(Json(host.GetDevices()));
-
-            Assert.Equal("Success", (string)Json(host.StartFirmwareUpdate(Key, file)));
             Assert.Equal("Success", (string)Json(host.StopFirmwareUpdate(Key)));
+            Assert.Equal(1, done);
+            Assert.Equal("2025-12-13 09:30", build());
+
+            // A completed one restarts the base with the file's build.
+            Assert.Equal("Success", (string)Json(host.StartFirmwareUpdate(Key, file)));
+            Assert.True(Bases.WaitUntil(() => (string)Json(host.GetFirmwareUpdateStatus(Key))["state"] == "UpToDate", 15000));
             Assert.Equal(2, done);
+            Assert.True(Bases.WaitUntil(() => { try { return build() == "2025-11-30 14:05"; } catch (Exception) { return false; } }, 10000));
             Assert.Single(Json(host.GetDevices()));
         }
 
