@@ -33,6 +33,12 @@ namespace HeadsetApi
         }
         private const int ResponseTimeout = 3000;
 
+        /// <summary>
+        /// Each handle open on a base gets each of its mails, so requests are serialized per base
+        /// (its serial number), whichever handle they go through.
+        /// </summary>
+        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, object> baseLocks = new System.Collections.Concurrent.ConcurrentDictionary<string, object>();
+
         public class DeviceInfo
         {
             public string SerialNumber;
@@ -187,7 +193,7 @@ namespace HeadsetApi
                         received.Set();
                     }
                 };
-                lock (device)
+                lock (baseLocks.GetOrAdd(device.serialNumber, serial => new object()))
                 {
                     device.MailReceivedEvent += handler;
                     try

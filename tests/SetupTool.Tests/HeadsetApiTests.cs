@@ -48,6 +48,25 @@ namespace SetupTool.Tests
         }
 
         [Fact]
+        public void ReadersOnOneBaseAtOnceEachGetItsOwnAnswers()
+        {
+            var versions = new ConcurrentBag<string>();
+            var readers = Enumerable.Range(0, 3).Select(_ => new Thread(() =>
+            {
+                for (int i = 0; i < 10; i++)
+                {
+                    List<HsCommunication.DeviceInfo> devices = null;
+                    HsConfiguration.FindCompatibleDevices(ref devices, serial => false);
+                    versions.Add(devices.SingleOrDefault()?.firmwareVersion);
+                }
+            })).ToList();
+            readers.ForEach(t => t.Start());
+            readers.ForEach(t => t.Join());
+
+            Assert.Equal(Enumerable.Repeat("1.4.2", 30), versions);
+        }
+
+        [Fact]
         public void SettingIsReadSetSentOnceAndReadBack()
         {
             var config = SelectConfiguration();
