@@ -49,7 +49,7 @@ namespace SetupTool
         /// </summary>
         static readonly Form keepUIThreadForm = new SplashAndMainThreadForm();
 
-        private static DeviceDataProvider.DeviceID FwuDeviceId { get; set; }
+        private static DeviceDataProvider.DeviceID FwuDeviceId { get; set; } = new DeviceDataProvider.DeviceID();
 
         [STAThread]
         static void Main(string[] args)
