@@ -118,7 +118,12 @@ namespace HsHid
 
         private void Save(Dictionary<string, string> state)
         {
-            File.WriteAllLines(Path, state.Select(kv => kv.Key + "=" + kv.Value));
+            // Written aside and swapped in, so a reader beside it (a test plugging the base too)
+            // neither sees a part nor makes it fail: Mono empties a file it fails to open.
+            string written = Path + "." + Guid.NewGuid().ToString("N");
+            File.WriteAllLines(written, state.Select(kv => kv.Key + "=" + kv.Value));
+            try { File.Replace(written, Path, null); }
+            catch (FileNotFoundException) { File.Delete(written); }
         }
 
         internal string Get(string key) => Load().TryGetValue(key, out var v) ? v : null;

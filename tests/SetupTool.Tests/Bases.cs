@@ -42,7 +42,11 @@ namespace SetupTool.Tests
                 if (value.Length == 0) state.Remove(change.Split('=')[0]);
                 else state[change.Split('=')[0]] = value;
             }
-            File.WriteAllLines(Path.Combine(Folder, serial + ".base"), state.Select(kv => kv.Key + "=" + kv.Value));
+            // Written aside and swapped in, as the base saves itself (stubs/HsHid/SimulatedBase.cs).
+            var path = Path.Combine(Folder, serial + ".base");
+            File.WriteAllLines(path + ".new", state.Select(kv => kv.Key + "=" + kv.Value));
+            if (File.Exists(path)) File.Replace(path + ".new", path, null);
+            else File.Move(path + ".new", path);
         }
 
         public static void Unplug(string serial = Serial) => File.Delete(Path.Combine(Folder, serial + ".base"));
@@ -62,7 +66,10 @@ namespace SetupTool.Tests
         public static string[] Received(string serial = Serial)
         {
             var file = Path.Combine(Folder, serial + ".log");
-            return File.Exists(file) ? File.ReadAllLines(file) : new string[0];
+            if (!File.Exists(file)) return new string[0];
+            // Shared for writing: under Mono the base's next append fails beside a plain read.
+            using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return reader.ReadToEnd().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         /// <summary>
