@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net;
 using SetupTool.Helpers;
 using NLog;
@@ -8,8 +9,8 @@ namespace SetupTool
     public static class FileDownloader
     {
         private static readonly TimeSpan ConnectionTimeout = TimeSpan.FromSeconds(30);
-        private static Dictionary<string, (CancellationTokenSource cts, Task task)> ongoingDownloads = new();
-        private static Dictionary<string, FileDownloadStatus> downloadStatuses = new();
+        private static ConcurrentDictionary<string, (CancellationTokenSource cts, Task task)> ongoingDownloads = new();
+        private static ConcurrentDictionary<string, FileDownloadStatus> downloadStatuses = new();
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
         private const string FakeUrlToGenerateWebException = "http://127.0.0.1:9999";
 
@@ -34,9 +35,9 @@ namespace SetupTool
             }
 
             // Creates the target folder first. Path.GetDirectoryName returns an empty string for a
-            // bare file name, and Directory.CreateDirectory throws on that.
+            // bare file name, which is saved in the current folder.
             var directoryPath = Path.GetDirectoryName(saveAsFileName);
-            if (!Directory.Exists(directoryPath))
+            if (directoryPath != "" && !Directory.Exists(directoryPath))
                 Directory.CreateDirectory(directoryPath);
 
             var cts = new CancellationTokenSource();
@@ -94,7 +95,7 @@ namespace SetupTool
 
                 fdStatus.State = FileDownloadState.Done;
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 fdStatus.State = FileDownloadState.Cancelled;
             }
@@ -141,7 +142,7 @@ namespace SetupTool
             }
             finally
             {
-                ongoingDownloads.Remove(url);
+                ongoingDownloads.TryRemove(url, out _);
             }
         }
 
@@ -178,7 +179,7 @@ namespace SetupTool
                     }
                 }
 
-                downloadStatuses.Remove(urlOrPath);
+                downloadStatuses.TryRemove(urlOrPath, out _);
             }
             else
             {

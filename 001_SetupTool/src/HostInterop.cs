@@ -91,7 +91,7 @@ namespace SetupTool
                 {
                     logger.Trace("DeviceId: {0}", dev.DeviceId);
                 }
-                var state = deviceStatesList?.Get(dev.DeviceId);
+                var state = dev == null ? null : deviceStatesList?.Get(dev.DeviceId);
                 if (state != null)
                 {
                     ((DeviceExtended)dev).InCallState = DeviceStatePresenter.StateToString(state);

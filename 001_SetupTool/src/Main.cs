@@ -55,7 +55,7 @@ namespace SetupTool
             try
             {
                 // Falls back to the designer title if the assembly has no title attribute.
-                Text = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyTitleAttribute>().Title;
+                Text = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyTitleAttribute>()?.Title ?? Text;
             }
             catch (ArgumentNullException e)
             {
@@ -390,10 +390,10 @@ namespace SetupTool
 
         private void Main_FormClosing(object sender, FormClosingEventArgs e)
         {
-            // Closing proceeds only after the page confirmed it through ConfirmedFormClose, or on
-            // Windows shutdown; any other close is cancelled and the page is asked to confirm
-            // instead.
-            if (this.closeConfirmed || e.CloseReason == CloseReason.WindowsShutDown)
+            // Closing proceeds only after the page confirmed it through ConfirmedFormClose, on
+            // Windows shutdown, or while no page is loaded to confirm it; any other close is
+            // cancelled and the page is asked to confirm instead.
+            if (this.closeConfirmed || e.CloseReason == CloseReason.WindowsShutDown || !this.loaded)
             {
                 this.Visible = false;
                 // The browser is removed and disposed while the form still exists; the window is

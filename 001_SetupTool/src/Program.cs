@@ -467,14 +467,14 @@ namespace SetupTool
                 // Each active capture endpoint is matched to the headset through its friendly
                 // name, and every endpoint whose name maps to the event's device id gets the mute
                 // state.
-                MMDeviceEnumerator enumerator = new MMDeviceEnumerator();
+                using MMDeviceEnumerator enumerator = new MMDeviceEnumerator();
                 foreach (MMDevice wdsDevice in enumerator.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active))
+                using (wdsDevice)
                 {
                     DeviceID deviceId = deviceDataProvider.GetDeviceIdFromFriendlyName(wdsDevice.FriendlyName, AudioDeviceType.RecordingDevice);
                     if (args.deviceId == deviceId)
                     {
-                        // Mute is true only for EEvHsMuteReset. Any other headset status event
-                        // unmutes the endpoint.
+                        // Mute is true only for MuteOn; MuteOff unmutes the endpoint.
                         wdsDevice.AudioEndpointVolume.Mute = (args.hsEvent == HeadsetStatusEventType.MuteOn);
                         logger.Trace("Mute status for Windows device has been set to: {0}", args.hsEvent);
                     }
@@ -659,8 +659,10 @@ namespace SetupTool
             if (e.CloseReason == CloseReason.WindowsShutDown)
             {
                 // The tray icon is hidden during Windows shutdown so it does not linger. This
-                // handler is detached on tray exit before the form is closed.
-                sysTrayMenu.trayIcon.Visible = false;
+                // handler is detached on tray exit before the form is closed; the session-ended
+                // handler may have removed the icon already.
+                if (sysTrayMenu.trayIcon != null)
+                    sysTrayMenu.trayIcon.Visible = false;
             }
         }
 

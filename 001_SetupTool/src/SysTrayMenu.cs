@@ -19,12 +19,12 @@ namespace SetupTool
             trayMenu.Items.Add("Open", null, OpenItem_Click);
             exitMenuItem = new ToolStripMenuItem("Exit", null, ExitItem_Click);
             trayMenu.Items.Add(exitMenuItem);
-            // This name remains the tooltip if reading the title attribute throws one of the
-            // caught exceptions.
+            // This name remains the tooltip if the assembly has no title attribute or reading it
+            // throws one of the caught exceptions.
             string prgName = Assembly.GetEntryAssembly().GetName().Name;
             try
             {
-                prgName = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyTitleAttribute>().Title;
+                prgName = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyTitleAttribute>()?.Title ?? prgName;
             }
             catch (ArgumentNullException e)
             {

@@ -19,6 +19,8 @@ namespace SetupTool
 
         public void StartUpdate(DeviceDataProvider.DeviceID deviceId, TestDeviceDataProvider provider)
         {
+            // A simulated update still running is stopped, so only the newest one can be.
+            cts?.Cancel();
             cts = new CancellationTokenSource();
             var token = cts.Token;
 
@@ -50,18 +52,16 @@ namespace SetupTool
                     // back in, to mimic the reboot a real update causes before its final check.
                     if (currentStatus == FirmwareUpdateState.DeviceRestarting)
                     {
-                        provider.UnplugDevice(deviceIPUI);
+                        provider.UnplugDevice(deviceId);
                         Thread.Sleep(6000);
-                        provider.PlugInDevice(deviceIPUI);
+                        provider.PlugInDevice(deviceId);
                     }
 
                     Thread.Sleep(2000);
                 }
             }, token);
 
-            // These fields are set after Task.Run is queued, so the first steps may still see the
-            // previous device and provider; the unplug step only comes after several two-second
-            // sleeps.
+            // The task restarts the device it was started for, whatever these fields say later.
             deviceIPUI = deviceId;
             this.provider = provider;
         }

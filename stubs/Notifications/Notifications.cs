@@ -81,10 +81,10 @@ namespace Windows.UI.Notifications
 
         public static ToastNotifier CreateToastNotifier(string applicationId) => new ToastNotifier();
 
-        /// <summary>A toast with an image and as many text lines as the template's number says (4 has 3).</summary>
+        /// <summary>A toast with an image and its template's text slots: 01 has 1, 02 and 03 have 2, 04 has 3.</summary>
         public static XmlDocument GetTemplateContent(ToastTemplateType type)
         {
-            int lines = Math.Min((int)type + 1, 3);
+            int lines = type == ToastTemplateType.ToastImageAndText01 ? 1 : type == ToastTemplateType.ToastImageAndText04 ? 3 : 2;
             var content = new XmlDocument();
             var texts = string.Concat(System.Linq.Enumerable.Range(1, lines).Select(i => $"<text id=\"{i}\"/>"));
             content.Document.LoadXml($"<toast><visual><binding template=\"{type}\"><image id=\"1\" src=\"\"/>{texts}</binding></visual></toast>");

@@ -40,6 +40,8 @@ namespace SetupTool.Tests
         {
             Update("1", "ringing", "RING_ON", "1:ringing");
             Update("1", "ringing", "", "1:ringing");
+            // A ringing call reported again with another change keeps its place and rings no more.
+            Update("1", "ringing muted", "", "1:ringing");
             Update("1", "active", "RING_OFF HOOK_OFF MUTE_OFF", "1:active");
             // A new incoming call always rings, in front of the active one.
             Update("2", "ringing", "RING_ON", "2:ringing,1:active");

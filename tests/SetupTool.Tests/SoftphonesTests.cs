@@ -32,7 +32,8 @@ namespace SetupTool.Tests
                 Assert.Equal(reset, Equinox.Commands(0, reset.Length));
 
                 Action<string[]> onBase = expected => { Bases.WaitUntil(() => Equinox.Commands(reset.Length).SequenceEqual(expected)); Assert.Equal(expected, Equinox.Commands(reset.Length)); };
-                equinox.Send("incoming Bob");
+                // A brace in the caller's name is only text: the message and the ones after it arrive.
+                equinox.Send("incoming Bob :-{");
                 onBase(new[] { "RING_ON" });
                 equinox.Send("established 1");
                 onBase(new[] { "RING_ON", "RING_OFF", "HOOK_OFF", "MUTE_OFF" });

@@ -219,11 +219,16 @@ namespace SetupTool.CallControl
 
         /// <summary>
         /// Branch order matters: a ringing new state wins over all others, and a mute change is
-        /// only handled when no call transition matched.
+        /// only handled when no call transition matched. A known call that still rings only takes
+        /// the new state in its place.
         /// </summary>
         private void HandleMultiCallEventAndUpdateDeviceState(SoftphoneCallState prevState, SoftphoneCallState newState)
         {
-            if (newState.Ringing)
+            if (newState.Ringing && prevState != null && prevState.Ringing)
+            {
+                ActiveCalls[ActiveCalls.IndexOf(prevState)] = newState;
+            }
+            else if (newState.Ringing)
             {
                 HandleNewIncomingCall(newState);
             }

@@ -15,7 +15,7 @@ namespace SetupTool.Helpers
 
         private readonly Random rand = new Random();
 
-        private readonly System.Timers.Timer timer = new System.Timers.Timer();
+        private readonly System.Timers.Timer timer = new System.Timers.Timer { AutoReset = false };
 
         /// <summary>
         /// Cap on one timer period. Longer waits are split into chunks, and Elapsed is only raised

@@ -16,6 +16,8 @@ namespace SetupTool.Notifications
         private string title;
         private string text;
         private int duration = 10000;
+        /// <summary>The notification whose balloon the tray icon shows last.</summary>
+        private static SetupToolBalloonNotification shown;
 
         /// <summary>
         /// Ctor
@@ -37,9 +39,11 @@ namespace SetupTool.Notifications
             var balloon = Program.sysTrayMenu.trayIcon;
             if (balloon != null)
             {
-                // Removing the handler before adding it keeps one subscription, however often this
-                // notification is shown.
-                balloon.BalloonTipClicked -= BalloonActivated;
+                // The handler of the notification shown before is removed, so a click reaches only
+                // the notification whose balloon is shown, however often it is shown.
+                if (shown != null)
+                    balloon.BalloonTipClicked -= shown.BalloonActivated;
+                shown = this;
                 balloon.BalloonTipClicked += BalloonActivated;
                 balloon.ShowBalloonTip(duration, title, text, System.Windows.Forms.ToolTipIcon.Info);
             }

@@ -34,7 +34,7 @@ namespace SetupTool.Notifications
             {
                 // Only the two exception types caught below are logged; any other failure while
                 // building or showing the toast reaches the caller.
-                var applicationId = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyTitleAttribute>().Title;
+                var applicationId = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyTitleAttribute>()?.Title;
                 var toast = BuildWinToastNotitication();
                 toast.Activated += ToastActivated;
                 var notifier = ToastNotificationManager.CreateToastNotifier(applicationId);
@@ -70,11 +70,12 @@ namespace SetupTool.Notifications
             {
                 numberOfArgs = 3;
             }
-            // Zero or one line picks template 01, two lines pick 02, and three or more pick 03.
+            // Zero or one line picks template 01, two lines pick 02, and three or more pick 04,
+            // the one with three text slots.
             var template = numberOfArgs switch
             {
                 2 => ToastTemplateType.ToastImageAndText02,
-                3 => ToastTemplateType.ToastImageAndText03,
+                3 => ToastTemplateType.ToastImageAndText04,
                 4 => ToastTemplateType.ToastImageAndText04,
                 _ => ToastTemplateType.ToastImageAndText01,
             };

@@ -22,14 +22,13 @@ namespace SetupTool.Softphones
 
         public DeviceMultiCallState Get(DeviceID deviceId)
         {
-            // Two threads may both miss here; TryAdd lets only one insert win, and the second
-            // lookup returns whichever instance is stored.
+            // Two threads may both miss here; GetOrAdd lets only one insert win and returns
+            // whichever instance is stored, even if another thread removes it meanwhile.
             if (!deviceStatusDic.TryGetValue(deviceId, out DeviceMultiCallState deviceStatus))
             {
-                deviceStatusDic.TryAdd(deviceId, new DeviceMultiCallState(deviceId, deviceDataProvider));
+                deviceStatus = deviceStatusDic.GetOrAdd(deviceId, new DeviceMultiCallState(deviceId, deviceDataProvider));
             }
 
-            deviceStatusDic.TryGetValue(deviceId, out deviceStatus);
             return deviceStatus;
         }
 

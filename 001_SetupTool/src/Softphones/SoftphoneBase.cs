@@ -107,8 +107,9 @@ namespace SetupTool.Softphones
         private void StayConnected()
         {
             // Each ConnectToSoftphone call is one poll; the subclass is expected to pace itself,
-            // otherwise this loop spins.
-            while (Enabled && !DoNotConnect)
+            // otherwise this loop spins. A worker that a Disable gave up on stops, even when an
+            // Enable has started another one meanwhile.
+            while (Enabled && !DoNotConnect && workerThread == Thread.CurrentThread)
             {
                 ConnectToSoftphone();
             }

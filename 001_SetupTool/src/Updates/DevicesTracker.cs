@@ -10,6 +10,7 @@ namespace SetupTool.Updates
     public class DevicesTracker
     {
         private System.Timers.Timer timer;
+        private volatile bool stopped;
         private IDeviceDataProvider deviceDataProvider;
         private static Logger logger = LogManager.GetCurrentClassLogger();
 
@@ -28,6 +29,7 @@ namespace SetupTool.Updates
 
         public void Stop()
         {
+            stopped = true;
             timer.Stop();
         }
 
@@ -48,9 +50,9 @@ namespace SetupTool.Updates
             }
             finally
             {
-                // This restarts the timer even after Stop() if a run was in progress, so Stop()
-                // can be undone by a pass that is still running.
-                timer.Start();
+                // A pass that was still running when Stop() was called does not start it again.
+                if (!stopped)
+                    timer.Start();
             }
         }
 

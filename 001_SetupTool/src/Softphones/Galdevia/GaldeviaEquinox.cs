@@ -9,6 +9,7 @@ using System.IO.Pipes;
 using System.Linq;
 using System.Reflection;
 using System.Runtime;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
@@ -30,6 +31,7 @@ namespace SetupTool.Softphones.Galdevia
 
         private Timer timer;
         private StreamWriter pipeStreamWriter;
+        private readonly object pipeWriteLock = new object();
 
         private readonly IDeviceDataProvider deviceDataProvider;
         private readonly string AppId = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyProductAttribute>().Product;
@@ -146,6 +148,9 @@ namespace SetupTool.Softphones.Galdevia
         {
             try
             {
+                // One request at a time, so the timer, delayed tasks, the reader and headset
+                // events never interleave their messages.
+                lock (pipeWriteLock)
                 if (pipeStreamWriter != null)
                 {
                     logger.Trace("Request to Galdevia: {0}", JsonHelper.Prettify(jsonRequest));
@@ -207,7 +212,7 @@ namespace SetupTool.Softphones.Galdevia
                         // A JSON object may span several lines. Lines are joined until the brace
                         // count returns to zero. For example, "{\"a\":{" gives 2 and a later "}}"
                         // gives 0, which dispatches the message. Braces inside string values are
-                        // counted too.
+                        // not counted.
                         int openBrackets = 0;
                         string readedJson = string.Empty;
                         while (true)
@@ -218,8 +223,9 @@ namespace SetupTool.Softphones.Galdevia
                             if (string.IsNullOrEmpty(line))
                                 break;
 
-                            openBrackets += line.Count(c => c == '{');
-                            openBrackets -= line.Count(c => c == '}');
+                            string structure = Regex.Replace(line, @"""(\\.|[^""\\])*""", "");
+                            openBrackets += structure.Count(c => c == '{');
+                            openBrackets -= structure.Count(c => c == '}');
 
                             readedJson += line;
 
@@ -243,6 +249,7 @@ namespace SetupTool.Softphones.Galdevia
                 finally
                 {
                     StopMonitoringActiveDevice();
+                    lock (pipeWriteLock)
                     if (pipeStreamWriter != null)
                     {
                         pipeStreamWriter.Dispose();
@@ -254,6 +261,9 @@ namespace SetupTool.Softphones.Galdevia
             }
             catch (IOException)
             {
+                // A session that broke after registering is over too.
+                if (Connected)
+                    RaiseDisconnectedEvent();
             }
             catch (TimeoutException)
             {
@@ -270,8 +280,8 @@ namespace SetupTool.Softphones.Galdevia
 
         /// <summary>
         /// Dispatches on the first property name of the object, the message type key, by substring.
-        /// Order matters: "RegisterResponse" is tested first, so a key such as "UnregisterResponse"
-        /// also lands there. Any parse error is logged and the message is dropped.
+        /// ".RegisterResponse" does not match "UnregisterResponse", which the softphone sends while
+        /// the session is torn down. Any parse error is logged and the message is dropped.
         /// </summary>
         private void JsonMessageReceived(string jsonMessage)
         {
@@ -284,7 +294,7 @@ namespace SetupTool.Softphones.Galdevia
 
                 JObject json = JObject.Parse(jsonMessage);
                 string messageKey = ((JProperty)json.First).Name;
-                if (messageKey.Contains("RegisterResponse"))
+                if (messageKey.Contains(".RegisterResponse"))
                 {
                     // Registration succeeded, so the device is queried at once rather than waiting
                     // for the first timer tick.

@@ -25,6 +25,9 @@ namespace SetupTool.Softphones.MS
                 // Lists all matching processes; connection flips only when presence changes, so
                 // events fire once per change.
                 Process[] process = new List<string>() { PROCESS_NAME, OLD_PROCESS_NAME }.SelectMany(Process.GetProcessesByName).ToArray();
+                // Only their count is used, so their handles are released at once.
+                foreach (var p in process)
+                    p.Dispose();
 
                 if (process.Length > 0 && ! Connected)
                     RaiseConnectedEvent();
