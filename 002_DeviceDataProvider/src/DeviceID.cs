@@ -7,8 +7,9 @@ using NLog;
 namespace DeviceDataProvider
 {
     /// <summary>
-    /// Serialized as an object with serialNumber and key, but read back only from serialNumber, so
-    /// the key is always re-derived on load.
+    /// Serialized as an object with serialNumber and key, and read back from serialNumber, so the
+    /// key is re-derived on load; an ID whose serial number is its key (from an IPUI or a key) is
+    /// read back by its key.
     /// </summary>
     [JsonConverter(typeof(IPUIJsonConverter))]
     public class DeviceID
@@ -35,9 +36,7 @@ namespace DeviceDataProvider
         {
             if (string.IsNullOrEmpty(serialNumber))
             {
-                // This message is not interpolated, so the placeholders are logged as literal
-                // text.
-                logger.Warn("Empty serial number length {serialNumber.Length} for Serial number '{serialNumber}'");
+                logger.Warn($"Empty serial number length {serialNumber?.Length} for Serial number '{serialNumber}'");
                 return new DeviceID();
             }
 
@@ -120,9 +119,8 @@ namespace DeviceDataProvider
         // override object.GetHashCode
         public override int GetHashCode()
         {
-            // Hashing is case-sensitive while Equals ignores case, so keys differing only in case
-            // can be equal yet hash differently in dictionaries.
-            return Key.GetHashCode();
+            // Case-insensitive, as Equals is.
+            return StringComparer.OrdinalIgnoreCase.GetHashCode(Key);
         }
         public override bool Equals(object? obj)
         {
@@ -146,6 +144,9 @@ namespace DeviceDataProvider
         {
             JObject json = JObject.Load(reader);
             string? serialNumber = json["serialNumber"]?.ToString();
+            string? key = json["key"]?.ToString();
+            if (!string.IsNullOrEmpty(key) && key == serialNumber)
+                return DeviceID.FromKey(key!);
             // A missing serialNumber property goes through the empty-input path and yields a
             // default ID without a value.
             return DeviceID.FromSerialNumber(serialNumber!);

@@ -24,9 +24,8 @@ namespace DeviceDataProvider
         {
             lock (callbackDataLock)
             {
-                // Throws if status is read before FWU was ever enabled, because the timer is only
-                // created in SetFwuEnabled.
-                if (timer!.Expired)
+                // Before FWU was ever enabled there is no timer, and the status is returned as it is.
+                if (timer != null && timer.Expired)
                 {
                     // Null tells the caller that no callback arrived within the timeout.
                     return null;
@@ -91,7 +90,7 @@ namespace DeviceDataProvider
                     logger.Info("fwuProgressCallback({0}, {1}, {2})", deviceNr, progress, percent);
                     // Any progress keeps the update alive, even for device numbers other than 0
                     // and 1.
-                    timer?.Reset(); // Reset timeout on Progress callback
+                    if (fwuEnabled) timer?.Reset(); // Reset timeout on Progress callback; a disabled timer is disposed
                     // Device 0 is stored in the FP fields and device 1 in the PP fields; other
                     // numbers are ignored.
                     if (deviceNr == 0)
@@ -124,7 +123,7 @@ namespace DeviceDataProvider
                 lock (callbackDataLock)
                 {
                     logger.Info("fwuStatusCallback {0}: {1})", deviceNr, status);
-                    timer?.Reset(); // Reset timeout on Status callback
+                    if (fwuEnabled) timer?.Reset(); // Reset timeout on Status callback; a disabled timer is disposed
                     if (deviceNr == 0 || deviceNr == 1)
                     {
                         if (deviceNr == 0)

@@ -540,7 +540,7 @@ namespace DeviceDataProvider
             if (value < 0x2) { settings.General.AncOnSettings = (AncOnSettingsType)value; isDataFoundFromGeneralSettings = true; }
 
             value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.SILENT_MODE_ACTIVATED);
-            if (value < 0x2) { settings.General.SilentMode = (SilentModeType)value; }
+            if (value < 0x2) { settings.General.SilentMode = (SilentModeType)value; isDataFoundFromGeneralSettings = true; }
 
             value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.SILENT_MODE_ENABLED);
             if (value < 0x2) { settings.General.SilentCharging = (SilentChargingType)value; isDataFoundFromGeneralSettings = true; }
@@ -966,6 +966,7 @@ namespace DeviceDataProvider
                         string userMessage = string.Format(Properties.Resources.AddingPathToFirmwareFileFailed, fwuFilePath);
                         string developerMessage = string.Format(Properties.Resources.HsFirmwareUpdateAddPathFailed, fwuFilePath);
                         logger.Error(developerMessage);
+                        Directory.Delete(Path.GetDirectoryName(fwuFilePath), true);
                         if (context.pingTimer != null)
                         {
                             // Start device pinging
@@ -982,6 +983,7 @@ namespace DeviceDataProvider
                     if (!HsFirmwareUpdate.StartUpdate())
                     {
                         logger.Error("HsFirmwareUpdate.StartUpdate() failed.");
+                        Directory.Delete(Path.GetDirectoryName(fwuFilePath), true);
                         if (context.pingTimer != null)
                         {
                             // Start device pinging
@@ -1003,6 +1005,9 @@ namespace DeviceDataProvider
             }
             catch (Exception e)
             {
+                // The device is pinged again, as on the other failure paths.
+                if (connectedDevices.TryGetValue(deviceId, out var context))
+                    context.pingTimer?.Start();
                 throw new DeviceDataProviderException(Properties.Resources.FirmwareUpdateCouldNotBeStarted,
                     e.Message, ErrorType.ERROR_FWU_START);
             }
@@ -1875,6 +1880,9 @@ namespace DeviceDataProvider
             {
                 string developerMessage = $"config.HsSelectDevice(\"{device.SerialNumber}\") failed with {statusCode}.";
                 logger.Error(developerMessage);
+                // A base that cannot be configured gets no context, so no command reaches its
+                // missing call control.
+                connectedDevices.TryRemove(deviceId, out _);
                 return;
             }
 
@@ -1948,10 +1956,10 @@ namespace DeviceDataProvider
                 // not held up. A failure is only logged as a warning.
                 Task.Run(() =>
                 {
-                    statusCode = context.config.HsConfiguration_SetTimeDate();
-                    if (statusCode != UsbCfgApiStatusType.API_STATUS_OK)
+                    var timeDateStatus = context.config.HsConfiguration_SetTimeDate();
+                    if (timeDateStatus != UsbCfgApiStatusType.API_STATUS_OK)
                     {
-                        string developerMessage = $"HsConfiguration_SetTimeDate() of device with IPUI {deviceId} failed with {statusCode}.";
+                        string developerMessage = $"HsConfiguration_SetTimeDate() of device with IPUI {deviceId} failed with {timeDateStatus}.";
                         logger.Warn(developerMessage);
                     }
                 });

@@ -243,6 +243,24 @@ namespace SetupTool.Tests
             var error = Assert.Throws<DeviceDataProviderException>(() => provider.UpdateSettings(Id, refused));
             Assert.Equal(ErrorType.ERROR_INVALID_SETTING_VALUE, error.ApiErrorType);
             Assert.Equal("0/2", Bases.State("setting.1"));
+
+            // A firmware file that cannot be read fails the start, and the base is pinged again.
+            Assert.Equal(ErrorType.ERROR_FWU_START, ErrorOf(() => provider.StartFirmwareUpdate(Id, Path.Combine(folder, "missing.fwu"))));
+            var pings = Bases.Received().Count(l => l.StartsWith("cc PING"));
+            Assert.True(Bases.WaitUntil(() => Bases.Received().Count(l => l.StartsWith("cc PING")) > pings, 8000));
+            // Before any update there is no timeout yet: the status is there.
+            Assert.NotNull(new HsCallBackHandler().GetFwuStatusInfo());
+        }
+
+        [Fact]
+        public void DeviceIdsEqualWhateverTheCaseAndComeBackFromJsonUnchanged()
+        {
+            Assert.Contains(DeviceID.FromKey("0123456789ab"), new HashSet<DeviceID> { DeviceID.FromKey("0123456789AB") });
+            foreach (var id in new[] { DeviceID.FromIPUI(new byte[] { 1, 0x23, 0x45, 0x67, 0x89 }), DeviceID.FromIPUI(null), DeviceID.FromKey("0123456789"), Id, new DeviceID() })
+            {
+                var back = Newtonsoft.Json.JsonConvert.DeserializeObject<DeviceID>(Newtonsoft.Json.JsonConvert.SerializeObject(id));
+                Assert.Equal((id.Key, id.SerialNumber, id.HasValue), (back.Key, back.SerialNumber, back.HasValue));
+            }
         }
     }
 }
