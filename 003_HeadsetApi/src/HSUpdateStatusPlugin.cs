@@ -227,6 +227,10 @@ namespace HeadsetApi
                     return UsbUsApiStatusType.COMMAND_UNSUCCESSFULL;
                 }
             }
+            else
+            {
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(unmanagedPointer);
+            }
             logger.Trace("Leaving function HsUpdateStatus_SendCommandConfirm: RetVal = " + retVal.ToString());
             return retVal;
         }
@@ -284,6 +288,10 @@ namespace HeadsetApi
                     logger.Error("USB_US_API_SP_COMMAND_REJ-->{0} not sent to {1} ({2})", cmd.ToString(), HsCommunication.DeviceTypeVariantString(SelectedHidDevice), SelectedHidDevice.serialNumber);
                     return UsbUsApiStatusType.COMMAND_UNSUCCESSFULL;
                 }
+            }
+            else
+            {
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(unmanagedPointer);
             }
             logger.Trace("Leaving function HsUpdateStatus_SendCommandReject: RetVal = " + retVal.ToString());
             return retVal;

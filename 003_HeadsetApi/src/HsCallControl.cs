@@ -157,7 +157,7 @@ namespace HeadsetApi
             }
             logger.Trace("Mailsize = " + size.ToString());
             // The buffer is one byte larger than the mail size the native side reported, and only
-            // size bytes are copied out. It is freed only on the success path.
+            // size bytes are copied out. It is freed whether or not the mail is generated.
             IntPtr dataPointer = Marshal.AllocHGlobal(size + 1);
             dataToSend = new byte[size];
 
@@ -178,6 +178,10 @@ namespace HeadsetApi
                     logger.Error("USB_CC_API_SP_COMMAND_REJ-->{0} not sent to {1} ({2})", cmd.ToString(), DeviceTypeVariantString(SelectedDevice), SelectedDevice.serialNumber);
                     return UsbCcApiStatusType.COMMAND_UNSUCCESSFULL;
                 }
+            }
+            else
+            {
+                Marshal.FreeHGlobal(dataPointer);
             }
 
             logger.Trace("Leaving function HsCallControl_SendCommandReject: RetVal = " + retVal.ToString());
@@ -393,8 +397,7 @@ namespace HeadsetApi
             }
             logger.Trace("Mailsize = " + size.ToString());
             // This follows the same pattern as the reject mail: the buffer holds size + 1 bytes,
-            // size bytes are copied into dataToSend, and the buffer is freed only after generation
-            // succeeds.
+            // size bytes are copied into dataToSend, and the buffer is freed either way.
             IntPtr dataPointer = Marshal.AllocHGlobal(size + 1);
             dataToSend = new byte[size];
 
@@ -425,6 +428,10 @@ namespace HeadsetApi
                     logger.Error("USB_CC_API_SP_COMMAND_IND-->{0} not sent to {1} ({2})", cmd.ToString(), DeviceTypeVariantString(SelectedCCDevice), SelectedCCDevice.serialNumber);
                     return UsbCcApiStatusType.COMMAND_UNSUCCESSFULL;
                 }
+            }
+            else
+            {
+                Marshal.FreeHGlobal(dataPointer);
             }
 
             logger.Trace("Leaving function SendCallControlIndication: Retval = " + retVal.ToString());

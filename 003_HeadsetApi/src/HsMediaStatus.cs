@@ -134,8 +134,8 @@ namespace HeadsetApi
             {
                 using (var enumerator = new MMDeviceEnumerator())
                 {
-                    var endpoint = enumerator.GetDefaultAudioEndpoint(dataFlow, Role.Multimedia);
-                    return endpoint.FriendlyName;
+                    using (var endpoint = enumerator.GetDefaultAudioEndpoint(dataFlow, Role.Multimedia))
+                        return endpoint.FriendlyName;
                 }
             }
             catch (Exception e)

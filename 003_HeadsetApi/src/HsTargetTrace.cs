@@ -15,7 +15,7 @@ namespace HeadsetApi
         private static extern UsbPcLogApiStatusType TargetTraceCpp_GetRejMailSize(String deviceId, LogCallbackType loggingCallback, UsbPcLogApiErrType err, ref UInt16 size);
 
         [DllImport("TargetTrace.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern UsbPcLogApiStatusType TargetTraceCpp_HandleIncomingMail(String deviceId, LogCallbackType loggingCallback, Byte[] data, Byte size, ref UsbPcLogApiMailType mailType, ref UsbPcLogApiCmdType cmd, ref UsbPcLogApiStatusType err);
+        private static extern UsbPcLogApiStatusType TargetTraceCpp_HandleIncomingMail(String deviceId, LogCallbackType loggingCallback, Byte[] data, UInt16 size, ref UsbPcLogApiMailType mailType, ref UsbPcLogApiCmdType cmd, ref UsbPcLogApiStatusType err);
 
         [DllImport("TargetTrace.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern UsbPcLogApiStatusType TargetTraceCpp_GenerateCommandRejectMail(String deviceId, LogCallbackType loggingCallback, UsbPcLogApiCmdType cmd, UsbPcLogApiErrType err, IntPtr data, UInt16 size);
@@ -106,9 +106,8 @@ namespace HeadsetApi
 
             UsbPcLogApiStatusType status = UsbPcLogApiStatusType.SUCCESS;
             logger.Trace("Using device with serial number: {0}", SelectedDevice.serialNumber);
-            // Convert.ToByte throws for mails over 255 bytes, even though the check above allows
-            // up to 65535.
-            UsbPcLogApiStatusType resultStatus = TargetTraceCpp_HandleIncomingMail(device.serialNumber, logCallback, data, Convert.ToByte(data.Length), ref primitive, ref cmd, ref status);
+            // The size goes as 16 bits, as the check above allows up to 65535.
+            UsbPcLogApiStatusType resultStatus = TargetTraceCpp_HandleIncomingMail(device.serialNumber, logCallback, data, Convert.ToUInt16(data.Length), ref primitive, ref cmd, ref status);
 
             Console.WriteLine("Received mail from {0}: {1} with command: {2}", device.serialNumber, Enum.GetName(typeof(UsbPcLogApiMailType), primitive), Enum.GetName(typeof(UsbPcLogApiCmdType), cmd));
 

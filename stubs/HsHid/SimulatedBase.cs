@@ -291,7 +291,7 @@ namespace HsHid
                     SendEvent(byte.Parse(words[1]));
                     continue;
                 }
-                var mail = new byte[256];
+                var mail = new byte[1024];
                 string name = words[0] == "log" ? line.Trim().Substring(4) : words.ElementAtOrDefault(1) ?? "";
                 uint callId = words[0] != "log" && words.Length > 2 ? uint.Parse(words[2]) : 0;
                 if (StubBase_BuildRequest(words[0], name, callId, mail, out int length) != 0)

@@ -67,7 +67,7 @@ int StubBase_BuildRequest(const char *api, const char *name, uint32_t callId, ui
         return 1;
     }
     if (strcmp(api, "log") == 0) {
-        int n = (int)strlen(name) > 200 ? 200 : (int)strlen(name);
+        int n = (int)strlen(name) > 1000 ? 1000 : (int)strlen(name);
         put_header(mail, LOG_SUBPACKET_LOGGING, 0);
         memcpy(mail + 4, name, n);
         *mailLen = 4 + n;

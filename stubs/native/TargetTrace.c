@@ -7,7 +7,7 @@ int TargetTraceCpp_GetRejMailSize(const char *dev, log_cb cb, uint8_t err, uint1
     return ST_SUCCESS;
 }
 
-int TargetTraceCpp_HandleIncomingMail(const char *dev, log_cb cb, const uint8_t *data, uint8_t size, uint16_t *mailType, uint8_t *cmd, int *err)
+int TargetTraceCpp_HandleIncomingMail(const char *dev, log_cb cb, const uint8_t *data, uint16_t size, uint16_t *mailType, uint8_t *cmd, int *err)
 {
     int st = parse_mail(cb, dev, data, size, mailType, cmd, NULL);
     *err = st;

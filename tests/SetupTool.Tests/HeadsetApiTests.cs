@@ -212,6 +212,20 @@ namespace SetupTool.Tests
         }
 
         [Fact]
+        public void TraceTextFromTheBaseIsLoggedEvenPast255Bytes()
+        {
+            var logged = new NLog.Targets.MemoryTarget { Layout = "${message}" };
+            var config = NLog.LogManager.Configuration ?? new NLog.Config.LoggingConfiguration();
+            config.AddRuleForAllLevels(logged);
+            NLog.LogManager.Configuration = config;
+            new HsHidMonitor(false).Start();
+            Assert.Equal(UsbCfgApiStatusType.SUCCESS, new HsTargetTrace().HsSelectDevice(Base));
+
+            Bases.Press("log long trace " + new string('x', 300));
+            Assert.True(Bases.WaitUntil(() => logged.Logs.Any(l => l.StartsWith(Bases.Serial + ": long trace xxx"))));
+        }
+
+        [Fact]
         public void FirmwareFileInfoIsReadFromItsHeader()
         {
             var path = Bases.FirmwareFile(Bases.Folder, "7451.fwu");
