@@ -32,6 +32,11 @@ namespace HeadsetApi
             SetTimeDate, SetToolInfo, ToolStarted, SetEhsConfig, SetEhsAudioConfig, GetVpLanguage, SetVpLanguage
         }
         private const int ResponseTimeout = 3000;
+        /// <summary>
+        /// Each request carries a tag that its confirm gives back: a confirm still on its way to
+        /// another handle of the base is not taken for the answer to a later request.
+        /// </summary>
+        private static int requestTag;
 
         /// <summary>
         /// Each handle open on a base gets each of its mails, so requests are serialized per base
@@ -183,11 +188,12 @@ namespace HeadsetApi
                 return UsbCfgApiStatusType.API_DEVICE_NOACCESS;
             }
             byte[] reply = null;
+            byte tag = (byte)Interlocked.Increment(ref requestTag);
             using (var received = new ManualResetEventSlim())
             {
                 HsHid.HsHidDevice.MailReceivedHandler handler = (data, d) =>
                 {
-                    if (data.Length >= 4 && BitConverter.ToUInt16(data, 0) == CfgConfirmMail && data[2] == (byte)op)
+                    if (data.Length >= 5 && BitConverter.ToUInt16(data, 0) == CfgConfirmMail && data[2] == (byte)op && data[3] == tag)
                     {
                         reply = data;
                         received.Set();
@@ -198,7 +204,7 @@ namespace HeadsetApi
                     device.MailReceivedEvent += handler;
                     try
                     {
-                        var mail = new byte[] { CfgRequestMail & 0xFF, CfgRequestMail >> 8, (byte)op }.Concat(args).ToArray();
+                        var mail = new byte[] { CfgRequestMail & 0xFF, CfgRequestMail >> 8, (byte)op, tag }.Concat(args).ToArray();
                         if (!device.Write(1, 0, mail))
                         {
                             return UsbCfgApiStatusType.API_DEVICE_NOACCESS;
@@ -215,8 +221,8 @@ namespace HeadsetApi
                     }
                 }
             }
-            answer = reply.Skip(4).ToArray();
-            return (UsbCfgApiStatusType)reply[3];
+            answer = reply.Skip(5).ToArray();
+            return (UsbCfgApiStatusType)reply[4];
         }
 
         public static string DeviceTypeVariantString(HsHid.HsHidDevice device)

@@ -152,14 +152,15 @@ namespace HsHid
                 if (replyLength > 0) Send(reply.Take(replyLength).ToArray());
                 return true;
             }
-            if (data.Length >= 3 && BitConverter.ToUInt16(data, 0) == CfgRequest)
+            if (data.Length >= 4 && BitConverter.ToUInt16(data, 0) == CfgRequest)
             {
                 lock (this)
                 {
                     var state = Load();
-                    byte status = Configure(state, (Op)data[2], data.Skip(3).ToArray(), out byte[] answer);
+                    byte status = Configure(state, (Op)data[2], data.Skip(4).ToArray(), out byte[] answer);
                     Save(state);
-                    Send(new byte[] { CfgConfirm & 0xFF, CfgConfirm >> 8, data[2], status }.Concat(answer).ToArray());
+                    // The confirm gives back the request's operation and tag.
+                    Send(new byte[] { CfgConfirm & 0xFF, CfgConfirm >> 8, data[2], data[3], status }.Concat(answer).ToArray());
                 }
                 if ((Op)data[2] == Op.Restart) restartedUntil = DateTime.UtcNow.AddSeconds(1.5);
                 return true;

@@ -107,7 +107,9 @@ namespace SetupTool.Tests
 
             Assert.Equal("Success", (string)Json(host.Restart(Key)));
             Assert.Contains("config Restart ", Bases.Received());
-            Assert.True(Bases.WaitUntil(() => Json(host.GetDevices()).Count() == 1));
+            // The base is away while it restarts, then back: the next test finds it there.
+            Assert.True(Bases.WaitUntil(() => !HsHid.SimulatedBase.Present().Any()));
+            Assert.True(Bases.WaitUntil(() => HsHid.SimulatedBase.Present().Any() && Json(host.GetDevices()).Count() == 1));
         }
 
         [Fact]
