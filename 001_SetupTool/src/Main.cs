@@ -13,7 +13,7 @@ namespace SetupTool
 {
     public class Main : Form
     {
-        private ChromiumWebBrowser browse;
+        private ChromiumWebBrowser browser;
 
         private string screenName;
         private readonly HostInterop hostInterop;
@@ -117,7 +117,7 @@ namespace SetupTool
             string webUIUrl = BuildWebUIUrl();
             // Load starts a navigation, so loaded turns false and the refresh scripts below are
             // sent only if the loading state has not yet changed.
-            browse.Load(webUIUrl);
+            browser.Load(webUIUrl);
 
             switch (screenName)
             {
@@ -186,7 +186,7 @@ namespace SetupTool
                 // so a failed script never reaches the caller.
                 if (this.loaded)
                 {
-                    browse.ExecuteScriptAsync(script);
+                    browser.ExecuteScriptAsync(script);
                     logger.Trace("Pass command to the Web UI: " + script);
                 }
             } catch (Exception e)
@@ -214,14 +214,14 @@ namespace SetupTool
         {
             string webUIUrl = BuildWebUIUrl();
 
-            browse = new ChromiumWebBrowser(webUIUrl);
-            browse.Dock = DockStyle.Fill;
-            this.Controls.Add(this.browse);
+            browser = new ChromiumWebBrowser(webUIUrl);
+            browser.Dock = DockStyle.Fill;
+            this.Controls.Add(this.browser);
 
             // The page reaches the host through the legacy binding: hostInterop is registered as
             // "host" only when the page asks for the "Legacy" object.
-            browse.JavascriptObjectRepository.Settings.LegacyBindingEnabled = true;
-            browse.JavascriptObjectRepository.ResolveObject += (s, e) =>
+            browser.JavascriptObjectRepository.Settings.LegacyBindingEnabled = true;
+            browser.JavascriptObjectRepository.ResolveObject += (s, e) =>
             {
                 var repo = e.ObjectRepository;
                 if (e.ObjectName == "Legacy")
@@ -229,13 +229,13 @@ namespace SetupTool
                     repo.Register("host", hostInterop);
                 }
             };
-            browse.LoadingStateChanged += Browse_LoadingStateChanged;
+            browser.LoadingStateChanged += Browser_LoadingStateChanged;
         }
 
-        private void Browse_LoadingStateChanged(object sender, LoadingStateChangedEventArgs e)
+        private void Browser_LoadingStateChanged(object sender, LoadingStateChangedEventArgs e)
         {
-            // Events arriving after UnloadCEFUI set browse to null are ignored.
-            if (this.browse == null)
+            // Events arriving after UnloadCEFUI set browser to null are ignored.
+            if (this.browser == null)
                 return;
             if (!e.IsLoading)
             {
@@ -251,7 +251,7 @@ namespace SetupTool
             {
                 // Mirrors the completed-load branch on the UI thread so scripts are dropped while
                 // a new page is loading.
-                this.browse.BeginInvoke((Action)(() =>
+                this.browser.BeginInvoke((Action)(() =>
                 {
                     this.loaded = false;
                 }));
@@ -260,11 +260,11 @@ namespace SetupTool
 
         private void UnloadCEFUI()
         {
-            if (browse != null)
+            if (browser != null)
             {
-                this.Controls.Remove(this.browse);
-                browse.Dispose(); //https://github.com/cefsharp/CefSharp/issues/1755 
-                browse = null;
+                this.Controls.Remove(this.browser);
+                browser.Dispose(); //https://github.com/cefsharp/CefSharp/issues/1755 
+                browser = null;
             }
         }
 
@@ -326,7 +326,7 @@ namespace SetupTool
             {
                 if ((int)m.WParam == SYSMENU_SHOW_DEV_TOOLS)
                 {
-                    this.browse.ShowDevTools();
+                    this.browser.ShowDevTools();
                 }
                 if ((int)m.WParam == SYSMENU_REFRESH)
                 {

@@ -233,9 +233,9 @@ namespace SetupTool
                     softphonesList.SyncActiveDevice(false);
                 }
             }
-            catch (Exception e_)
+            catch (Exception ex)
             {
-                logger.Error(e_);
+                logger.Error(ex);
             }
         }
 
@@ -272,7 +272,7 @@ namespace SetupTool
                     {
                         fileTarget.Header = logHeader;
 
-                        string sLastlineInFile = string.Empty;
+                        string firstLineInFile = string.Empty;
                         try
                         {
                             // The current log file's first line is read and compared with the new
@@ -280,20 +280,20 @@ namespace SetupTool
                             // by this tool.
                             using (System.IO.StreamReader oFile = new System.IO.StreamReader(System.IO.Path.GetFullPath(fileTarget.FileName.Render(NLog.LogEventInfo.CreateNullEvent()))))
                             {
-                                sLastlineInFile = oFile.ReadLine();
+                                firstLineInFile = oFile.ReadLine();
                                 oFile.Close();
                             }
                         }
                         catch
                         {
-                            sLastlineInFile = string.Empty;
+                            firstLineInFile = string.Empty;
                         }
 
                         // The old file is archived only when it has content whose first line is a
                         // different header, meaning it came from another version or build date. An
                         // unreadable file and an empty first line both read as string.Empty, so
                         // neither is archived.
-                        if (sLastlineInFile != string.Empty && !sLastlineInFile.Equals(logHeader))
+                        if (firstLineInFile != string.Empty && !firstLineInFile.Equals(logHeader))
                         {
                             fileTarget.ArchiveOldFileOnStartup = true;
                         }

@@ -51,7 +51,7 @@ namespace SetupTool
         /// Order matters: running is cleared first, then an empty connect wakes the listener
         /// blocked in WaitForConnection. The listener then skips restore and leaves its loop.
         /// </summary>
-        public static void Exit(Action beforExitAction)
+        public static void Exit(Action beforeExitAction)
         {
             checker.Dispose();
             running = false;
@@ -59,7 +59,7 @@ namespace SetupTool
             callControlLogger.Info("Closing the application");
             try
             {
-                beforExitAction();
+                beforeExitAction();
             }
             catch (Exception ex)
             {

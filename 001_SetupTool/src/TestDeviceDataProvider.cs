@@ -293,7 +293,7 @@ namespace SetupTool
                 UnplugedDevices.Remove(deviceId);
                 Device dev = GetDevice(deviceId);
                 // Simulates the smart-release headset reattaching. The type is first cleared to
-                // NotAvailable, then the saved type is restored 100 ms later. Because of this, the
+                // None, then the saved type is restored 100 ms later. Because of this, the
                 // insert event is raised while no headset is attached, and the config message
                 // follows afterwards.
                 if (dev.smartReleaseHeadset != SmartReleaseHeadsetType.None)
@@ -323,8 +323,8 @@ namespace SetupTool
         }
 
         /// <summary>
-        /// Cycles the headset type NotAvailable -&gt; SR_NoGraphic -&gt; SR_Graphic -&gt;
-        /// NotAvailable. Any other value also goes to NotAvailable. The new value appears only
+        /// Cycles the headset type None -&gt; Mono -&gt; Stereo -&gt;
+        /// None. Any other value also goes to None. The new value appears only
         /// after the 100 ms delay.
         /// </summary>
         public void ToggleSR(DeviceID deviceId)

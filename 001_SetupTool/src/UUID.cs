@@ -28,16 +28,16 @@ namespace SetupTool
         /// </summary>
         public UUID()
         {
-            uint p = 0, s = 0;
+            uint machineSum = 0, userSum = 0;
 
             MachineGuid.ToByteArray()
                 .Select((v, i) => i % 4 == 0 ? BitConverter.ToUInt32(MachineGuid.ToByteArray(), i) : default(uint))
-                .Where(i => i != 0).ToList().ForEach(i => p += i);
+                .Where(i => i != 0).ToList().ForEach(i => machineSum += i);
             CurrentUser.ToByteArray()
                 .Select((v, i) => i % 4 == 0 ? BitConverter.ToUInt32(CurrentUser.ToByteArray(), i) : default(uint))
-                .Where(i => i != 0).ToList().ForEach(i => s += i);
+                .Where(i => i != 0).ToList().ForEach(i => userSum += i);
 
-            _id = (p ^ s).ToString("X8");
+            _id = (machineSum ^ userSum).ToString("X8");
         }
 
         /// <summary>

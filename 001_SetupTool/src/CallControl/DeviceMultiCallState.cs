@@ -459,8 +459,8 @@ namespace SetupTool.CallControl
                     var firstheld = GetFirstHeld();
                     if (firstheld != null)
                     {
-                        var firsthelddind = ActiveCalls.IndexOf(firstheld);
-                        ActiveCalls.Insert(firsthelddind, activeCallBefore);//just after first held call
+                        var firstheldindex = ActiveCalls.IndexOf(firstheld);
+                        ActiveCalls.Insert(firstheldindex, activeCallBefore);//just after first held call
                     }
                     else
                         ActiveCalls.Add(activeCallBefore);//as the last call in list
@@ -510,8 +510,8 @@ namespace SetupTool.CallControl
             var firstheld = GetFirstHeld();
             if (firstheld != null)
             {
-                var firsthelddind = ActiveCalls.IndexOf(firstheld);
-                ActiveCalls.Insert(firsthelddind, newState);//just after first held call
+                var firstheldindex = ActiveCalls.IndexOf(firstheld);
+                ActiveCalls.Insert(firstheldindex, newState);//just after first held call
             }
             else
                 ActiveCalls.Add(newState);//as the last call in list

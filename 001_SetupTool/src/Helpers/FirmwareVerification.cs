@@ -29,14 +29,14 @@ namespace SetupTool.Helpers
                 {
                     var version = "";
                     Program.GetVersionInfo(ref version);
-                    var useOrtificateVersion = !version.StartsWith("0."); //Developer versions start from 0.x.y.z release 1.numb.x.y
+                    var useReleaseCertificate = !version.StartsWith("0."); //Developer versions start from 0.x.y.z release 1.numb.x.y
 
                     // Certificates are looked up relative to the executing assembly's folder, not
                     // the working directory.
                     var currentDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                     logger.Debug("currentDirectory: {0}", currentDirectory);
                     string certificateLocation;
-                    if (useOrtificateVersion)
+                    if (useReleaseCertificate)
                     {
                         certificateLocation = Path.Combine(currentDirectory, CERTIFICATE);
                     }

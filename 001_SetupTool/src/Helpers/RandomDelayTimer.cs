@@ -9,7 +9,7 @@ namespace SetupTool.Helpers
     /// </summary>
     public class RandomDelayTimer : IDisposable
     {
-        private double remainigInterval;
+        private double remainingInterval;
 
         private bool isWorking;
 
@@ -115,9 +115,9 @@ namespace SetupTool.Helpers
             try
             {
                 // A leftover chunk above 1 ms only re-arms the timer without raising Elapsed.
-                if (remainigInterval < 1)
+                if (remainingInterval < 1)
                 {
-                    remainigInterval = 0;
+                    remainingInterval = 0;
                     Elapsed?.Invoke(this);
                 }
             }
@@ -128,17 +128,17 @@ namespace SetupTool.Helpers
                     // Checked under the lock so a Stop during the handler prevents re-arming.
                     if (isWorking)
                     {
-                        if (remainigInterval == 0)
+                        if (remainingInterval == 0)
                         {
                             // Example: Interval 100 ms, delta 30 ms, handler took 20 ms, so the
                             // next wait is 110 ms.
                             int delta = rand.Next((int) RandomIntervalDeltaLimit.TotalMilliseconds);
-                            remainigInterval = delta + Interval.TotalMilliseconds;
+                            remainingInterval = delta + Interval.TotalMilliseconds;
                         }
 
                         double timePassed = (DateTime.Now - timeBegin).TotalMilliseconds;
-                        remainigInterval -= timePassed;
-                        double intervalValue = RefreshRemainingIntervalAndGetCurrentIterval();
+                        remainingInterval -= timePassed;
+                        double intervalValue = RefreshRemainingIntervalAndGetCurrentInterval();
                         timer.Interval = intervalValue;
                         timer.Start();
                     }
@@ -151,24 +151,24 @@ namespace SetupTool.Helpers
             timer.Dispose();
         }
 
-        private double RefreshRemainingIntervalAndGetCurrentIterval()
+        private double RefreshRemainingIntervalAndGetCurrentInterval()
         {
             double interval;
             // Example: 3,000,000,000 ms waits 2,147,483,646 ms first, then 852,516,354 ms.
-            if (remainigInterval > maxIntervalValue)
+            if (remainingInterval > maxIntervalValue)
             {
                 interval = maxIntervalValue;
-                remainigInterval -= maxIntervalValue;
+                remainingInterval -= maxIntervalValue;
             }
-            else if (remainigInterval < 1)
+            else if (remainingInterval < 1)
             {
                 interval = 1;
-                remainigInterval = 0;
+                remainingInterval = 0;
             }
             else
             {
-                interval = remainigInterval;
-                remainigInterval = 0;
+                interval = remainingInterval;
+                remainingInterval = 0;
             }
 
             return interval;

@@ -35,7 +35,7 @@ namespace SetupTool.Notifications
                 // Only the two exception types caught below are logged; any other failure while
                 // building or showing the toast reaches the caller.
                 var applicationId = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyTitleAttribute>()?.Title;
-                var toast = BuildWinToastNotitication();
+                var toast = BuildWinToastNotification();
                 toast.Activated += ToastActivated;
                 var notifier = ToastNotificationManager.CreateToastNotifier(applicationId);
                 notifier.Show(toast);
@@ -58,7 +58,7 @@ namespace SetupTool.Notifications
 
         private static NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
-        private ToastNotification BuildWinToastNotitication()
+        private ToastNotification BuildWinToastNotification()
         {
             var projPath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
             // The image must sit in a Resources folder beside the entry executable.

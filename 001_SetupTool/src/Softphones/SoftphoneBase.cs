@@ -118,7 +118,7 @@ namespace SetupTool.Softphones
         public event Action<SoftphoneBase> OnConnected;
         public event Action<SoftphoneBase> OnDisconnected;
         public event Action<SoftphoneBase, DeviceID, SoftphoneCallState> OnSoftphoneCallStateChanged;    //callState=null means reset state to default
-        public event Action<SoftphoneBase, List<SoftphoneCallState>, DeviceID> OnBeforeTransferrCallStates;
+        public event Action<SoftphoneBase, List<SoftphoneCallState>, DeviceID> OnBeforeTransferCallStates;
 
         protected void RaiseConnectedEvent()
         {
@@ -148,7 +148,7 @@ namespace SetupTool.Softphones
 
         protected void BeforeTransferCallStates(List<SoftphoneCallState> callStates, DeviceID transferToDeviceId)
         {
-            OnBeforeTransferrCallStates?.Invoke(this, callStates, transferToDeviceId);
+            OnBeforeTransferCallStates?.Invoke(this, callStates, transferToDeviceId);
         }
 
         protected virtual void BeforeStayingConnectedStopped()

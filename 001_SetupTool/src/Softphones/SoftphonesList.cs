@@ -160,8 +160,8 @@ namespace SetupTool.Softphones
         public void Register(SoftphoneBase softphone)
         {
             Add(softphone);
-            softphone.OnSoftphoneCallStateChanged += Softphone_OnSoftphoneEvent;
-            softphone.OnBeforeTransferrCallStates += Softphone_OnBeforeTransferrCallStates;
+            softphone.OnSoftphoneCallStateChanged += Softphone_OnSoftphoneCallStateChanged;
+            softphone.OnBeforeTransferCallStates += Softphone_OnBeforeTransferCallStates;
             softphone.OnConnected += Softphone_OnConnected;
             softphone.OnDisconnected += Softphone_OnDisconnected;
 
@@ -237,7 +237,7 @@ namespace SetupTool.Softphones
 
                 var state = deviceCallState.GetFirstByPriority(forAction:false);
 
-                Softphone_OnSoftphoneEvent(softphone, softphone.ActiveDeviceId, state);
+                Softphone_OnSoftphoneCallStateChanged(softphone, softphone.ActiveDeviceId, state);
             }
         }
 
@@ -266,7 +266,7 @@ namespace SetupTool.Softphones
             });
         }
 
-        private void Softphone_OnBeforeTransferrCallStates(SoftphoneBase softphone, List<SoftphoneCallState> callStates, DeviceID transferToDeviceId)
+        private void Softphone_OnBeforeTransferCallStates(SoftphoneBase softphone, List<SoftphoneCallState> callStates, DeviceID transferToDeviceId)
         {
             //Mark transferred calls as ended on all other devices.
             //This prevents a device going to DND or busy state when softphone transferres call to another device.
@@ -294,7 +294,7 @@ namespace SetupTool.Softphones
             }
         }
 
-        private void Softphone_OnSoftphoneEvent(SoftphoneBase softphone, DeviceID deviceId, SoftphoneCallState callState)
+        private void Softphone_OnSoftphoneCallStateChanged(SoftphoneBase softphone, DeviceID deviceId, SoftphoneCallState callState)
         {
             logger.Trace("Entered the function, deviceId: {0}", deviceId);
 

@@ -45,14 +45,14 @@ namespace SetupTool.Updates
         
         public static void RefreshFirmwareUpdateInfo(DeviceDataProvider.Device device, DeviceDataProvider.DeviceID registrationIpui)
         {
-            var firmwareVersionFP = string.IsNullOrEmpty(device.firmwareVersionFP)
+            var firmwareVersion = string.IsNullOrEmpty(device.firmwareVersionFP)
                 ? "0"
                 : device.firmwareVersionFP;
             
             string deviceCacheKey = GetDeviceCacheKey(device.modelNameFP, device.DeviceId, device.firmwareVersionFP);
 
             FirmwareUpdateResponse fwInfo = 
-                UpdateChecker.CheckFirmwareVersion(isFP: !device.modelNameFP.StartsWith("72"), device.modelNameFP, device.DeviceId, firmwareVersionFP, device.DeviceId);
+                UpdateChecker.CheckFirmwareVersion(isFP: !device.modelNameFP.StartsWith("72"), device.modelNameFP, device.DeviceId, firmwareVersion, device.DeviceId);
 
             // update is available in the current value, but not available on server: set the removed flag
             if (_fwUpdateInfo.TryGetValue(deviceCacheKey, out var current))
@@ -62,14 +62,14 @@ namespace SetupTool.Updates
 
             if (registrationIpui != null && registrationIpui.HasValue && !string.IsNullOrEmpty(device.modelNamePP))
             {
-                firmwareVersionFP = string.IsNullOrEmpty(device.firmwareVersionPP)
+                firmwareVersion = string.IsNullOrEmpty(device.firmwareVersionPP)
                     ? "0"
                     : device.firmwareVersionPP;
                 
                 deviceCacheKey = GetDeviceCacheKey(device.modelNamePP, device.DeviceId, device.firmwareVersionPP);
 
                 fwInfo =
-                    UpdateChecker.CheckFirmwareVersion(isFP: false, device.modelNamePP, device.DeviceId, firmwareVersionFP, registrationIpui);
+                    UpdateChecker.CheckFirmwareVersion(isFP: false, device.modelNamePP, device.DeviceId, firmwareVersion, registrationIpui);
 
                 // update is available in the current value, but not available on server: set the removed flag
                 if (_fwUpdateInfo.TryGetValue(deviceCacheKey, out var current2))

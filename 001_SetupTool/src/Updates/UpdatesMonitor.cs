@@ -239,9 +239,9 @@ namespace SetupTool.Updates
 
         private bool IsDeveloperVersion()
         {
-            string suffix = "";
-            Program.GetVersionInfo(ref suffix);
-            return suffix.StartsWith("0.");
+            string version = "";
+            Program.GetVersionInfo(ref version);
+            return version.StartsWith("0.");
         }
     }
 }

@@ -376,7 +376,7 @@ namespace SetupTool.Softphones.Galdevia
 
                     GaldeviaEquinoxError galdeviaEvent = JsonHelper.FromJson<GaldeviaEquinoxError>(json.ToString());
 
-                    ErrorMessageRecieved(galdeviaEvent);
+                    ErrorMessageReceived(galdeviaEvent);
                 }
                 else
                 {
@@ -393,7 +393,7 @@ namespace SetupTool.Softphones.Galdevia
         /// Error code 500 means there is no established call. The active device is reset to an
         /// empty id, which clears the call state sent to the device.
         /// </summary>
-        private void ErrorMessageRecieved(GaldeviaEquinoxError error)
+        private void ErrorMessageReceived(GaldeviaEquinoxError error)
         {
             // There is no established call.
             if (error.errorCode == 500)
