@@ -34,7 +34,7 @@ namespace SetupTool.Updates
             CheckServerVersion();
 
             var modelInfo = EmbedResourceHandler.GetValue<EmbedResourceHandler.DeviceLocalization, string>(
-                "embed://embed/assets/static/translate/en_US/headphones.json",
+                EmbedResourceHandler.Headphones,
                 modelName);
 
             var url = $"{UpdateServerUrl.TrimEnd('/')}/firmware/{modelName}/{(isFP ? "usb" : "ota")}/{parentDeviceId}/{currentVersion}/IPUI/{checkedDeviceId}";
@@ -70,10 +70,10 @@ namespace SetupTool.Updates
             }
             CheckServerVersion();
 
-            checkSum = string.IsNullOrEmpty(checkSum) ? "no-checksum" : checkSum;
+            checkSum = string.IsNullOrEmpty(checkSum) ? ConfigsHelper.EMPTY_CHECKSUM : checkSum;
 
             var modelInfo = EmbedResourceHandler.GetValue<EmbedResourceHandler.DeviceLocalization, string>(
-                "embed://embed/assets/static/translate/en_US/headphones.json",
+                EmbedResourceHandler.Headphones,
                 modelName);
 
             var url = $"{UpdateServerUrl.TrimEnd('/')}/configs/{modelName}/{parentDeviceId}/{checkSum}/IPUI/{checkedDeviceId}";

@@ -176,7 +176,7 @@ namespace SetupTool.Updates
                 else if (configInfo.State == VersionState.NotFound)
                 {
                     // Additional handling in case of 404
-                    if (checkSum != "no-checksum")
+                    if (checkSum != ConfigsHelper.EMPTY_CHECKSUM)
                     {
                         ConfigsHelper.ClearServerConfig(d.DeviceId);
                         // assume changed config

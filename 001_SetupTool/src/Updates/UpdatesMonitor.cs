@@ -93,7 +93,7 @@ namespace SetupTool.Updates
             }
             else                    // default handling of unexpected values
             {
-                timerIntervalSeconds = 24 * 60 * 60; // 24 hours
+                timerIntervalSeconds = DEFAULT_INTERVAL * 60 * 60;
                 Settings.Default.UpdatesCheckInterval = periodSettingStringDefault;
                 Settings.Default.Save();
             }
@@ -229,7 +229,7 @@ namespace SetupTool.Updates
         {
             if (!isDeveloperFastInterval)
             {
-                string deviceName = EmbedResourceHandler.GetValue<EmbedResourceHandler.DeviceLocalization, string>("embed://embed/assets/static/translate/en_US/headphones.json", modelName)?.displayName ?? modelName;
+                string deviceName = EmbedResourceHandler.GetValue<EmbedResourceHandler.DeviceLocalization, string>(EmbedResourceHandler.Headphones, modelName)?.displayName ?? modelName;
                 NotificationsHelper.Display(new[] { "Notification", $"A new version of firmware is available for {deviceName}." },
                     (sender, e) => OnDisplayFirmwareUpdateScreen?.Invoke(parentDeviceId));
             }
