@@ -223,10 +223,9 @@ namespace SetupTool
             browser.JavascriptObjectRepository.Settings.LegacyBindingEnabled = true;
             browser.JavascriptObjectRepository.ResolveObject += (s, e) =>
             {
-                var repo = e.ObjectRepository;
                 if (e.ObjectName == "Legacy")
                 {
-                    repo.Register("host", hostInterop);
+                    e.ObjectRepository.Register("host", hostInterop);
                 }
             };
             browser.LoadingStateChanged += Browser_LoadingStateChanged;
@@ -337,9 +336,8 @@ namespace SetupTool
                     Program.CheckForUpdates();
                 }
                 // Handle the hotplug menu after rebuilding the menu
-                if (hostInterop.DataProvider is TestDeviceDataProvider)
+                if (hostInterop.DataProvider is TestDeviceDataProvider dataProvider)
                 {
-                    var dataProvider = hostInterop.DataProvider as TestDeviceDataProvider;
                     var testDevices = dataProvider.TestDevices;
 
                     // Test-mode hotplug commands follow the fixed items: command id

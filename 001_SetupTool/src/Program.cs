@@ -94,7 +94,7 @@ namespace SetupTool
                         // Reading Handle forces the hidden form to create its window handle
                         // without showing it, so later BeginInvoke calls on it have a window to
                         // marshal onto.
-                        IntPtr nothing = keepUIThreadForm.Handle;
+                        _ = keepUIThreadForm.Handle;
                     }
                     else
                     {

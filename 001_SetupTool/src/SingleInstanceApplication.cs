@@ -303,7 +303,7 @@ namespace SetupTool
             // bytes.
             if (len > UInt16.MaxValue)
             {
-                len = (int) UInt16.MaxValue;
+                len = UInt16.MaxValue;
             }
             ioStream.WriteByte((byte) (len / 256));
             ioStream.WriteByte((byte) (len & 255));

@@ -308,8 +308,8 @@ namespace SetupTool.Softphones
                     // own call.
                     if (callState == null)  //means reset state to default
                         deviceCallState.ResetStateToDefault();
-                    else if (callState is SoftphoneMultiCallState)
-                        deviceCallState.RestoreState((callState as SoftphoneMultiCallState).CallStates);
+                    else if (callState is SoftphoneMultiCallState multiCallState)
+                        deviceCallState.RestoreState(multiCallState.CallStates);
                     else
                         deviceCallState.UpdateState(callState);
 

@@ -5,7 +5,7 @@ namespace SetupTool.Updates
         private readonly Action rollingAction;
         protected abstract bool ShallRepeat(Exception latestException, out TimeSpan interval);
 
-        private SetupTool.Helpers.IDelayer delayer = new SetupTool.Helpers.TaskDelayer();
+        private IDelayer delayer = new TaskDelayer();
 
         public TaskRepeater(Action action)
         {
@@ -18,7 +18,7 @@ namespace SetupTool.Updates
             PushTask(null);
         }
 
-        public void MockDelayer(SetupTool.Helpers.IDelayer delayer)
+        public void MockDelayer(IDelayer delayer)
         {
             this.delayer = delayer;
         }

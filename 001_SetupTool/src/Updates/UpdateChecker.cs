@@ -95,9 +95,8 @@ namespace SetupTool.Updates
             }
             catch (WebException webEx)
             {
-                if (webEx.Response != null && webEx.Response is HttpWebResponse)
+                if (webEx.Response is HttpWebResponse httpResponse)
                 {
-                    var httpResponse = webEx.Response as HttpWebResponse;
                     if (httpResponse.StatusCode == HttpStatusCode.NotFound)
                     {
                         return new ConfigurationUpdateResponse()
@@ -208,8 +207,7 @@ namespace SetupTool.Updates
         public static void LogWebException(string url, Stopwatch sw, Exception exception)
         {
             var webException = exception as WebException;
-            HttpWebResponse httpResponse;
-            httpResponse = webException?.Response as HttpWebResponse;
+            HttpWebResponse httpResponse = webException?.Response as HttpWebResponse;
             if (httpResponse != null)
             {
                 string errorMessage = "";

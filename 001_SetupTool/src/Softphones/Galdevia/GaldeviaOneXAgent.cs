@@ -332,7 +332,7 @@ namespace SetupTool.Softphones.Galdevia
         /// </summary>
         private void GaldeviaHeadset_MuteStateEvent(ushort nMute)
         {
-            muteStatus = nMute == 1 ? true : false;
+            muteStatus = nMute == 1;
             // The keys are copied first, because UpdateCallState replaces and may remove
             // dictionary entries during the loop.
             var activeIds = new List<short>(activeCallStates.Keys);
@@ -340,7 +340,7 @@ namespace SetupTool.Softphones.Galdevia
             {
                 UpdateCallState(connectionId, delegate (SoftphoneCallState callState)
                 {
-                    callState.Muted = nMute == 1 ? true : false;
+                    callState.Muted = nMute == 1;
                 }, "MuteStateEvent");
             }
         }
