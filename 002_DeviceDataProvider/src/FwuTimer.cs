@@ -25,7 +25,7 @@ namespace DeviceDataProvider
             start = DateTime.Now;
             // The first expiry comes 120 seconds after construction unless Reset is called in
             // between.
-            timer = new System.Threading.Timer(TimerCallback!, null, TIMEOUT, TIMEOUT);
+            timer = new System.Threading.Timer(TimerCallback, null, TIMEOUT, TIMEOUT);
             logger.Trace($"Timer started <{guid}>");
         }
 

@@ -851,7 +851,7 @@ namespace DeviceDataProvider
             UsbCfgApiStatusType status;
 
             status = config.HsConfiguration_FactoryReset();
-            if (status != (int)UsbCfgApiStatusType.API_STATUS_OK)
+            if (status != UsbCfgApiStatusType.API_STATUS_OK)
             {
                 string developerMessage = string.Format(
                     Properties.Resources.HsConfiguration_FactoryResetOfDeviceWithSerialKeyFailedWith, deviceId.SerialNumber, status);
@@ -878,7 +878,7 @@ namespace DeviceDataProvider
             UsbCfgApiStatusType status;
 
             status = config.HsConfiguration_RestartDevice();
-            if (status != (int)UsbCfgApiStatusType.API_STATUS_OK)
+            if (status != UsbCfgApiStatusType.API_STATUS_OK)
             {
                 string developerMessage = string.Format(
                     Properties.Resources.HsConfiguration_RestartDeviceOfDeviceWithSerialKeyFailedWith, deviceId.SerialNumber, status);
@@ -1394,7 +1394,7 @@ namespace DeviceDataProvider
                     // Every byte before this fixed offset is skipped, and the rest of the source
                     // is copied unchanged into the new file.
                     const int frontOffset = 0x3078;
-                    _ = srcStr.Seek(frontOffset, SeekOrigin.Begin);
+                    srcStr.Seek(frontOffset, SeekOrigin.Begin);
                     srcStr.CopyTo(newFile);
                 }
             }
@@ -1405,7 +1405,7 @@ namespace DeviceDataProvider
             // A new GUID folder per call keeps the original file name while avoiding clashes with
             // earlier runs. It also lets cleanup delete the folder as a whole.
             string sTempPath = Path.Combine(Path.GetTempPath(), System.Guid.NewGuid().ToString());
-            _ = Directory.CreateDirectory(sTempPath);
+            Directory.CreateDirectory(sTempPath);
             return Path.Combine(sTempPath, Path.GetFileName(sourcePath));
         }
 
@@ -1534,7 +1534,7 @@ namespace DeviceDataProvider
             ContinueOnlyIfFWUNotEnabled(deviceId.SerialNumber);
 
             UsbCcApiStatusType status = GetDeviceContext(deviceId).callControl.RingOn(callId);
-            if (status != (int)UsbCcApiStatusType.API_STATUS_OK)
+            if (status != UsbCcApiStatusType.API_STATUS_OK)
             {
                 string developerMessage = string.Format(Properties.Resources.HsCallControl_RingOnForDeviceKeyFailedWith, deviceId.SerialNumber, status);
                 ThrowCallControlException(status, developerMessage);
@@ -1557,7 +1557,7 @@ namespace DeviceDataProvider
             ContinueOnlyIfFWUNotEnabled(deviceId.SerialNumber);
 
             UsbCcApiStatusType status = GetDeviceContext(deviceId).callControl.RingOff(callId);
-            if (status != (int)UsbCcApiStatusType.API_STATUS_OK)
+            if (status != UsbCcApiStatusType.API_STATUS_OK)
             {
                 string developerMessage = string.Format(Properties.Resources.HsCallControl_RingOffForDeviceKeyFailedWith, deviceId.SerialNumber, status);
                 ThrowCallControlException(status, developerMessage);
@@ -1580,7 +1580,7 @@ namespace DeviceDataProvider
             ContinueOnlyIfFWUNotEnabled(deviceId.SerialNumber);
 
             UsbCcApiStatusType status = GetDeviceContext(deviceId).callControl.HookOn(callId);
-            if (status != (int)UsbCcApiStatusType.API_STATUS_OK)
+            if (status != UsbCcApiStatusType.API_STATUS_OK)
             {
                 string developerMessage = string.Format(Properties.Resources.HsCallControl_HookOnForDeviceKeyFailedWith, deviceId.SerialNumber, status);
                 ThrowCallControlException(status, developerMessage);
@@ -1603,7 +1603,7 @@ namespace DeviceDataProvider
             ContinueOnlyIfFWUNotEnabled(deviceId.SerialNumber);
 
             UsbCcApiStatusType status = GetDeviceContext(deviceId).callControl.HookOff(callId);
-            if (status != (int)UsbCcApiStatusType.API_STATUS_OK)
+            if (status != UsbCcApiStatusType.API_STATUS_OK)
             {
                 string developerMessage = string.Format(Properties.Resources.HsCallControl_HookOffForDeviceKeyFailedWith, deviceId.SerialNumber, status);
                 ThrowCallControlException(status, developerMessage);
@@ -1626,7 +1626,7 @@ namespace DeviceDataProvider
             ContinueOnlyIfFWUNotEnabled(deviceId.SerialNumber);
 
             UsbCcApiStatusType status = GetDeviceContext(deviceId).callControl.MuteOn(callId);
-            if (status != (int)UsbCcApiStatusType.API_STATUS_OK)
+            if (status != UsbCcApiStatusType.API_STATUS_OK)
             {
                 string developerMessage = string.Format(Properties.Resources.HsCallControl_MuteOnForDeviceKeyFailedWith, deviceId.SerialNumber, status);
                 ThrowCallControlException(status, developerMessage);
@@ -1649,7 +1649,7 @@ namespace DeviceDataProvider
             ContinueOnlyIfFWUNotEnabled(deviceId.SerialNumber);
 
             UsbCcApiStatusType status = GetDeviceContext(deviceId).callControl.MuteOff(callId);
-            if (status != (int)UsbCcApiStatusType.API_STATUS_OK)
+            if (status != UsbCcApiStatusType.API_STATUS_OK)
             {
                 string developerMessage = string.Format(Properties.Resources.HsCallControl_MuteOffForDeviceKeyFailedWith, deviceId.SerialNumber, status);
                 ThrowCallControlException(status, developerMessage);
@@ -1672,7 +1672,7 @@ namespace DeviceDataProvider
             ContinueOnlyIfFWUNotEnabled(deviceId.SerialNumber);
 
             UsbCcApiStatusType status = GetDeviceContext(deviceId).callControl.Hold(callId);
-            if (status != (int)UsbCcApiStatusType.API_STATUS_OK)
+            if (status != UsbCcApiStatusType.API_STATUS_OK)
             {
                 string developerMessage = string.Format(Properties.Resources.HsCallControl_HoldForDeviceKeyFailedWith, deviceId.SerialNumber, status);
                 ThrowCallControlException(status, developerMessage);
@@ -1695,7 +1695,7 @@ namespace DeviceDataProvider
             ContinueOnlyIfFWUNotEnabled(deviceId.SerialNumber);
 
             UsbCcApiStatusType status = GetDeviceContext(deviceId).callControl.Retrieve(callId);
-            if (status != (int)UsbCcApiStatusType.API_STATUS_OK)
+            if (status != UsbCcApiStatusType.API_STATUS_OK)
             {
                 string developerMessage = string.Format(Properties.Resources.HsCallControl_RetrieveForDeviceKeyFailedWith, deviceId.SerialNumber, status);
                 ThrowCallControlException(status, developerMessage);
@@ -2187,7 +2187,7 @@ namespace DeviceDataProvider
         private void SendConfigToDevice(DeviceID deviceId)
         {
             UsbCfgApiStatusType status = GetDeviceContext(deviceId).config.HsConfiguration_SendConfigToDevice();
-            if (status != (int)UsbCfgApiStatusType.API_STATUS_OK)
+            if (status != UsbCfgApiStatusType.API_STATUS_OK)
             {
                 ThrowConfigException(statusCode: status, developerMessage:
                     string.Format(Properties.Resources.HsConfiguration_SendConfigToDeviceFailedWith, status));
@@ -2216,14 +2216,14 @@ namespace DeviceDataProvider
             HsDeviceContext deviceContext = GetDeviceContext(deviceId);
             deviceContext.config.setPhoneName = settings.General.EHSSettings.PhoneName;
             UsbCfgApiStatusType status = deviceContext.config.HsConfiguration_SendSetEhsConfigInd(settings.General.EHSSettings.PhoneName);
-            if (status != (int)UsbCfgApiStatusType.API_STATUS_OK)
+            if (status != UsbCfgApiStatusType.API_STATUS_OK)
             {
                 ThrowConfigException(statusCode: status, developerMessage:
                     string.Format(Properties.Resources.HsConfiguration_SendSetEhsConfigIndFailedWith, status));
             }
 
             status = deviceContext.config.HsConfiguration_SendSetEhsAudioConfigInd(settings.General.EHSSettings.PhoneName);
-            if (status != (int)UsbCfgApiStatusType.API_STATUS_OK)
+            if (status != UsbCfgApiStatusType.API_STATUS_OK)
             {
                 ThrowConfigException(statusCode: status, developerMessage:
                     string.Format(Properties.Resources.HsConfiguration_SendSetEhsAudioConfigIndFailedWith, status));
