@@ -11,8 +11,8 @@ namespace DeviceDataProvider
     public class ConfigMessageArgs : EventArgs
     {
         /// <summary>
-        /// The device this message concerns; DeviceID is a value type with HasValue, so an unset id
-        /// can travel in the args.
+        /// The device this message concerns; DeviceID has HasValue, so an unset id can travel in the
+        /// args.
         /// </summary>
         public DeviceID deviceId;
         public ConfigMessageType hsMessage;

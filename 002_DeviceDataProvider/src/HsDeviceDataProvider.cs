@@ -57,7 +57,7 @@ namespace DeviceDataProvider
         /// <summary>
         /// Object for Firmware Update class
         /// </summary>
-        private readonly HsFirmwareUpdate _HsFirmwareUpdate;
+        private readonly HsFirmwareUpdate _hsFirmwareUpdate;
 
         /// <summary>
         /// Object for Media Status class
@@ -67,7 +67,7 @@ namespace DeviceDataProvider
         /// <summary>
         /// Object for HID monitor class
         /// </summary>
-        private HsHid.HsHidMonitor _HsHidMonitor;
+        private HsHid.HsHidMonitor _hsHidMonitor;
 
         /// <summary>
         /// object for callback handler
@@ -150,9 +150,9 @@ namespace DeviceDataProvider
         {
             enumDoneEvent = new ManualResetEvent(false);
             connectedDevices = new ConcurrentDictionary<DeviceID, HsDeviceContext>();
-            _HsFirmwareUpdate = new HsFirmwareUpdate();
+            _hsFirmwareUpdate = new HsFirmwareUpdate();
             _hsMedia = new HsMediaStatus();
-            _HsHidMonitor = new HsHidMonitor(true);
+            _hsHidMonitor = new HsHidMonitor(true);
             _callbackHandler = new HsCallBackHandler();
 
             // Register callbacks for Firmware Update
@@ -163,15 +163,15 @@ namespace DeviceDataProvider
             // Create callbacks for Pro Product firmware
             _progressCallbackPP = new HsFirmwareUpdate.ProgressCallbackType(_callbackHandler.fwuProgressCallback);
             _statusCallbackPP = new HsFirmwareUpdate.StatusCallbackType(_callbackHandler.fwuStatusCallback);
-            _HsFirmwareUpdate.ProgressCallbackEvent += _progressCallbackPP;
-            _HsFirmwareUpdate.StatusCallbackEvent += _statusCallbackPP;
+            _hsFirmwareUpdate.ProgressCallbackEvent += _progressCallbackPP;
+            _hsFirmwareUpdate.StatusCallbackEvent += _statusCallbackPP;
 
             // Subscribe for HID device events
-            _HsHidMonitor.OnHidDeviceInserted += OnHidDeviceInsertedFunc;
-            _HsHidMonitor.OnHidDeviceRemoved += OnHidDeviceRemovedFunc;
-            _HsHidMonitor.OnHidEnumerationDone += OnHidEnumerationDoneFunc;
+            _hsHidMonitor.OnHidDeviceInserted += OnHidDeviceInsertedFunc;
+            _hsHidMonitor.OnHidDeviceRemoved += OnHidDeviceRemovedFunc;
+            _hsHidMonitor.OnHidEnumerationDone += OnHidEnumerationDoneFunc;
 
-            _HsHidMonitor.Start();
+            _hsHidMonitor.Start();
         }
 
         public static void SetCultureInfo(System.Globalization.CultureInfo cultureInfo)
@@ -925,7 +925,7 @@ namespace DeviceDataProvider
                     var isOriginalFile = true;
                     // Only device types whose name starts with "72" are checked for the special
                     // file layout; other types always go through the plain copy path.
-                    if (_HsFirmwareUpdate.SelectedFwuDevice.DevType.StartsWith("72"))
+                    if (_hsFirmwareUpdate.SelectedFwuDevice.DevType.StartsWith("72"))
                     {
                         uint deviceID;
                         StringBuilder deviceType = new StringBuilder();
@@ -939,7 +939,7 @@ namespace DeviceDataProvider
                         if (deviceID == 0xD9AFFFF)
                         {
                             // If OTA file create a new file based on custom offset
-                            fwuFilePath = createFwuFileWithoutOtaHeader(fwuFilePath);
+                            fwuFilePath = CreateFwuFileWithoutOtaHeader(fwuFilePath);
                             isOriginalFile = false;
                         }
                     }
@@ -1130,7 +1130,7 @@ namespace DeviceDataProvider
                 FwuDeviceUpdateProgressAndStatus updateState =
                     FwuDeviceUpdateProgressAndStatus.Unexpected;
                 // Stays at this value when no stage reports a percentage. Only the Preload, Erase,
-                // Send and Verify cases feed it through ClampPercentage.
+                // Send and Verify cases feed it through ScalePercentage.
                 int percentValue = -200; //init with an unexpected value
                 int deviceNr = 0;
 
@@ -1205,15 +1205,15 @@ namespace DeviceDataProvider
                         break;
                     case FwuDeviceUpdateProgressAndStatus.Checking:
                         info.state = FirmwareUpdateState.Checking;
-                        info.percent = ClampPercentage(percentValue, 4, 11);
+                        info.percent = ScalePercentage(percentValue, 4, 11);
                         break;
                     case FwuDeviceUpdateProgressAndStatus.Erasing:
                         info.state = FirmwareUpdateState.Erasing;
-                        info.percent = ClampPercentage(percentValue, 12, 25);
+                        info.percent = ScalePercentage(percentValue, 12, 25);
                         break;
                     case FwuDeviceUpdateProgressAndStatus.Writing:
                         info.state = FirmwareUpdateState.Writing;
-                        info.percent = ClampPercentage(percentValue, 26, 75);
+                        info.percent = ScalePercentage(percentValue, 26, 75);
                         break;
                     case FwuDeviceUpdateProgressAndStatus.Verifying:
                         // In a combined update, a headset verify at 100 percent or more is treated
@@ -1226,7 +1226,7 @@ namespace DeviceDataProvider
                         else
                         {
                             info.state = FirmwareUpdateState.Verifying;
-                            info.percent = ClampPercentage(percentValue, 76, 97);
+                            info.percent = ScalePercentage(percentValue, 76, 97);
                         }
                         break;
                     case FwuDeviceUpdateProgressAndStatus.Restarting:
@@ -1325,10 +1325,10 @@ namespace DeviceDataProvider
         /// Maps a 0 to 100 stage percentage linearly onto [minimumThreshold, maximumThreshold]
         /// using integer division. For example, (50, 12, 25) gives 12 + 50 * 13 / 100 = 18.
         /// </summary>
-        private int ClampPercentage(int percentageValue, int minimumThreshold, int maximumThreshold)
+        private int ScalePercentage(int percentageValue, int minimumThreshold, int maximumThreshold)
         {
-            int clampedRange = maximumThreshold - minimumThreshold;
-            return minimumThreshold + percentageValue * clampedRange / 100;
+            int range = maximumThreshold - minimumThreshold;
+            return minimumThreshold + percentageValue * range / 100;
         }
 
         /// <summary>
@@ -1367,7 +1367,7 @@ namespace DeviceDataProvider
                 // For this ID the model name is read again from a stripped temp copy, and that
                 // copy is deleted afterwards. Its empty GUID folder is left in the temp directory.
                 if (deviceId == 0xD9AFFFF) { //OTA-file, handle as regular FW-file
-                    fwuFilePath = createFwuFileWithoutOtaHeader(fwuFilePath);
+                    fwuFilePath = CreateFwuFileWithoutOtaHeader(fwuFilePath);
                     HsFirmwareUpdate.GetFileInfo(fwuFilePath, out deviceId, deviceType, displayVersion,
                     out displayBuildInfo);
                     info.modelName = deviceType.ToString();
@@ -1384,7 +1384,7 @@ namespace DeviceDataProvider
         /// </summary>
         /// <param name="path">path to input Fwu file</param>
         /// <returns>path to Fwu file with OTA header removed</returns>
-        private static string createFwuFileWithoutOtaHeader(string path)
+        private static string CreateFwuFileWithoutOtaHeader(string path)
         {
             using (FileStream srcStr = new FileStream(path, FileMode.Open, FileAccess.Read))
             {
@@ -1716,8 +1716,8 @@ namespace DeviceDataProvider
         /// <param name="serialNumber">Serial number of the device</param>
         /// <returns>true if given device is being updated, otherwise false</returns>
         private bool IsFWUEnabled(string serialNumber) =>
-            _HsFirmwareUpdate.SelectedFwuDevice != null &&
-            _HsFirmwareUpdate.SelectedFwuDevice.serialNumber == serialNumber &&
+            _hsFirmwareUpdate.SelectedFwuDevice != null &&
+            _hsFirmwareUpdate.SelectedFwuDevice.serialNumber == serialNumber &&
             _callbackHandler.IsFwuEnabled();
 
         /// <summary>
@@ -1943,7 +1943,7 @@ namespace DeviceDataProvider
 
             // When the device being updated comes back, for example after a restart during the
             // update, it is selected into the firmware update API again.
-            if (_HsFirmwareUpdate.SelectedFwuDevice != null && lastFWUDeviceId == deviceId)
+            if (_hsFirmwareUpdate.SelectedFwuDevice != null && lastFWUDeviceId == deviceId)
             {
                 // Refresh the firmware update device
                 RefreshFWUDevice(deviceId);
@@ -2069,7 +2069,7 @@ namespace DeviceDataProvider
             // The API is rebuilt only when nothing is selected yet or the device has changed.
             // Callbacks are registered before Constructor, so no event from the new session is
             // missed.
-            if (_HsFirmwareUpdate.SelectedFwuDevice == null || lastFWUDeviceId != deviceId)
+            if (_hsFirmwareUpdate.SelectedFwuDevice == null || lastFWUDeviceId != deviceId)
             {
                 HsFirmwareUpdate.StopUpdate();
                 var state = HsFirmwareUpdate.Destructor();
@@ -2084,7 +2084,7 @@ namespace DeviceDataProvider
 
                 HsCommunication.DeviceInfo device = new HsCommunication.DeviceInfo();
                 device.SerialNumber = serial;
-                UsbCfgApiStatusType result = _HsFirmwareUpdate.HsSelectDevice(device);
+                UsbCfgApiStatusType result = _hsFirmwareUpdate.HsSelectDevice(device);
                 if (result != UsbCfgApiStatusType.API_STATUS_OK)
                 {
                     ThrowConfigException(statusCode: result, developerMessage:
@@ -2102,11 +2102,11 @@ namespace DeviceDataProvider
         /// <param name="deviceId">Device to be connected to</param>
         private void RefreshFWUDevice(DeviceID deviceId)
         {
-            if (_HsFirmwareUpdate.SelectedFwuDevice != null && lastFWUDeviceId == deviceId)
+            if (_hsFirmwareUpdate.SelectedFwuDevice != null && lastFWUDeviceId == deviceId)
             {
                 HsCommunication.DeviceInfo device = new HsCommunication.DeviceInfo();
                 device.SerialNumber = GetDeviceContext(deviceId).serialNumber;
-                UsbCfgApiStatusType result = _HsFirmwareUpdate.HsSelectDevice(device);
+                UsbCfgApiStatusType result = _hsFirmwareUpdate.HsSelectDevice(device);
                 if (result != UsbCfgApiStatusType.API_STATUS_OK)
                 {
                     ThrowConfigException(statusCode: result, developerMessage:
@@ -2261,7 +2261,7 @@ namespace DeviceDataProvider
         }
 
         /// <summary>
-        /// Conbverts UsbCfgApiBatteryStatusType value to BatteryLevel instance.
+        /// Converts UsbCfgApiBatteryStatusType value to BatteryLevel instance.
         /// </summary>
         /// <param name="confBatteryStatusType">Configuration information Battery status type value</param>
         /// <returns>BatteryLevel instance</returns>

@@ -34,10 +34,7 @@ namespace DeviceDataProvider
 
         void StopFirmwareUpdate(DeviceID deviceId);
 
-        /// <summary>
-        /// The parameter is named serialKey but has the same DeviceID type as the other methods.
-        /// </summary>
-        void CompleteFirmwareUpdate(DeviceID serialKey);
+        void CompleteFirmwareUpdate(DeviceID deviceId);
 
         /// <summary>
         /// Reads the firmware file only; no device is needed.
