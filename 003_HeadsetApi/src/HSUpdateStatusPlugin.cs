@@ -22,11 +22,11 @@ namespace HeadsetApi
         /// object's lifetime; a temporary delegate could be collected while native code still calls
         /// it.
         /// </summary>
-        private HsCommunication.LogCallbackType mInstance;
+        private HsCommunication.LogCallbackType logCallbackInstance;
 
         public HsUpdateStatus()
         {
-            mInstance = new LogCallbackType(HsCommunication.LoggingCallBackHandler);
+            logCallbackInstance = new LogCallbackType(HsCommunication.LoggingCallBackHandler);
         }
 
         /// <summary>
@@ -329,7 +329,7 @@ namespace HeadsetApi
         /// <summary>
         /// The mail handler is attached only after a successful select. The native log callback is
         /// then registered under the device's serial number, so native logging for that device goes
-        /// through mInstance.
+        /// through logCallbackInstance.
         /// </summary>
         public UsbCfgApiStatusType HsSelectDevice(HsCommunication.DeviceInfo Device)
         {
@@ -339,7 +339,7 @@ namespace HeadsetApi
             {
                 SelectedHidDevice.MailReceivedEvent += OnMailFromHs;
                 logger.Trace("Using device with serial number: {0}", SelectedHidDevice.serialNumber);
-                SetLogCallBackFunction(SelectedHidDevice.serialNumber, mInstance);
+                SetLogCallBackFunction(SelectedHidDevice.serialNumber, logCallbackInstance);
             }
             return retVal;
         }

@@ -14,7 +14,7 @@ namespace HeadsetApi
         public delegate void HsEvtDelegate(string serialNumber, UsbCcApiCallBackType callBack, byte HsEvt, uint callId);
         public event HsEvtDelegate HsEvent;
         public HsHid.HsHidDevice SelectedCCDevice;
-        private LogCallbackType mInstance;
+        private LogCallbackType logCallbackInstance;
 
         /// <summary>
         /// The constructor stores LoggingCallBackHandler in a field so the delegate handed to the
@@ -25,7 +25,7 @@ namespace HeadsetApi
         public HsCallControl()
         {
             //Fix to make sure the delegates are not collected by the garbage collector
-            mInstance = LoggingCallBackHandler;
+            logCallbackInstance = LoggingCallBackHandler;
         }
 
         [DllImport("CallControl.dll", CallingConvention = CallingConvention.Cdecl)]
@@ -221,7 +221,7 @@ namespace HeadsetApi
             logger.Trace("Entering function OnMailFromHs: device = " + device.serialNumber);
 
             UsbCcApiMailType mailType = UsbCcApiMailType.PC_USB_CC_API_INVALID_COMMAND;
-            Byte cmd = (Byte)(0xff);
+            Byte cmd = 0xff;
             UInt32 callId = 0;
 
             // The length 0 test is already covered by IsThisMailForMe, which rejects anything
@@ -248,15 +248,15 @@ namespace HeadsetApi
                 // here without raising any event.
                 if (retVal == UsbCcApiStatusType.COMMAND_VERSION_NOT_SUPPORTED)
                 {
-                    UsbCcApiStatusType RetVal = UsbCcApiStatusType.SUCCESS;
+                    UsbCcApiStatusType sendRejectRet = UsbCcApiStatusType.SUCCESS;
                     // The cmd byte from the incoming mail is reinterpreted as a
                     // headset-to-softphone command, because the rejected mail was a request from
                     // the headset. The reject goes to SelectedDevice, not to the device the mail
                     // came from.
-                    RetVal = HsCallControl_SendCommandReject((UsbCcApiCmdHsToSpType)cmd, UsbCcApiErrType.COMMAND_VERSION_UNKNOWN);
-                    if (RetVal != UsbCcApiStatusType.SUCCESS)
+                    sendRejectRet = HsCallControl_SendCommandReject((UsbCcApiCmdHsToSpType)cmd, UsbCcApiErrType.COMMAND_VERSION_UNKNOWN);
+                    if (sendRejectRet != UsbCcApiStatusType.SUCCESS)
                     {
-                        logger.Error("Cannot send the command version unknown reject message to headset, {0}", RetVal);
+                        logger.Error("Cannot send the command version unknown reject message to headset, {0}", sendRejectRet);
                     }
                 }
                 else
@@ -367,9 +367,9 @@ namespace HeadsetApi
                 // device that failed to initialize is not processed.
                 SelectedCCDevice.MailReceivedEvent += OnMailFromHs;
                 logger.Trace("Using device with serial number: {0}", SelectedCCDevice.serialNumber);
-                // mInstance is passed here rather than a new delegate, so the pointer the native
+                // logCallbackInstance is passed here rather than a new delegate, so the pointer the native
                 // side keeps stays valid; it is the instance created once in the constructor.
-                SetLogCallBackFunction(SelectedCCDevice.serialNumber, mInstance);
+                SetLogCallBackFunction(SelectedCCDevice.serialNumber, logCallbackInstance);
             }
             return retVal;
         }

@@ -89,8 +89,8 @@ namespace HeadsetApi
                                 var nVid = int.Parse(match.Groups[1].Value, System.Globalization.NumberStyles.HexNumber);
                                 var nPid = int.Parse(match.Groups[2].Value, System.Globalization.NumberStyles.HexNumber);
 
-                                logger.Trace((string)$"Calling function FindDevice: nVid=0x{nVid:X4}, nPid=0x{nPid:X4}. Searching ContainerID={deviceContainerID}");
-                                Console.WriteLine((string)$"Calling function FindDevice: nVid=0x{nVid:X4}, nPid=0x{nPid:X4}. Searching ContainerID={deviceContainerID}");
+                                logger.Trace($"Calling function FindDevice: nVid=0x{nVid:X4}, nPid=0x{nPid:X4}. Searching ContainerID={deviceContainerID}");
+                                Console.WriteLine($"Calling function FindDevice: nVid=0x{nVid:X4}, nPid=0x{nPid:X4}. Searching ContainerID={deviceContainerID}");
 
                                 // Several HID devices may share a VID and PID; the container ID
                                 // picks the one belonging to this headset.
@@ -107,8 +107,8 @@ namespace HeadsetApi
                                 logger.Debug($"CreateFile(\"{targetHidDevice.devicePath}\")");
                                 Console.WriteLine($"CreateFile(\"{targetHidDevice.devicePath}\")");
 
-                                logger.Debug((string)$"SUCCESS: Found corresponding HID device. Output report length={targetHidDevice.OutputReportLength}");
-                                Console.WriteLine((string)$"SUCCESS: Found corresponding HID device. Output report length={targetHidDevice.OutputReportLength}");
+                                logger.Debug($"SUCCESS: Found corresponding HID device. Output report length={targetHidDevice.OutputReportLength}");
+                                Console.WriteLine($"SUCCESS: Found corresponding HID device. Output report length={targetHidDevice.OutputReportLength}");
                                 logger.Debug("Serial number = " + targetHidDevice.serialNumber);
                                 Console.WriteLine("Serial number = " + targetHidDevice.serialNumber);
 

@@ -31,11 +31,11 @@ namespace HeadsetApi
         /// Kept in a field so the delegate handed to native code is not collected while the library
         /// can still call it.
         /// </summary>
-        private LogCallbackType mInstance;
+        private LogCallbackType logCallbackInstance;
 
         public HsTargetTrace()
         {
-            mInstance = new LogCallbackType(LoggingCallBackHandler);
+            logCallbackInstance = new LogCallbackType(LoggingCallBackHandler);
         }
 
         public UsbCfgApiStatusType HsSelectDevice(DeviceInfo Device)
@@ -47,7 +47,7 @@ namespace HeadsetApi
                 logger.Trace("Using device with serial number: {0}", SelectedDevice.serialNumber);
                 // The native side keys its state by serial number, so the callback is registered
                 // under the selected device's serial.
-                SetLogCallBackFunction(SelectedDevice.serialNumber, mInstance);
+                SetLogCallBackFunction(SelectedDevice.serialNumber, logCallbackInstance);
             }
 
             return status;
@@ -135,34 +135,34 @@ namespace HeadsetApi
             logger.Trace("Entering function HsTargetLog_SendCommandReject: cmd = " + cmd.ToString());
             UsbPcLogApiStatusType status = UsbPcLogApiStatusType.SUCCESS;
 
-            UInt16 comandRejectMailSize = 0;
+            UInt16 commandRejectMailSize = 0;
             logger.Trace("Using device with serial number: {0}", SelectedDevice.serialNumber);
-            status = TargetTraceCpp_GetRejMailSize(SelectedDevice.serialNumber, logCallback, err, ref comandRejectMailSize);
+            status = TargetTraceCpp_GetRejMailSize(SelectedDevice.serialNumber, logCallback, err, ref commandRejectMailSize);
             if (status != UsbPcLogApiStatusType.SUCCESS)
             {
                 logger.Warn("Getting reject mail size for err/cmd {0}/{1} failed with error {2}", err, cmd, status);
                 return status;
             }
 
-            if (comandRejectMailSize == 0)
+            if (commandRejectMailSize == 0)
             {
 
                 logger.Warn("Invalid reject mail size for err/cmd {0}/{1}", err, cmd);
                 return UsbPcLogApiStatusType.MAILSIZE_WRONG;
             }
-            logger.Trace("Mailsize = " + comandRejectMailSize.ToString());
+            logger.Trace("Mailsize = " + commandRejectMailSize.ToString());
 
             // Sized from the native reply size plus one; the byte array receives exactly the mail
             // size.
-            IntPtr sendBufferPtr = Marshal.AllocHGlobal(comandRejectMailSize + 1);
-            Byte[] sendBuffer = new Byte[comandRejectMailSize];
+            IntPtr sendBufferPtr = Marshal.AllocHGlobal(commandRejectMailSize + 1);
+            Byte[] sendBuffer = new Byte[commandRejectMailSize];
 
-            status = TargetTraceCpp_GenerateCommandRejectMail(SelectedDevice.serialNumber, logCallback, cmd, err, sendBufferPtr, comandRejectMailSize);
+            status = TargetTraceCpp_GenerateCommandRejectMail(SelectedDevice.serialNumber, logCallback, cmd, err, sendBufferPtr, commandRejectMailSize);
             if (status == UsbPcLogApiStatusType.SUCCESS)
             {
                 logger.Trace("CommandRejectMail {0} generated: {1}", Enum.GetName(typeof(UsbPcLogApiErrType), err), Enum.GetName(typeof(UsbPcLogApiStatusType), status));
 
-                Marshal.Copy(sendBufferPtr, sendBuffer, 0, comandRejectMailSize);
+                Marshal.Copy(sendBufferPtr, sendBuffer, 0, commandRejectMailSize);
                 Marshal.FreeHGlobal(sendBufferPtr);
                 // Both write arguments are passed as 1 and sent as-is.
                 if (SelectedDevice.Write(1, 1, sendBuffer))
